@@ -1,0 +1,30 @@
+using Avalonia.Controls;
+using Avalonia.Input;
+using Avalonia.Controls.Primitives;
+
+namespace GarbeRen.Views
+{
+    public partial class CalendarDayView : UserControl
+    {
+        public CalendarDayView()
+        {
+            InitializeComponent();
+        }
+
+        private void Appointment_PointerPressed(object? sender, PointerPressedEventArgs e)
+        {
+            if (sender is Control ctrl)
+            {
+                FlyoutBase.ShowAttachedFlyout(ctrl);
+            }
+        }
+
+        private void Event_PointerPressed(object? sender, PointerPressedEventArgs e)
+        {
+            if (sender is Control ctrl)
+            {
+                FlyoutBase.ShowAttachedFlyout(ctrl);
+            }
+        }
+    }
+}
