@@ -1,0 +1,8 @@
+using CommunityToolkit.Mvvm.ComponentModel;
+
+namespace GarbeRen.ViewModels
+{
+    public class ViewModelBase : ObservableObject
+    {
+    }
+}
