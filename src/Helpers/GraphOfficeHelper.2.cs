@@ -292,7 +292,7 @@ namespace GarbeRen.Helpers
                             alreadyMigrated++;
                             continue;
                         }
-                        if (message.MessageClass == "IPM.Task" && viewModel.IsTasks)
+                        if (message.MessageClass == "IPM.Task" && viewModel.IsTask)
                         {
                             taskList.Add((message, epid));
 

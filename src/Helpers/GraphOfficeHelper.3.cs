@@ -2,7 +2,6 @@ using Aspose.Email.Mapi;
 using Aspose.Email.Storage.Pst;
 using Avalonia.Threading;
 using Azure.Identity;
-using NordeLix_Outlook_PST_Viewer.Models;
 using GarbeRen.Helpers;
 using Microsoft.Data.Sqlite;
 using Microsoft.Exchange.WebServices.Data;

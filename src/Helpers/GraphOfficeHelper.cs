@@ -5,6 +5,7 @@ using System.Linq;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Channels;
+using Channel = System.Threading.Channels.Channel;
 using System.Threading.Tasks;
 using Aspose.Email.Mapi;
 using Aspose.Email.Storage.Pst;

@@ -1,7 +1,6 @@
 using Aspose.Email.Mapi;
 using Aspose.Email.Storage.Pst;
 using Avalonia.Threading;
-using GarbeRen.Enums;
 using GarbeRen.Models;
 using GarbeRen.ViewModels;
 using Microsoft.Exchange.WebServices.Data;

@@ -377,7 +377,7 @@ public partial class MailView : UserControl
                 {
                     if (DataContext is MailViewModel viewModel)
                     {
-                        var msg = await PSTHelper.FetchMessageAsync(viewModel.SelectedNode.File, viewModel.SelectedNode.EntryIdString);
+                        var msg = await PSTHelper.FetchMessageAsync(viewModel.SelectedNode.File, messageInfo.EntryId);
                         using (var stream = await saveFile.OpenWriteAsync())
                         {
                             var extension = Path.GetExtension(saveFile.Name);

@@ -88,7 +88,7 @@ namespace GarbeRen.Helpers
         private static async Task<T> ExecuteWithRetryAsync<T>(
             Func<Task<T>> action,
             string operation,
-            CancellationToken token,
+            CancellationToken token = default,
             int maxRetries = DefaultMaxRetries)
         {
             int attempt = 0;

@@ -1,0 +1,78 @@
+using Aspose.Email.Mapi;
+using Avalonia.Threading;
+using GarbeRen.Models;
+using Microsoft.Exchange.WebServices.Data;
+using System.Reflection;
+using Task = System.Threading.Tasks.Task;
+
+namespace GarbeRen.Helpers
+{
+    /// <summary>
+    /// EWS upload for bulk jobs. As in EwsUploader, calendar, contacts, tasks and notes go into a folder of their kind
+    /// named after the PST folder (under the job's folder name, if any); each saved item is marked in the tracker and counted on the job's row.
+    /// </summary>
+    public static class BulkEWSUploader
+    {
+        // The single-file uploader's item builder and folder lookup: a bulk job saves items exactly the same way.
+        private static readonly Action<ExchangeService, MapiMessage, FolderId> Save = Shared<Action<ExchangeService, MapiMessage, FolderId>>("Save");
+        private static readonly Func<ExchangeService, FolderId, string, string, FolderId> FindOrCreateFolder = Shared<Func<ExchangeService, FolderId, string, string, FolderId>>("FindOrCreateFolder");
+        private static T Shared<T>(string name) where T : Delegate => typeof(EwsUploader).GetMethod(name, BindingFlags.NonPublic | BindingFlags.Static)!.CreateDelegate<T>();
+
+        public static Task<(int success, int failed)> UploadCalendarEventAsync(List<(MapiMessage message, string entryId)> batch, ExchangeService service,
+            BulkEWSOfficeHelper helper, QueueItem file, string folderName, IncrementalHelper tracker, CancellationToken token)
+            => UploadToFolderAsync(batch, "IPF.Appointment", service, helper, file, folderName, tracker, token);
+
+        public static Task<(int success, int failed)> UploadContactAsync(List<(MapiMessage message, string entryId)> batch, ExchangeService service,
+            BulkEWSOfficeHelper helper, QueueItem file, string folderName, IncrementalHelper tracker, CancellationToken token)
+            => UploadToFolderAsync(batch, "IPF.Contact", service, helper, file, folderName, tracker, token);
+
+        public static Task<(int success, int failed)> UploadTaskAsync(List<(MapiMessage message, string entryId)> batch, ExchangeService service,
+            BulkEWSOfficeHelper helper, QueueItem file, string folderName, IncrementalHelper tracker, CancellationToken token)
+            => UploadToFolderAsync(batch, "IPF.Task", service, helper, file, folderName, tracker, token);
+
+        public static Task<(int success, int failed)> UploadNoteAsync(List<(MapiMessage message, string entryId)> batch, ExchangeService service,
+            BulkEWSOfficeHelper helper, QueueItem file, string folderName, IncrementalHelper tracker, CancellationToken token)
+            => UploadToFolderAsync(batch, "IPF.StickyNote", service, helper, file, folderName, tracker, token);
+
+        private static async Task<(int success, int failed)> UploadToFolderAsync(List<(MapiMessage message, string entryId)> batch, string folderClass,
+            ExchangeService service, BulkEWSOfficeHelper helper, QueueItem file, string folderName, IncrementalHelper tracker, CancellationToken token)
+        {
+            await helper.ConfigureAsync(service, helper.ActingMailbox(file));
+            var target = await Task.Run(() =>
+            {
+                var parent = new FolderId(WellKnownFolderName.MsgFolderRoot);
+                if (!string.IsNullOrWhiteSpace(file.MigrationInfo.SubFolderName))
+                    parent = FindOrCreateFolder(service, parent, file.MigrationInfo.SubFolderName, "IPF.Note");
+                return FindOrCreateFolder(service, parent, folderName, folderClass);
+            }, token);
+            return await UploadAsync(batch, service, helper, file, folderName, tracker, target, token);
+        }
+
+        /// <summary>Saves each item of the batch in <paramref name="target"/> as the EWS item its class calls for.</summary>
+        public static async Task<(int success, int failed)> UploadAsync(List<(MapiMessage message, string entryId)> batch, ExchangeService service,
+            BulkEWSOfficeHelper helper, QueueItem file, string folderName, IncrementalHelper tracker, FolderId target, CancellationToken token)
+        {
+            int success = 0, failed = 0;
+            await helper.ConfigureAsync(service, helper.ActingMailbox(file));
+            foreach (var (message, entryId) in batch)
+            {
+                token.ThrowIfCancellationRequested();
+                try
+                {
+                    await Task.Run(() => Save(service, message, target), token);
+                    tracker.MarkAsProcessed(entryId, "S");
+                    success++;
+                    await Dispatcher.UIThread.InvokeAsync(() => file.PstFileInfo.ProcessedItems++, DispatcherPriority.Background, token);
+                }
+                catch (OperationCanceledException) { throw; }
+                catch (Exception ex)
+                {
+                    failed++;
+                    tracker.MarkAsProcessed(entryId, "F", target.UniqueId);
+                    LoggingHelper.Log(file.PstFileInfo.LogPath, $"[EWS ERROR] Failed to migrate '{message.Subject ?? "No Subject"}' in folder '{folderName}': {ex.Message}");
+                }
+            }
+            return (success, failed);
+        }
+    }
+}

@@ -1,0 +1,22 @@
+namespace GarbeRen.Helpers
+{
+    public static class LoggingHelper
+    {
+        private static readonly object _logSync = new();
+
+        /// <summary>Appends a time-stamped line to the log file; failures are ignored.</summary>
+        public static void Log(string logFilePath, string message)
+        {
+            try
+            {
+                if (string.IsNullOrWhiteSpace(logFilePath)) return;
+                lock (_logSync)
+                {
+                    Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(logFilePath))!);
+                    File.AppendAllText(logFilePath, $"{DateTime.Now}:: {message}{Environment.NewLine}");
+                }
+            }
+            catch { }
+        }
+    }
+}

@@ -1,0 +1,9 @@
+using Avalonia.Controls;
+
+namespace GarbeRen.Views
+{
+    public partial class SearchMailWindow : Window
+    {
+        public SearchMailWindow() => InitializeComponent();
+    }
+}
