@@ -16,6 +16,6 @@ namespace GarbeRen.Models
         public string BodyHtml { get; set; }
         public string FolderName { get; set; }
         /// <summary>The page the message's web view shows: the HTML body, else the plain body.</summary>
-        public string Html => BodyHtml ?? "<pre>" + System.Net.WebUtility.HtmlEncode(Body ?? "") + "</pre>";
+        public string Html => !string.IsNullOrEmpty(BodyHtml) ? BodyHtml : "<pre>" + System.Net.WebUtility.HtmlEncode(Body ?? "") + "</pre>";
     }
 }

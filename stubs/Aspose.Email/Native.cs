@@ -31,11 +31,6 @@ internal static class Pff
     [DllImport(L)] public static extern int libpff_record_entry_get_data(IntPtr re, byte[] d, nuint n, out IntPtr e);
     [DllImport(L)] public static extern int libpff_record_entry_get_data_as_utf8_string_size(IntPtr re, out nuint n, out IntPtr e);
     [DllImport(L)] public static extern int libpff_record_entry_get_data_as_utf8_string(IntPtr re, byte[] d, nuint n, out IntPtr e);
-    [DllImport(L)] public static extern int libpff_record_entry_get_multi_value(IntPtr re, out IntPtr mv, out IntPtr e);
-    [DllImport(L)] public static extern int libpff_multi_value_free(ref IntPtr mv, out IntPtr e);
-    [DllImport(L)] public static extern int libpff_multi_value_get_number_of_values(IntPtr mv, out int n, out IntPtr e);
-    [DllImport(L)] public static extern int libpff_multi_value_get_value_utf8_string_size(IntPtr mv, int x, out nuint n, out IntPtr e);
-    [DllImport(L)] public static extern int libpff_multi_value_get_value_utf8_string(IntPtr mv, int x, byte[] d, nuint n, out IntPtr e);
     [DllImport(L)] public static extern int libpff_name_to_id_map_entry_get_type(IntPtr m, out byte t, out IntPtr e);
     [DllImport(L)] public static extern int libpff_name_to_id_map_entry_get_number(IntPtr m, out uint n, out IntPtr e);
     [DllImport(L)] public static extern int libpff_name_to_id_map_entry_get_utf8_string_size(IntPtr m, out nuint n, out IntPtr e);
@@ -72,7 +67,7 @@ internal sealed class PstFile
     byte[] recordKey; uint ipmNid; Dictionary<uint, uint> parents;
 
     public PstFile(string path, string temp = null) { Path = path; tempCopy = temp; lock (Gate) OpenNative(); }
-    ~PstFile() { CloseNative(); if (tempCopy != null) try { File.Delete(tempCopy); } catch { } }
+    ~PstFile() => CloseNative();
 
     void OpenNative()
     {
@@ -87,7 +82,8 @@ internal sealed class PstFile
     }
 
     void CloseNative() { if (h == IntPtr.Zero) return; Pff.libpff_file_close(h, out var e); Pff.Ok(0, ref e); Pff.libpff_file_free(ref h, out e); Pff.Ok(0, ref e); h = IntPtr.Zero; }
-    public void Close() { lock (Gate) { CloseNative(); closed = true; } }
+    /// <summary>Closes the file; a temp copy (PST read from a non-file stream) is deleted and cannot be reopened.</summary>
+    public void Close() { lock (Gate) { CloseNative(); closed = true; if (tempCopy != null) try { File.Delete(tempCopy); } catch { } } }
 
     /// <summary>Native file handle; call under Gate. Reopens a closed file (objects may outlive their PersonalStorage).</summary>
     public IntPtr H { get { if (closed || h == IntPtr.Zero) OpenNative(); return h; } }
@@ -213,26 +209,30 @@ internal sealed class PstFile
             vt = 0x1F;
         }
         else if (vt is 0x101E or 0x101F)
-        {
-            var l = new List<string>();
-            if (Pff.Ok(Pff.libpff_record_entry_get_multi_value(re, out var mv, out e), ref e))
+        {   // MS-PST multi-valued variable size: count, offsets, then the strings
+            var d = RawData(re); var l = new List<string>();
+            var enc = vt == 0x101F ? Encoding.Unicode : Encoding.Latin1;
+            int n = d.Length >= 4 ? BitConverter.ToInt32(d, 0) : 0;
+            for (int x = 0; x < n && 4 + 4 * x + 4 <= d.Length; x++)
             {
-                Pff.Ok(Pff.libpff_multi_value_get_number_of_values(mv, out int n, out e), ref e);
-                for (int x = 0; x < n; x++)
-                    if (Pff.Ok(Pff.libpff_multi_value_get_value_utf8_string_size(mv, x, out var sz, out e), ref e))
-                    { var b = new byte[sz]; if (Pff.Ok(Pff.libpff_multi_value_get_value_utf8_string(mv, x, b, sz, out e), ref e)) l.Add(Pff.Utf8(b)); }
-                Pff.libpff_multi_value_free(ref mv, out e); Pff.Ok(0, ref e);
+                int o = BitConverter.ToInt32(d, 4 + 4 * x), end = x + 1 < n ? BitConverter.ToInt32(d, 8 + 4 * x) : d.Length;
+                if (o >= 0 && end <= d.Length && end >= o) l.Add(enc.GetString(d, o, end - o).TrimEnd('\0'));
             }
             v = l.ToArray(); vt = 0x101F;
         }
         else
         {
-            raw = [];
-            if (Pff.Ok(Pff.libpff_record_entry_get_data_size(re, out var sz, out e), ref e) && sz > 0)
-            { raw = new byte[sz]; if (!Pff.Ok(Pff.libpff_record_entry_get_data(re, raw, sz, out e), ref e)) raw = []; }
+            raw = RawData(re);
             v = MapiProperty.Decode(vt, raw);
         }
         return new MapiProperty(((long)et << 16) | vt, v, raw) { Name = name };
+    }
+
+    static byte[] RawData(IntPtr re)
+    {
+        if (!Pff.Ok(Pff.libpff_record_entry_get_data_size(re, out var sz, out var e), ref e) || sz == 0) return [];
+        var d = new byte[sz];
+        return Pff.Ok(Pff.libpff_record_entry_get_data(re, d, sz, out e), ref e) ? d : [];
     }
 
     /// <summary>Loads a whole message (properties, recipients, attachments with their bytes). Call under Gate.</summary>

@@ -27,12 +27,13 @@ public class PersonalStorage : IDisposable
     public FolderInfo GetFolderById(string entryId)
     {
         uint nid; try { nid = PstFile.Nid(entryId); } catch { return null; }
-        return FolderInfo.Load(file, nid);
+        return (nid & 0x1F) is 2 or 3 ? FolderInfo.Load(file, nid) : null; // NID types: normal / search folder
     }
 
     public FolderInfo GetParentFolder(string entryId)
     {
-        var p = file.ParentOf(PstFile.Nid(entryId));
+        uint nid; try { nid = PstFile.Nid(entryId); } catch { return null; }
+        var p = file.ParentOf(nid);
         return p == null ? null : FolderInfo.Load(file, p.Value);
     }
 
@@ -49,7 +50,7 @@ public class PersonalStorage : IDisposable
         }
     }
 
-    public void Dispose() { file.Close(); GC.SuppressFinalize(this); }
+    public void Dispose() => file.Close();
 }
 
 /// <summary>A folder of the PST; keeps working after its PersonalStorage is disposed (the file is reopened).</summary>

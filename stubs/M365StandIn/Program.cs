@@ -12,6 +12,7 @@ using Microsoft.AspNetCore.Hosting.Server;
 using Microsoft.AspNetCore.Hosting.Server.Features;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
 
 namespace M365StandIn;
 
@@ -26,20 +27,24 @@ public sealed class StandIn : IAsyncDisposable
 
     public static async Task<StandIn> StartAsync(int proxyPort, string caPemPath, string storePath, string tenantPath)
     {
-        var s = new StandIn();
-        foreach (var p in new[] { caPemPath, storePath }) Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(p)));
-        s.Store = new Store(Tenant.Load(tenantPath), storePath);
-        var cert = MakeCertificates(caPemPath);
-        var b = WebApplication.CreateEmptyBuilder(new WebApplicationOptions());
-        b.WebHost.UseKestrelCore().ConfigureKestrel(k => k.Listen(IPAddress.Loopback, 0, l => l.UseHttps(cert)));
-        s._app = b.Build();
-        var graph = new Graph(s.Store);
-        s._app.Run(c => s.HandleAsync(c, graph));
-        await s._app.StartAsync();
-        s._httpsPort = new Uri(s._app.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>().Addresses.First()).Port;
-        s._proxy = new TcpListener(IPAddress.Loopback, proxyPort);
-        s._proxy.Start();
+        var s = new StandIn { _proxy = new TcpListener(IPAddress.Loopback, proxyPort) };
+        s._proxy.Start(); // first, so that a port in use leaves another run's CA and store alone
         s.ProxyPort = ((IPEndPoint)s._proxy.LocalEndpoint).Port;
+        try
+        {
+            foreach (var p in new[] { caPemPath, storePath }) Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(p)));
+            s.Store = new Store(Tenant.Load(tenantPath), storePath);
+            var cert = MakeCertificates(caPemPath);
+            var b = WebApplication.CreateEmptyBuilder(new WebApplicationOptions());
+            b.Services.AddSingleton<IHostLifetime, NoSignals>(); // Ctrl+C/SIGTERM stay with the hosting process
+            b.WebHost.UseKestrelCore().ConfigureKestrel(k => k.Listen(IPAddress.Loopback, 0, l => l.UseHttps(cert)));
+            s._app = b.Build();
+            var graph = new Graph(s.Store);
+            s._app.Run(c => s.HandleAsync(c, graph));
+            await s._app.StartAsync();
+            s._httpsPort = new Uri(s._app.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>().Addresses.First()).Port;
+        }
+        catch { await s.StopAsync(); throw; }
         _ = s.AcceptLoop();
         return s;
     }
@@ -111,7 +116,6 @@ public sealed class StandIn : IAsyncDisposable
     async Task HandleAsync(HttpContext c, Graph graph)
     {
         var host = c.Request.Host.Host.ToLowerInvariant();
-        Console.Error.WriteLine($"TMPLOG {c.Request.Method} {host}{c.Request.Path}{c.Request.QueryString} {c.Request.ContentType} {c.Request.Headers.Authorization.ToString().Length}");
         if (host == Hosts[0]) await Login.HandleAsync(c, Store);
         else if (host == Hosts[2] && c.Request.Path.Equals("/EWS/Exchange.asmx", StringComparison.OrdinalIgnoreCase))
         {
@@ -120,6 +124,12 @@ public sealed class StandIn : IAsyncDisposable
         }
         else if (host == Hosts[1]) await graph.HandleAsync(c);
         else c.Response.StatusCode = 404;
+    }
+
+    class NoSignals : IHostLifetime
+    {
+        public Task WaitForStartAsync(CancellationToken t) => Task.CompletedTask;
+        public Task StopAsync(CancellationToken t) => Task.CompletedTask;
     }
 
     public async Task StopAsync()

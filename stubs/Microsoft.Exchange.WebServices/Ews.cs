@@ -389,6 +389,7 @@ public class Contact : Item
     public string CompanyName { get; set; }
     public EmailAddressDictionary EmailAddresses { get; } = new();
     public PhoneNumberDictionary PhoneNumbers { get; } = new();
+    public string Department { get; set; }
     public string JobTitle { get; set; }
     public string Surname { get; set; }
     internal override string Tag => "Contact";
@@ -397,7 +398,7 @@ public class Contact : Item
         El("DisplayName", DisplayName), El("GivenName", GivenName), El("CompanyName", CompanyName),
         EmailAddresses.Count == 0 ? null : X("EmailAddresses", EmailAddresses.Where(p => p.Value?.Address != null).Select(p => X("Entry", new XAttribute("Key", p.Key), p.Value.Address))),
         PhoneNumbers.Count == 0 ? null : X("PhoneNumbers", PhoneNumbers.Where(p => p.Value != null).Select(p => X("Entry", new XAttribute("Key", p.Key), p.Value))),
-        El("JobTitle", JobTitle), El("Surname", Surname),
+        El("Department", Department), El("JobTitle", JobTitle), El("Surname", Surname),
     };
 }
 
