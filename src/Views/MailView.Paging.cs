@@ -1,10 +1,20 @@
 using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
+using GarbeRen.Models;
 using GarbeRen.ViewModels;
 
 namespace GarbeRen.Views;
 
 public partial class MailView
 {
+    // TreeView raises SelectionChanged before its SelectedItem binding reaches MailViewModel.SelectedNode, which
+    // TreeView_SelectionChanged reads: this class handler runs before the XAML-wired one and brings the node over first.
+    static MailView() => SelectingItemsControl.SelectionChangedEvent.AddClassHandler<TreeView>((tree, e) =>
+    {
+        if (tree.Name == "FolderTree" && tree.DataContext is MailViewModel vm && e.AddedItems.Count > 0 && e.AddedItems[0] is TreeNode node)
+            vm.SelectedNode = node;
+    });
+
     // The message list scrolled to its end: load the next page.
     private async void ListView_ScrollChanged(object? sender, ScrollChangedEventArgs e)
     {
