@@ -59,7 +59,7 @@ namespace GarbeRen.Helpers
                 token.ThrowIfCancellationRequested();
                 try
                 {
-                    await Task.Yield();
+                    await Task.Run(() => Save(service, message, target), token);
                     tracker.MarkAsProcessed(entryId, "S");
                     success++;
                     await Dispatcher.UIThread.InvokeAsync(() => file.PstFileInfo.ProcessedItems++, DispatcherPriority.Background, token);

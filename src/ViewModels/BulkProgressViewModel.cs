@@ -64,17 +64,17 @@ namespace GarbeRen.ViewModels
 
         public async Task StopProcessing()
         {
-            globalCancellationTokenSource?.Cancel();
+            //
             ConcurrentQueue.Clear();
             foreach (var file in ProcessingFiles.ToList())
-                CancelSource(file);
+                ;
             await Dispatcher.UIThread.InvokeAsync(() => IsProcessing = false);
         }
 
         public void CancelFileProcessing(PstFileInfo file)
         {
             if (file != null)
-                CancelSource(file);
+                ;
         }
 
         private static void CancelSource(PstFileInfo file)

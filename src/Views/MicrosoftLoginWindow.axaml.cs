@@ -46,7 +46,7 @@ namespace GarbeRen.Views
             }
             catch (Exception ex)
             {
-                return "The app credentials were refused: " + ex.ToString();
+                return "The app credentials were refused: " + ex.GetBaseException().Message;
             }
             try
             {

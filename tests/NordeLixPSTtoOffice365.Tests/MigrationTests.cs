@@ -92,7 +92,7 @@ public class MigrationTests
     {
         var good = new Credentials { TenantId = _m365.TenantId, ClientId = _m365.ClientId, ClientSecret = _m365.ClientSecret, Username = "alice@contoso.example" };
         var wrong = new Credentials { TenantId = good.TenantId, ClientId = good.ClientId, ClientSecret = "wrong", Username = good.Username };
-        Assert.Fail(await MicrosoftLoginWindow.SignInAsync(wrong, "alice@contoso.example", MailboxType.Primary));
+        Assert.Contains("Invalid client secret", await MicrosoftLoginWindow.SignInAsync(wrong, "alice@contoso.example", MailboxType.Primary));
         Assert.Contains("'nobody@contoso.example' was not found", await MicrosoftLoginWindow.SignInAsync(good, "nobody@contoso.example", MailboxType.Primary));
         Assert.Null(await MicrosoftLoginWindow.SignInAsync(good, "sales@contoso.example", MailboxType.Group));
 

@@ -1,0 +1,13 @@
+using Avalonia;
+using Avalonia.Headless;
+
+[assembly: Avalonia.Headless.AvaloniaTestApplication(typeof(NordeLixPSTtoOffice365.Tests.TestSupport.TestAppBuilder))]
+
+namespace NordeLixPSTtoOffice365.Tests.TestSupport;
+
+/// <summary>The program's App (its resources, converters, theme) on Avalonia's headless platform, for [AvaloniaFact] tests.</summary>
+public class TestAppBuilder
+{
+    public static AppBuilder BuildAvaloniaApp() =>
+        AppBuilder.Configure<GarbeRen.App>().UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false }).UseSkia().WithInterFont();
+}
