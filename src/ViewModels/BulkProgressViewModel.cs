@@ -2,11 +2,11 @@ using Aspose.Email.Storage.Pst;
 using Avalonia.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using GarbeRen.Helpers;
+using GarbeRen.Helpers.Enums;
 using GarbeRen.Models;
 using System.Collections.Concurrent;
 using System.Collections.ObjectModel;
 using System.ComponentModel;
-using System.Diagnostics;
 
 namespace GarbeRen.ViewModels
 {
@@ -64,17 +64,27 @@ namespace GarbeRen.ViewModels
 
         public async Task StopProcessing()
         {
-            //
+            globalCancellationTokenSource?.Cancel();
             ConcurrentQueue.Clear();
             foreach (var file in ProcessingFiles.ToList())
-                ;
+                CancelSource(file);
             await Dispatcher.UIThread.InvokeAsync(() => IsProcessing = false);
         }
 
+        /// <summary>A row's Cancel: stops its migration, or takes a file that has not started out of the queue.</summary>
         public void CancelFileProcessing(PstFileInfo file)
         {
-            if (file != null)
-                ;
+            CancelSource(file);
+            if (file.Status != Status.Pending)
+                return;
+            var rest = ConcurrentQueue.Where(q => q.PstFileInfo != file).ToList();
+            ConcurrentQueue.Clear();
+            rest.ForEach(ConcurrentQueue.Enqueue);
+            file.Status = Status.Canceled;
+            file.Error = "Cancelled by user.";
+            ProcessingFiles.Remove(file);
+            ProcessedFiles.Add(file);
+            FilesProcessed++;
         }
 
         private static void CancelSource(PstFileInfo file)
@@ -82,11 +92,11 @@ namespace GarbeRen.ViewModels
             try { file.ProcessingCancellationTokenSource?.Cancel(); } catch (ObjectDisposedException) { }
         }
 
+        /// <summary>Opens a log file, or the log folder, with the system's handler.</summary>
         public void OpenInFileExplorer(string path)
         {
-            if (string.IsNullOrWhiteSpace(path) || !(File.Exists(path) || Directory.Exists(path)))
-                return;
-            Process.Start(new ProcessStartInfo(path) { UseShellExecute = true });
+            if (File.Exists(path) || Directory.Exists(path))
+                FileHelper.OpenUrl(path);
         }
 
         protected override void OnPropertyChanged(PropertyChangedEventArgs e)

@@ -78,7 +78,8 @@ namespace GarbeRen.ViewModels
         {
             var day = SelectedDate.Date;
             bool On(CalendarEvent e, DateTime d) => e.IsAllDay ? e.Start.Date <= d && e.End > d : e.Start.Date == d;
-            var slots = Enumerable.Range(0, 24).Select(h => new DayTimeSlot
+            var first = _events.Where(e => !e.IsAllDay && On(e, day)).Select(e => e.Start.Hour).DefaultIfEmpty(8).Min();
+            var slots = Enumerable.Range(Math.Min(8, first), 24 - Math.Min(8, first)).Select(h => new DayTimeSlot
             {
                 Label = day.AddHours(h).ToString("t"),
                 CalendarEvents = _events.Where(e => !e.IsAllDay && On(e, day) && e.Start.Hour == h).ToList()

@@ -15,6 +15,7 @@ namespace GarbeRen.ViewModels
         private readonly IPSTDataService _pstDataService;
         private int _generation;
         private bool _end;
+        private int _refilter;
 
         public MailViewModel(IPSTDataService pstDataService, ISettingsService settingsService)
         {
@@ -107,15 +108,18 @@ namespace GarbeRen.ViewModels
             }
         }
 
-        /// <summary>A quick filter changed: list the folder again from its start through the filters.</summary>
+        /// <summary>A quick filter changed: list the folder again from its start through the filters (the latest change wins).</summary>
         private async void Refilter()
         {
-            if (IsLoading || SelectedNode == null) return;
+            if (SelectedNode == null || (IsLoading && _refilter == 0)) return; // the view is reloading the folder itself
+            int call = ++_refilter;
             IsLoading = true;
             LoadIndex = 0;
             Messages.Clear();
             FilteredMessages.Clear();
             await LoadMoreCommand();
+            if (call != _refilter) return;
+            _refilter = 0;
             SelectedMessage = FilteredMessages.OfType<MessageInfo>().FirstOrDefault();
             HasMessages = FilteredMessages.Count > 0;
             IsLoading = false;

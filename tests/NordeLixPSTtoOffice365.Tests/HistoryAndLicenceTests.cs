@@ -1,3 +1,4 @@
+using Aspose.Email.Storage.Pst;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.Interactivity;
@@ -113,4 +114,23 @@ public class HistoryAndLicenceTests
     [InlineData(Status.Canceled, false)]
     public void BulkRowCancelIsEnabledOnlyWhileTheFileWaitsOrRuns(Status status, bool enabled) =>
         Assert.Equal(enabled, new StatusToBooleanConverter().Convert(status, typeof(bool), null, System.Globalization.CultureInfo.InvariantCulture));
+
+    [Fact]
+    public void AttachmentSizeShowsWholeKilobytesRoundedUpThenMegabytes()
+    {
+        var path = Path.Combine(Path.GetTempPath(), $"sizes-{Guid.NewGuid():N}.pst");
+        var mail = new PstMail { Subject = "sizes" };
+        foreach (var n in new[] { 100, 12 * 1024, 12 * 1024 + 1, 1536 * 1024 })
+            mail.Attachments.Add(($"{n}.bin", "application/octet-stream", new byte[n]));
+        var writer = new PstWriter("Sizes");
+        writer.AddFolder("Inbox").AddMail(mail);
+        writer.Save(path);
+        using var pst = new PersonalStorage(path);
+        IEnumerable<FolderInfo> All(FolderInfo f) => f.GetSubFolders().SelectMany(s => All(s).Prepend(s));
+        var inbox = All(pst.RootFolder).First(f => f.DisplayName == "Inbox");
+        var message = pst.ExtractMessage(inbox.EnumerateMessages().First().EntryIdString);
+        var converter = new MapiAttachmentToSizeConverter();
+        Assert.Equal(["1 KB", "12 KB", "13 KB", "1.5 MB"],
+            message.Attachments.Select(a => (string)converter.Convert(a, typeof(string), null, System.Globalization.CultureInfo.InvariantCulture)));
+    }
 }

@@ -13,14 +13,16 @@ namespace NordeLixPSTtoOffice365.Tests;
 
 // One PST migrated as ExportWindow hands it to ProgressWindow: the export window's tree, then ExportProgressViewModel.MigrateAsync.
 [Collection("StandIn")]
-public class MigrationTests
+public class MigrationTests : IDisposable
 {
     private readonly StandInFixture _m365;
+    private readonly string _dir = Directory.CreateTempSubdirectory("mig-").FullName;
     public MigrationTests(StandInFixture m365) => _m365 = m365;
+    public void Dispose() => Directory.Delete(_dir, true);
 
-    private static string NewPst(Action<PstWriter> fill = null)
+    private string NewPst(Action<PstWriter> fill = null)
     {
-        var path = Path.Combine(Path.GetTempPath(), $"mig-{Guid.NewGuid():N}.pst");
+        var path = Path.Combine(_dir, $"{Guid.NewGuid():N}.pst");
         if (fill == null) PstWriter.WriteSample(path);
         else { var w = new PstWriter("Test"); fill(w); w.Save(path); }
         return path;
@@ -32,7 +34,7 @@ public class MigrationTests
         var tree = Activator.CreateInstance(treeType, new ObservableCollection<string>());
         await (Task)treeType.GetMethod("CreateTreeAsync").Invoke(tree, new object[] { pst });
         var nodes = (ObservableCollection<TreeNode>)treeType.GetProperty("Nodes").GetValue(tree);
-        return new ExportProgressViewModel(nodes, Path.GetTempPath(), type, folder)
+        return new ExportProgressViewModel(nodes, _dir, type, folder)
         {
             TenantId = _m365.TenantId, ClientId = _m365.ClientId, ClientSecret = _m365.ClientSecret,
             UserEmail = "alice@contoso.example", TargetMailbox = mailbox, Server = "outlook.office365.com", IsIncrementalChecked = true

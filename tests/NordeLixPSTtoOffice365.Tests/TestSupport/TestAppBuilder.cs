@@ -2,6 +2,8 @@ using Avalonia;
 using Avalonia.Headless;
 
 [assembly: Avalonia.Headless.AvaloniaTestApplication(typeof(NordeLixPSTtoOffice365.Tests.TestSupport.TestAppBuilder))]
+// One App for all tests: App.OnFrameworkInitializationCompleted edits process-wide binding plugins, so it must run once.
+[assembly: Avalonia.Headless.AvaloniaTestIsolation(Avalonia.Headless.AvaloniaTestIsolationLevel.PerAssembly)]
 
 namespace NordeLixPSTtoOffice365.Tests.TestSupport;
 
@@ -9,5 +11,5 @@ namespace NordeLixPSTtoOffice365.Tests.TestSupport;
 public class TestAppBuilder
 {
     public static AppBuilder BuildAvaloniaApp() =>
-        AppBuilder.Configure<GarbeRen.App>().UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false }).UseSkia().WithInterFont();
+        AppBuilder.Configure<GarbeRen.App>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
 }

@@ -1,0 +1,247 @@
+using System.Reflection;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
+using Avalonia.Headless;
+using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using Avalonia.Interactivity;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using GarbeRen.Models;
+using GarbeRen.Services;
+using GarbeRen.ViewModels;
+using GarbeRen.Views;
+using NordeLixPSTtoOffice365.Tests.TestSupport;
+using Xunit;
+
+namespace NordeLixPSTtoOffice365.Tests;
+
+// The first screen: MainWindow with MailView, calendar and contacts, on PSTs the test writer makes.
+public class ViewerTests
+{
+    static ViewerTests() => Directory.CreateDirectory(Environment.GetEnvironmentVariable("XDG_DATA_HOME") ?? Path.GetTempPath());
+
+    private static readonly string Dir = Directory.CreateTempSubdirectory("viewer").FullName;
+    private static string Sample(string name = "sample")
+    {
+        var path = Path.Combine(Dir, name + ".pst");
+        if (!File.Exists(path)) PstWriter.WriteSample(path);
+        return path;
+    }
+
+    private static async Task Until(Func<bool> done)
+    {
+        for (int i = 0; i < 500 && !done(); i++) { await Task.Delay(20); Dispatcher.UIThread.RunJobs(); }
+        Assert.True(done());
+    }
+
+    private static object Call(MailView view, string handler, params object[] args) =>
+        typeof(MailView).GetMethod(handler, BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(view, args);
+
+    private static async Task Close(Window w)
+    {
+        w.OwnedWindows.OfType<MessageBox>().First().Close();
+        await Until(() => Message(w) == null);
+    }
+
+    private static string Message(Window w) => w.OwnedWindows.OfType<MessageBox>().Select(b => b.FindControl<TextBlock>("MessageText")!.Text).FirstOrDefault();
+
+    // Starts the main window the way the program does; the PST comes back as the file SettingsService kept.
+    private static async Task<(MainWindow W, MainWindowViewModel Vm, MailView View)> Start(string pst)
+    {
+        var data = new PSTDataService();
+        var settings = new SettingsService();
+        await settings.SaveLastOpenedFilePathAsync(pst);
+        var vm = new MainWindowViewModel(new MailViewModel(data, settings), new CalendarViewModel(data), new ContactViewModel(data));
+        var w = new MainWindow { DataContext = vm };
+        w.Show();
+        if (pst != null) await Until(() => vm.ContactView.Contacts.Count > 0);
+        return (w, vm, w.GetVisualDescendants().OfType<MailView>().First());
+    }
+
+    private static async Task<MailViewModel> SelectFolder(MailView view, MailViewModel mail, string name)
+    {
+        view.FindControl<TreeView>("FolderTree")!.SelectedItem = mail.Nodes.SelectMany(n => n.Nodes).First(n => n.Name == name);
+        await Until(() => !mail.IsLoading && mail.SelectedMessage != null);
+        return mail;
+    }
+
+    private static string[] Subjects(MailViewModel mail) => mail.FilteredMessages.OfType<MessageInfo>().Select(m => m.Subject).ToArray();
+
+    [AvaloniaFact]
+    public async Task OpenedPst_ShowsFoldersMessagesBodyAndAttachments()
+    {
+        var (w, vm, view) = await Start(Sample());
+        Assert.Equal(new[] { "Inbox", "Sent Items", "Tasks", "Notes" }, vm.MailView.Nodes.Single().Nodes.Select(n => n.Name));
+        Assert.Equal("Projects", vm.MailView.Nodes[0].Nodes[0].Nodes.Single().Name);
+        Assert.Equal("Calendar", vm.CalendarView.Nodes.Single().Nodes.Single().Name);
+        Assert.Equal(new[] { "Ann Archer", "Bob Baker" }, vm.ContactView.Contacts.Select(c => c.Name));
+
+        var mail = await SelectFolder(view, vm.MailView, "Inbox");
+        Assert.Equal("March 2024", Assert.IsType<GroupHeaderItem>(mail.FilteredMessages[0]).Title);
+        Assert.Equal(new[] { "Quarterly report", "Lunch on Friday", "Project kickoff" }, Subjects(mail));
+        await Until(() => mail.Attachments.Count == 2);
+        Assert.Equal(new[] { "report.txt", "chart.png" }, mail.Attachments.Select(a => a.FileName));
+        Assert.Contains("Please find the quarterly report attached.", mail.MailViewer.Text);
+
+        view.FindControl<ListBox>("ListView")!.SelectedItem = mail.FilteredMessages[2];
+        Assert.Equal("Test User; Ann Archer", mail.SelectedMessage.To);
+        Assert.Equal("Shall we meet for lunch on Friday at noon?", mail.MailViewer.Text);
+        Assert.Empty(mail.Attachments);
+        w.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task SeveralPsts_RemoveClosesOne_ClearClosesAll_UnreadableOneIsRefused()
+    {
+        var (w, vm, view) = await Start(Sample());
+        var bad = Path.Combine(Dir, "bad.pst");
+        File.WriteAllText(bad, "not a pst");
+        await (Task)Call(view, "OpenFile", Sample("second"));
+        Call(view, "OpenFile", bad);
+        await Until(() => Message(w) != null);
+        Assert.StartsWith("Failed to load PST file: ", Message(w));
+        await Close(w);
+        Assert.Equal(new[] { "sample", "second" }, vm.MailView.Nodes.Select(n => n.Name));
+        Assert.Equal(2, vm.PstFilePaths.Count);
+
+        Call(view, "RemoveNode_Click", new MenuItem { DataContext = vm.MailView.Nodes[0].Nodes[1] }, new RoutedEventArgs());
+        await Until(() => vm.MailView.Nodes.Count == 1 && vm.ContactView.Nodes.Count == 1);
+        Assert.Equal("second", vm.CalendarView.Nodes.Single().Name);
+
+        Call(view, "ClearButton_Click", null, new RoutedEventArgs());
+        await Until(() => vm.MailView.Nodes.Count == 0);
+        Assert.Empty(vm.PstFilePaths);
+        Assert.Empty(vm.ContactView.Contacts);
+        Assert.All(vm.CalendarView.TimeSlots, s => Assert.Empty(s.CalendarEvents));
+        Assert.Null(await new SettingsService().GetLastOpenedFilePathAsync());
+        w.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task QuickFilters_NarrowTheFolder_AndClearRestoresIt()
+    {
+        var (w, vm, view) = await Start(Sample());
+        var mail = await SelectFolder(view, vm.MailView, "Inbox");
+        mail.FilterText = "KICKOFF";
+        await Until(() => !mail.IsLoading);
+        Assert.Equal(new[] { "Project kickoff" }, Subjects(mail));
+        mail.FilterText = "";
+        mail.IsUnreadChecked = true;
+        await Until(() => !mail.IsLoading);
+        Assert.Equal(new[] { "Lunch on Friday" }, Subjects(mail));
+        mail.IsUnreadChecked = false;
+        mail.IsHasAttachmentsChecked = true;
+        await Until(() => !mail.IsLoading);
+        Assert.Equal(new[] { "Quarterly report" }, Subjects(mail));
+        mail.IsReadChecked = true;
+        await Until(() => !mail.IsLoading);
+        Assert.Equal(new[] { "Quarterly report" }, Subjects(mail));
+
+        Call(view, "ClearQuickFiltersButton_Click", null, new RoutedEventArgs());
+        await Until(() => !mail.IsLoading && Subjects(mail).Length == 3);
+        Assert.False(mail.IsReadChecked || mail.IsHasAttachmentsChecked);
+        w.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task LargeFolder_LoadsAPageAtATime()
+    {
+        var path = Path.Combine(Dir, "many.pst");
+        var writer = new PstWriter("Many");
+        writer.AddFolder("Inbox").AddMails(45);
+        writer.Save(path);
+        var (w, vm, view) = await Start(null);
+        await (Task)Call(view, "OpenFile", path);
+        var mail = await SelectFolder(view, vm.MailView, "Inbox");
+        Assert.Equal(20, Subjects(mail).Length);
+        Assert.Equal("Mail 1", mail.SelectedMessage.Subject);
+        await mail.LoadMoreCommand();
+        Assert.Equal(40, mail.LoadIndex);
+        await mail.LoadMoreCommand();
+        await mail.LoadMoreCommand();
+        Assert.Equal(Enumerable.Range(1, 45).Select(i => $"Mail {i}"), Subjects(mail));
+        Assert.Equal(45, mail.LoadIndex);
+        Assert.Single(mail.FilteredMessages.OfType<GroupHeaderItem>());
+        w.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task Search_FindsMessagesAcrossFolders_AndNeedsAnOpenPst()
+    {
+        var (w, vm, view) = await Start(null);
+        Call(view, "SearchButton_Click", null, new RoutedEventArgs());
+        await Until(() => Message(w) != null);
+        Assert.Equal("Please click on open button to select the folder!", Message(w));
+        await Close(w);
+
+        await (Task)Call(view, "OpenFile", Sample());
+        var search = new SearchMailViewModel(vm.MailView.Nodes) { SearchText = "lunch" };
+        await search.Search();
+        Assert.Equal(new[] { "Inbox", "Sent Items" }, search.Results.Select(m => m.FolderName));
+        search.SearchText = "project plan draft";
+        await search.Search();
+        Assert.Equal("Projects", search.Results.Single().FolderName);
+        w.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task Calendar_ShowsAppointmentsInDayAndWeek_AndOpensTheirFlyouts()
+    {
+        var (w, vm, view) = await Start(Sample());
+        var cal = vm.CalendarView;
+        var meeting = new DateTime(2024, 3, 11, 9, 0, 0, DateTimeKind.Utc).ToLocalTime();
+        Assert.Equal(meeting.Date, cal.SelectedDate);
+        var slot = cal.TimeSlots.Single(s => s.CalendarEvents.Count > 0);
+        Assert.Equal((meeting.ToString("t"), "Team meeting"), (slot.Label, slot.CalendarEvents.Single().Title));
+        Assert.Equal(new[] { "Team meeting", "Dentist", "", "Review", "", "", "" },
+            cal.WeekDays.Select(d => string.Join(",", d.Appointments.Select(a => a.Title))));
+
+        w.FindControl<TabControl>("Tabs")!.SelectedIndex = 1;
+        foreach (var (index, name) in new[] { (0, "DayView"), (1, "WeekView") })
+        {
+            cal.ViewIndex = index;
+            IEnumerable<Border> Events() => w.FindControl<Control>(name)!.GetVisualDescendants().OfType<Border>().Where(b => FlyoutBase.GetAttachedFlyout(b) != null);
+            await Until(() => Events().Any(b => b.IsEffectivelyVisible && b.Bounds.Width > 0));
+            var border = Events().First();
+            var at = border.TranslatePoint(new Point(4, 4), w)!.Value;
+            w.MouseDown(at, MouseButton.Left);
+            w.MouseUp(at, MouseButton.Left);
+            Assert.True(FlyoutBase.GetAttachedFlyout(border)!.IsOpen);
+            FlyoutBase.GetAttachedFlyout(border)!.Hide();
+        }
+        w.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task DemoMode_KeepsSaveOpenAndPrintBehindTheLicence()
+    {
+        var (w, vm, view) = await Start(Sample());
+        Assert.True(w.IsDemo && view.IsDemo && vm.MailView.IsDemo);
+        Assert.EndsWith("Demo Mode", w.Title);
+        var mail = await SelectFolder(view, vm.MailView, "Inbox");
+        await Until(() => mail.Attachments.Count == 2);
+        foreach (var (handler, item) in new[] { ("SaveMessage_Click", (object)mail.SelectedMessage), ("SaveAttachment_Click", mail.Attachments[0]),
+                     ("OpenAttachment_Click", mail.Attachments[0]), ("PrintMessage_Click", null) })
+        {
+            Call(view, handler, new MenuItem { CommandParameter = item }, new RoutedEventArgs());
+            await Until(() => Message(w) != null);
+            Assert.Equal("Please purchase a suitable license to use this feature.", Message(w));
+            await Close(w);
+        }
+        w.Close();
+    }
+
+    [Fact]
+    public async Task Settings_KeepCredentialsForTheLoginWindow()
+    {
+        var s = new SettingsService();
+        var id = await s.SaveCredentialsAsync(new Credentials { TenantId = "t1", ClientId = "c1", ClientSecret = "x", Username = "a@b.c" });
+        Assert.Equal(id, await s.SaveCredentialsAsync(new Credentials { Id = id, TenantId = "t1", ClientId = "c1", ClientSecret = "y", Username = "a@b.c" }));
+        Assert.Equal("y", (await new SettingsService().GetSavedCredentialsListAsync()).Single(c => c.Id == id).ClientSecret);
+        Assert.Equal(("t1", "c1"), await s.GetCredentialsByTenantAndClientIdAsync("t1", "c1"));
+        await s.DeleteCredentialsAsync(id);
+        Assert.DoesNotContain(await s.GetSavedCredentialsListAsync(), c => c.Id == id);
+    }
+}
