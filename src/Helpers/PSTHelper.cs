@@ -30,6 +30,16 @@ namespace GarbeRen.Helpers
             }
         }
 
+        /// <summary>The typed items (appointments, contacts, ...) of a folder; unreadable ones are left out.</summary>
+        public static List<IMapiMessageItem> ReadItems(string pstPath, string folderEntryId)
+        {
+            using var pst = new PersonalStorage(pstPath);
+            var items = new List<IMapiMessageItem>();
+            foreach (var info in pst.GetFolderById(folderEntryId)?.EnumerateMessages() ?? Enumerable.Empty<Aspose.Email.Storage.Pst.MessageInfo>())
+                try { items.Add(pst.ExtractMessage(info).ToMapiMessageItem()); } catch { }
+            return items;
+        }
+
         public static MessageInfo ToMessageInfo(MapiMessage m, string entryId, string folderName)
         {
             string Names(MapiRecipientType t) => string.Join("; ", m.Recipients.Where(r => r.RecipientType == t).Select(r => r.DisplayName ?? r.EmailAddress));

@@ -1,8 +1,8 @@
 using System.Collections.ObjectModel;
 using Aspose.Email.Mapi;
-using Aspose.Email.Storage.Pst;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
+using GarbeRen.Helpers;
 using GarbeRen.Models;
 using GarbeRen.Services;
 
@@ -60,17 +60,12 @@ namespace GarbeRen.ViewModels
             else Refresh();
         }
 
-        private static IEnumerable<CalendarEvent> Read(TreeNode folder, string color)
-        {
-            using var pst = new PersonalStorage(folder.File);
-            var info = pst.GetFolderById(folder.EntryIdString);
-            if (info == null) return Array.Empty<CalendarEvent>();
-            return info.EnumerateMessages().Select(m => pst.ExtractMessage(m).ToMapiMessageItem()).OfType<MapiCalendar>().Select(c => new CalendarEvent
+        private static IEnumerable<CalendarEvent> Read(TreeNode folder, string color) =>
+            PSTHelper.ReadItems(folder.File, folder.EntryIdString).OfType<MapiCalendar>().Select(c => new CalendarEvent
             {
                 Title = string.IsNullOrEmpty(c.Subject) ? "(no subject)" : c.Subject, Location = c.Location, Body = c.Body,
                 Start = c.StartDate.ToLocalTime(), End = c.EndDate.ToLocalTime(), BackgroundColor = color
-            }).ToList();
-        }
+            });
 
         private static DateTime Week(DateTime d) => d.Date.AddDays(-(((int)d.DayOfWeek + 6) % 7));
 

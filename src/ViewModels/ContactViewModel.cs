@@ -1,7 +1,7 @@
 using System.Collections.ObjectModel;
 using Aspose.Email.Mapi;
-using Aspose.Email.Storage.Pst;
 using CommunityToolkit.Mvvm.ComponentModel;
+using GarbeRen.Helpers;
 using GarbeRen.Models;
 using GarbeRen.Services;
 
@@ -44,13 +44,9 @@ namespace GarbeRen.ViewModels
             foreach (var c in contacts.OrderBy(c => c.Name)) Contacts.Add(c);
         }
 
-        private static List<ContactItem> Read(TreeNode folder)
-        {
-            using var pst = new PersonalStorage(folder.File);
-            var info = pst.GetFolderById(folder.EntryIdString);
-            return info == null ? new() : info.EnumerateMessages().Select(m => pst.ExtractMessage(m).ToMapiMessageItem()).OfType<MapiContact>().Select(c => new ContactItem(
+        private static IEnumerable<ContactItem> Read(TreeNode folder) =>
+            PSTHelper.ReadItems(folder.File, folder.EntryIdString).OfType<MapiContact>().Select(c => new ContactItem(
                 c.NameInfo?.DisplayName ?? c.Subject ?? "", c.ElectronicAddresses?.Email1?.EmailAddress ?? "", c.ProfessionalInfo?.CompanyName ?? "",
-                c.Telephones?.MobileTelephoneNumber ?? c.Telephones?.BusinessTelephoneNumber ?? c.Telephones?.HomeTelephoneNumber ?? "")).ToList();
-        }
+                c.Telephones?.MobileTelephoneNumber ?? c.Telephones?.BusinessTelephoneNumber ?? c.Telephones?.HomeTelephoneNumber ?? ""));
     }
 }

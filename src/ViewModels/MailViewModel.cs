@@ -81,22 +81,24 @@ namespace GarbeRen.ViewModels
             var (text, read, unread, attach) = (FilterText?.Trim() ?? "", IsReadChecked, IsUnreadChecked, IsHasAttachmentsChecked);
             bool Passes(MessageInfo m) => (!read || m.IsRead) && (!unread || !m.IsRead) && (!attach || m.HasAttachment) && (text.Length == 0
                 || new[] { m.Subject, m.From, m.SenderEmail, m.To }.Any(s => s?.Contains(text, StringComparison.OrdinalIgnoreCase) == true));
-            var (page, read_, end) = await Task.Run(() =>
+            var (page, count, end) = await Task.Run(() =>
             {
-                try {
                 var list = new List<MessageInfo>();
                 int n = 0;
-                foreach (var m in PSTHelper.EnumerateMessages(node.File, node.EntryIdString, start))
+                try
                 {
-                    n++;
-                    if (m != null && Passes(m)) list.Add(m);
-                    if (list.Count == PageSize) return (list, n, false);
+                    foreach (var m in PSTHelper.EnumerateMessages(node.File, node.EntryIdString, start))
+                    {
+                        n++;
+                        if (m != null && Passes(m)) list.Add(m);
+                        if (list.Count == PageSize) return (list, n, false);
+                    }
                 }
+                catch (Exception) { } // the PST went away: show what was read
                 return (list, n, true);
-                } catch (Exception) { return (new List<MessageInfo>(), 0, true); }
             });
             if (generation != _generation) return;
-            LoadIndex = start + read_;
+            LoadIndex = start + count;
             _end = end;
             foreach (var m in page)
             {

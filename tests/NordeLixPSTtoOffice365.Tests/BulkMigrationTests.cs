@@ -72,8 +72,9 @@ public class BulkMigrationTests
         var primary = Job("alice@contoso.example", MailboxType.Primary, folder);
         var archive = Job("alice@contoso.example", MailboxType.Archive, folder);
         var unknown = Job("nobody@contoso.example", MailboxType.Archive, folder, w => w.AddFolder("Inbox").AddMails(2));
-        var (_, vm) = await Start(primary, archive, unknown);
+        var (window, vm) = await Start(primary, archive, unknown);
         await Until(() => vm.ProcessedFiles.Count == 3);
+        window.Close();
 
         PstFileInfo Row(BulkMigrationInfo job) => vm.ProcessedFiles.Single(f => f.FilePath == job.PstFilePath);
         foreach (var job in new[] { primary, archive })
@@ -109,6 +110,7 @@ public class BulkMigrationTests
         await Click(window, "Stop");
         await Click(window, "Yes");
         await Until(() => vm.ProcessedFiles.Count == 1 && vm.ProcessingFiles.Count == 0 && !vm.IsProcessing);
+        window.Close();
 
         await Until(() => File.ReadAllText(vm.ProcessedFiles[0].LogPath).Contains("Cancelled by user"));
         await Task.Delay(1000);
