@@ -98,9 +98,8 @@ namespace GarbeRen.Views
             }
             try
             {
-                if (SavedCredentialsBox.SelectedItem is Credentials saved && saved.TenantId == credentials.TenantId &&
-                    saved.ClientId == credentials.ClientId && saved.Username == credentials.Username)
-                    credentials.Id = saved.Id;
+                credentials.Id = (SavedCredentialsBox.ItemsSource as IEnumerable<Credentials>)?.FirstOrDefault(saved => saved.TenantId == credentials.TenantId &&
+                    saved.ClientId == credentials.ClientId && saved.Username == credentials.Username)?.Id ?? 0;
                 credentials.Id = await _settings.SaveCredentialsAsync(credentials);
             }
             catch { }

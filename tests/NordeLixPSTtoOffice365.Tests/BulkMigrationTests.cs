@@ -14,14 +14,21 @@ namespace NordeLixPSTtoOffice365.Tests;
 
 // Bulk jobs as BulkMigrationWindow hands them to BulkProgressWindow, which is then driven through its own buttons.
 [Collection("StandIn")]
-public class BulkMigrationTests
+public class BulkMigrationTests : IDisposable
 {
     private readonly StandInFixture _m365;
+    private readonly string _dir = Directory.CreateTempSubdirectory("bulk-").FullName;
     public BulkMigrationTests(StandInFixture m365) => _m365 = m365;
 
-    private static BulkMigrationInfo Job(string user, MailboxType type, string folder, Action<PstWriter> fill = null)
+    public void Dispose()
     {
-        var path = Path.Combine(Path.GetTempPath(), $"bulk-{Guid.NewGuid():N}.pst");
+        App.IsDemo = false;
+        try { Directory.Delete(_dir, true); } catch (IOException) { }
+    }
+
+    private BulkMigrationInfo Job(string user, MailboxType type, string folder, Action<PstWriter> fill = null)
+    {
+        var path = Path.Combine(_dir, $"{Guid.NewGuid():N}.pst");
         if (fill == null) PstWriter.WriteSample(path);
         else { var w = new PstWriter("Test"); fill(w); w.Save(path); }
         return new BulkMigrationInfo { PstFilePath = path, UserName = user, SelectedMailboxType = type, SubFolderName = folder, Server = "outlook.office365.com" };
@@ -31,7 +38,7 @@ public class BulkMigrationTests
     {
         App.IsDemo = true; // as always without a licence: Start asks through DemoNotificationWindow
         var credentials = new Credentials { TenantId = _m365.TenantId, ClientId = _m365.ClientId, ClientSecret = _m365.ClientSecret, Username = "alice@contoso.example" };
-        var vm = new BulkProgressViewModel(jobs, credentials, Directory.CreateTempSubdirectory("bulk-logs").FullName);
+        var vm = new BulkProgressViewModel(jobs, credentials, _dir);
         var window = new BulkProgressWindow { DataContext = vm };
         window.Show();
         await Click(window, "OK"); // "Ready to start Bulk Migration!"
