@@ -2,7 +2,6 @@ using Aspose.Email.Mapi;
 using Avalonia.Threading;
 using GarbeRen.Models;
 using Microsoft.Exchange.WebServices.Data;
-using System.Reflection;
 using Task = System.Threading.Tasks.Task;
 
 namespace GarbeRen.Helpers
@@ -13,11 +12,6 @@ namespace GarbeRen.Helpers
     /// </summary>
     public static class BulkEWSUploader
     {
-        // The single-file uploader's item builder and folder lookup: a bulk job saves items exactly the same way.
-        private static readonly Action<ExchangeService, MapiMessage, FolderId> Save = Shared<Action<ExchangeService, MapiMessage, FolderId>>("Save");
-        private static readonly Func<ExchangeService, FolderId, string, string, FolderId> FindOrCreateFolder = Shared<Func<ExchangeService, FolderId, string, string, FolderId>>("FindOrCreateFolder");
-        private static T Shared<T>(string name) where T : Delegate => typeof(EwsUploader).GetMethod(name, BindingFlags.NonPublic | BindingFlags.Static)!.CreateDelegate<T>();
-
         public static Task<(int success, int failed)> UploadCalendarEventAsync(List<(MapiMessage message, string entryId)> batch, ExchangeService service,
             BulkEWSOfficeHelper helper, QueueItem file, string folderName, IncrementalHelper tracker, CancellationToken token)
             => UploadToFolderAsync(batch, "IPF.Appointment", service, helper, file, folderName, tracker, token);
@@ -42,8 +36,8 @@ namespace GarbeRen.Helpers
             {
                 var parent = new FolderId(WellKnownFolderName.MsgFolderRoot);
                 if (!string.IsNullOrWhiteSpace(file.MigrationInfo.SubFolderName))
-                    parent = FindOrCreateFolder(service, parent, file.MigrationInfo.SubFolderName, "IPF.Note");
-                return FindOrCreateFolder(service, parent, folderName, folderClass);
+                    parent = EwsUploader.FindOrCreateFolder(service, parent, file.MigrationInfo.SubFolderName, "IPF.Note");
+                return EwsUploader.FindOrCreateFolder(service, parent, folderName, folderClass);
             }, token);
             return await UploadAsync(batch, service, helper, file, folderName, tracker, target, token);
         }
@@ -59,7 +53,7 @@ namespace GarbeRen.Helpers
                 token.ThrowIfCancellationRequested();
                 try
                 {
-                    await Task.Run(() => Save(service, message, target), token);
+                    await Task.Run(() => EwsUploader.Save(service, message, target), token);
                     tracker.MarkAsProcessed(entryId, "S");
                     success++;
                     await Dispatcher.UIThread.InvokeAsync(() => file.PstFileInfo.ProcessedItems++, DispatcherPriority.Background, token);
@@ -69,7 +63,7 @@ namespace GarbeRen.Helpers
                 {
                     failed++;
                     tracker.MarkAsProcessed(entryId, "F", target.UniqueId);
-                    LoggingHelper.Log(file.PstFileInfo.LogPath, $"[EWS ERROR] Failed to migrate '{message.Subject ?? "No Subject"}' in folder '{folderName}': {ex.Message}");
+                    LoggingHelper.Log(file.PstFileInfo.LogPath, $"{DateTime.Now}:: [EWS ERROR] Failed to migrate '{message.Subject ?? "No Subject"}' in folder '{folderName}': {ex.Message}");
                 }
             }
             return (success, failed);

@@ -12,11 +12,11 @@ namespace GarbeRen.Helpers
     {
         public static Task<(int success, int failed, int alreadyMigrated)> UploadMailAsync(List<(MapiMessage, string)> items, FolderId targetFolderId,
             ExchangeService service, EWSOfficeHelper ewsHelper, ExportProgressViewModel viewModel, string folderDisplayName, IncrementalHelper tracker, CancellationToken token) =>
-            SaveAllAsync(items, () => targetFolderId, service, ewsHelper, viewModel, folderDisplayName, m => LoggingHelper.Log(viewModel.LogFilePath, m), tracker, token);
+            SaveAllAsync(items, () => targetFolderId, service, ewsHelper, viewModel, folderDisplayName, m => LoggingHelper.Log(viewModel.LogFilePath, $"{DateTime.Now}:: {m}"), tracker, token);
 
         public static Task<(int success, int failed, int alreadyMigrated)> UploadFailedMailAsync(List<(MapiMessage, string)> items, FolderId targetFolderId,
             ExchangeService service, string folderName, EWSOfficeHelper ewsHelper, HistoryInfo history, IncrementalHelper tracker, CancellationToken token) =>
-            SaveAllAsync(items, () => targetFolderId, service, ewsHelper, null, folderName, m => LoggingHelper.Log(history.LogFilePath, m), tracker, token, history);
+            SaveAllAsync(items, () => targetFolderId, service, ewsHelper, null, folderName, m => LoggingHelper.Log(history.LogFilePath, $"{DateTime.Now}:: {m}"), tracker, token, history);
 
         public static Task<(int success, int failed)> UploadCalendarEventAsync(List<(MapiMessage msg, string Eid)> items, ExchangeService service,
             ExportProgressViewModel viewModel, string folderDisplayName, EWSOfficeHelper ewsHelper, IncrementalHelper tracker, CancellationToken token) =>
@@ -46,11 +46,11 @@ namespace GarbeRen.Helpers
                 if (!string.IsNullOrWhiteSpace(viewModel.ArchiveName))
                     parent = FindOrCreateFolder(service, parent, viewModel.ArchiveName, "IPF.Note");
                 return target = FindOrCreateFolder(service, parent, folderDisplayName, folderClass);
-            }, service, ewsHelper, viewModel, folderDisplayName, m => LoggingHelper.Log(viewModel.LogFilePath, m), tracker, token);
+            }, service, ewsHelper, viewModel, folderDisplayName, m => LoggingHelper.Log(viewModel.LogFilePath, $"{DateTime.Now}:: {m}"), tracker, token);
             return (success, failed);
         }
 
-        private static FolderId FindOrCreateFolder(ExchangeService service, FolderId parent, string name, string folderClass)
+        internal static FolderId FindOrCreateFolder(ExchangeService service, FolderId parent, string name, string folderClass)
         {
             var existing = service.FindFolders(parent, new FolderView(100)).FirstOrDefault(f => string.Equals(f.DisplayName, name, StringComparison.OrdinalIgnoreCase));
             if (existing != null) return existing.Id;
@@ -106,7 +106,7 @@ namespace GarbeRen.Helpers
             return (success, failed, alreadyMigrated);
         }
 
-        private static void Save(ExchangeService service, MapiMessage message, FolderId folderId)
+        internal static void Save(ExchangeService service, MapiMessage message, FolderId folderId)
         {
             var body = string.IsNullOrEmpty(message.BodyHtml) ? new MessageBody(BodyType.Text, message.Body ?? "") : new MessageBody(BodyType.HTML, message.BodyHtml);
             Item item;

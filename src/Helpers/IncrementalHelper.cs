@@ -15,6 +15,9 @@ namespace GarbeRen.Helpers
     {
         private const string AttachmentKey = "A|";
         private readonly RocksDb _success, _skipped, _failed;
+        // Stop and Close dispose a tracker while a cancelled upload may still write to it: RocksDB must not be touched after Dispose.
+        private readonly object _sync = new();
+        private bool _disposed;
 
         public MigrationInfo MigrationInfo { get; }
 
@@ -64,31 +67,46 @@ namespace GarbeRen.Helpers
         public IEnumerable<(string entryId, string payload)> EnumerateFailedEntries() =>
             Entries(_failed).Where(e => !e.key.StartsWith(AttachmentKey)).ToList();
 
-        public bool HasMigrated(string entryId) => _success.Get(entryId) != null;
+        public bool HasMigrated(string entryId)
+        {
+            lock (_sync) return !_disposed && _success.Get(entryId) != null;
+        }
 
         /// <summary>Status "S" moved, "F" failed (with the target folder id), "K"/"T" skipped because an earlier run moved it.</summary>
         public void MarkAsProcessed(string entryId, string status, string? folderId = null)
         {
-            switch (status)
+            lock (_sync)
             {
-                case "S":
-                    _success.Put(entryId, status);
-                    _failed.Remove(entryId);
-                    break;
-                case "F":
-                    _failed.Put(entryId, $"{status}:{folderId}");
-                    break;
-                default:
-                    _skipped.Put(entryId, status);
-                    break;
+                if (_disposed) return;
+                switch (status)
+                {
+                    case "S":
+                        _success.Put(entryId, status);
+                        _failed.Remove(entryId);
+                        break;
+                    case "F":
+                        _failed.Put(entryId, $"{status}:{folderId}");
+                        break;
+                    default:
+                        _skipped.Put(entryId, status);
+                        break;
+                }
             }
         }
 
-        public void MarkAttachmentAsFailed(string messageEntryId, string graphMessageId, string attachmentNumber) =>
-            _failed.Put($"{AttachmentKey}{messageEntryId}|{attachmentNumber}", graphMessageId ?? "");
+        public void MarkAttachmentAsFailed(string messageEntryId, string graphMessageId, string attachmentNumber)
+        {
+            lock (_sync)
+                if (!_disposed) _failed.Put($"{AttachmentKey}{messageEntryId}|{attachmentNumber}", graphMessageId ?? "");
+        }
 
         public void Dispose()
         {
+            lock (_sync)
+            {
+                if (_disposed) return;
+                _disposed = true;
+            }
             _success?.Dispose();
             _skipped?.Dispose();
             _failed?.Dispose();

@@ -4,7 +4,7 @@ namespace GarbeRen.Helpers
     {
         private static readonly object _logSync = new();
 
-        /// <summary>Appends a time-stamped line to the log file; failures are ignored.</summary>
+        /// <summary>Appends a line to the log file (the callers put the time in it); failures are ignored.</summary>
         public static void Log(string logFilePath, string message)
         {
             try
@@ -13,7 +13,7 @@ namespace GarbeRen.Helpers
                 lock (_logSync)
                 {
                     Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(logFilePath))!);
-                    File.AppendAllText(logFilePath, $"{DateTime.Now}:: {message}{Environment.NewLine}");
+                    File.AppendAllText(logFilePath, message + Environment.NewLine);
                 }
             }
             catch { }

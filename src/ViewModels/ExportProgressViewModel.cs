@@ -85,7 +85,7 @@ namespace GarbeRen.ViewModels
                 {
                     FilePath = root.File;
                     await Dispatcher.UIThread.InvokeAsync(() => CurrentFileName = Path.GetFileName(FilePath));
-                    LoggingHelper.Log(LogFilePath, $"Starting Migration of '{Path.GetFileName(FilePath)}' to '{TargetMailbox}' [{SelectedMailboxOption} Mailbox]{(IsIncrementalChecked ? " [Incremental]" : "")}");
+                    LoggingHelper.Log(LogFilePath, $"{DateTime.Now}:: Starting Migration of '{Path.GetFileName(FilePath)}' to '{TargetMailbox}' [{SelectedMailboxOption} Mailbox]{(IsIncrementalChecked ? " [Incremental]" : "")}");
                     var info = new MigrationInfo
                     {
                         Server = Server, CredentialId = CredentialId, PstFilePath = FilePath, UserEmail = TargetMailbox, LogFilePath = LogFilePath,
@@ -117,7 +117,7 @@ namespace GarbeRen.ViewModels
                             ErrorMessage = SelectedMailboxOption == MailboxType.Archive
                                 ? $"The archive mailbox of '{TargetMailbox}' could not be opened. Please make sure the archive is enabled for this mailbox."
                                 : $"The group mailbox '{TargetMailbox}' could not be opened.";
-                            LoggingHelper.Log(LogFilePath, $"{ErrorMessage} ({ex.Message})");
+                            LoggingHelper.Log(LogFilePath, $"{DateTime.Now}:: {ErrorMessage} ({ex.Message})");
                             return DialogResult.Error;
                         }
                         if (!string.IsNullOrWhiteSpace(ArchiveName))
@@ -125,19 +125,19 @@ namespace GarbeRen.ViewModels
                         await ewsHelper.MigratePstFile(root, pst, service, ewsHelper, this, tracker, token, rootFolderId);
                     }
                     token.ThrowIfCancellationRequested();
-                    LoggingHelper.Log(LogFilePath, $"Migration of '{Path.GetFileName(FilePath)}' completed: migrated: {tracker.GetSuccessEntryCount()}, skipped: {tracker.GetSkippedCount()}, failed: {tracker.GetFailedEntryCount()}");
+                    LoggingHelper.Log(LogFilePath, $"{DateTime.Now}:: Migration of '{Path.GetFileName(FilePath)}' completed: migrated: {tracker.GetSuccessEntryCount()}, skipped: {tracker.GetSkippedCount()}, failed: {tracker.GetFailedEntryCount()}");
                 }
                 return DialogResult.Ok;
             }
             catch (OperationCanceledException)
             {
-                LoggingHelper.Log(LogFilePath, "Migration cancelled by user.");
+                LoggingHelper.Log(LogFilePath, $"{DateTime.Now}:: Migration cancelled by user.");
                 return DialogResult.Cancel;
             }
             catch (Exception ex)
             {
                 ErrorMessage = "The migration failed: " + ex.Message;
-                LoggingHelper.Log(LogFilePath, ErrorMessage);
+                LoggingHelper.Log(LogFilePath, $"{DateTime.Now}:: {ErrorMessage}");
                 return DialogResult.Error;
             }
         }

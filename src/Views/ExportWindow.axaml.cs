@@ -71,7 +71,7 @@ namespace GarbeRen.Views
             {
                 if (loginWindow.Result == DialogResult.Error)
                 {
-                    LoggingHelper.Log(progressViewModel.LogFilePath, "Microsoft login failed: " + loginWindow.ErrorMessage);
+                    LoggingHelper.Log(progressViewModel.LogFilePath, $"{DateTime.Now}:: Microsoft login failed: " + loginWindow.ErrorMessage);
                     await MessageBox.ShowAsync(this, "Microsoft login failed.", "Message", false, "OK");
                 }
                 return;
