@@ -18,8 +18,6 @@ namespace NordeLixPSTtoOffice365.Tests;
 public class HistoryAndLicenceTests
 {
     // LocalApplicationData is XDG_DATA_HOME only once that folder exists.
-    static HistoryAndLicenceTests() => Directory.CreateDirectory(Environment.GetEnvironmentVariable("XDG_DATA_HOME") ?? Path.GetTempPath());
-
     // Two past migrations as the migration code leaves them: tracker folders with what each run moved.
     private static string Migrate(string dir, string email, int success, int skipped, int failed)
     {

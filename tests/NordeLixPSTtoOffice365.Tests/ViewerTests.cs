@@ -20,8 +20,6 @@ namespace NordeLixPSTtoOffice365.Tests;
 // The first screen: MainWindow with MailView, calendar and contacts, on PSTs the test writer makes.
 public class ViewerTests
 {
-    static ViewerTests() => Directory.CreateDirectory(Environment.GetEnvironmentVariable("XDG_DATA_HOME") ?? Path.GetTempPath());
-
     private static readonly string Dir = Directory.CreateTempSubdirectory("viewer").FullName;
     private static string Sample(string name = "sample")
     {
