@@ -22,7 +22,6 @@ public class BulkMigrationTests : IDisposable
 
     public void Dispose()
     {
-        App.IsDemo = false;
         try { Directory.Delete(_dir, true); } catch (IOException) { }
     }
 

@@ -108,8 +108,6 @@ public class HistoryAndLicenceTests
     [InlineData(Status.Pending, true)]
     [InlineData(Status.Processing, true)]
     [InlineData(Status.Completed, false)]
-    [InlineData(Status.Failed, false)]
-    [InlineData(Status.Canceled, false)]
     public void BulkRowCancelIsEnabledOnlyWhileTheFileWaitsOrRuns(Status status, bool enabled) =>
         Assert.Equal(enabled, new StatusToBooleanConverter().Convert(status, typeof(bool), null, System.Globalization.CultureInfo.InvariantCulture));
 

@@ -17,7 +17,11 @@ public class MigrationTests : IDisposable
 {
     private readonly StandInFixture _m365;
     private readonly string _dir = Directory.CreateTempSubdirectory("mig-").FullName;
-    public MigrationTests(StandInFixture m365) => _m365 = m365;
+    public MigrationTests(StandInFixture m365)
+    {
+        _m365 = m365;
+        App.IsDemo = true; // no licence: every run is in demo mode, as in the program
+    }
     public void Dispose() => Directory.Delete(_dir, true);
 
     private string NewPst(Action<PstWriter> fill = null)
@@ -49,7 +53,6 @@ public class MigrationTests : IDisposable
     [AvaloniaFact]
     public async Task PrimaryMailboxGetsMailContactsCalendarTasksNotesAndAnIncrementalRerunAddsNothing()
     {
-        App.IsDemo = false;
         var pst = NewPst();
         var folder = "Imported " + Guid.NewGuid().ToString("N")[..6];
         var run = await Export(pst, "alice@contoso.example", MailboxType.Primary, folder);
@@ -82,7 +85,6 @@ public class MigrationTests : IDisposable
     [AvaloniaFact]
     public async Task ArchiveTargetPutsMailIntoTheArchive()
     {
-        App.IsDemo = false;
         var run = await Export(NewPst(), "alice@contoso.example", MailboxType.Archive, "Archived");
         Assert.Equal(DialogResult.Ok, await run.MigrateAsync(CancellationToken.None));
         var archive = _m365.Store.FindMailbox("alice@contoso.example", archive: true);
@@ -109,9 +111,7 @@ public class MigrationTests : IDisposable
     {
         var folder = "Demo " + Guid.NewGuid().ToString("N")[..6];
         var run = await Export(NewPst(w => w.AddFolder("Inbox").AddMails(25)), "alice@contoso.example", MailboxType.Primary, folder);
-        App.IsDemo = true;
-        try { Assert.Equal(DialogResult.Ok, await run.MigrateAsync(CancellationToken.None)); }
-        finally { App.IsDemo = false; }
+        Assert.Equal(DialogResult.Ok, await run.MigrateAsync(CancellationToken.None));
         Assert.Equal(20, Child(_m365.Store.FindMailbox("alice@contoso.example").Root, folder, "Inbox").Items.Count);
     }
 }
