@@ -32,7 +32,7 @@ namespace GarbeRen.Helpers
         {
             if (_tokenManager == null)
             {
-                LoggingHelper.Log(logPath, "[TokenManager is not initialized.]");
+                LoggingHelper.Log(logPath, $"{DateTime.Now}:: [TokenManager is not initialized.]");
                 throw new InvalidOperationException("TokenManager is not initialized.");
             }
             return await _tokenManager.GetValidTokenAsync();
@@ -102,7 +102,7 @@ namespace GarbeRen.Helpers
                 token.ThrowIfCancellationRequested();
                 if (_systemFolders.Contains(folder.DisplayName, StringComparer.OrdinalIgnoreCase))
                 {
-                    LoggingHelper.Log(logPath, $"Skipping system folder: {folder.DisplayName}");
+                    LoggingHelper.Log(logPath, $"{DateTime.Now}:: Skipping system folder: {folder.DisplayName}");
                     continue;
                 }
 
@@ -149,13 +149,13 @@ namespace GarbeRen.Helpers
                     catch (Exception ex)
                     {
                         failed++;
-                        LoggingHelper.Log(logPath, $"Failed to extract message: {ex.Message}");
+                        LoggingHelper.Log(logPath, $"{DateTime.Now}:: Failed to extract message: {ex.Message}");
                     }
                 }
 
                 if (batch.Count > 0)
                     await FlushAsync();
-                LoggingHelper.Log(logPath, $"Folder '{folder.DisplayName}' completed: success: {success}, failed: {failed}, skipped: {skipped}, already migrated: {alreadyMigrated}");
+                LoggingHelper.Log(logPath, $"{DateTime.Now}:: Folder '{folder.DisplayName}' completed: success: {success}, failed: {failed}, skipped: {skipped}, already migrated: {alreadyMigrated}");
 
                 if (folder.HasSubFolders)
                     await MigratePstFolders(folder, pst, service, tracker, item, viewModel, token, folderId);

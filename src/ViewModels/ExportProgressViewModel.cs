@@ -125,7 +125,7 @@ namespace GarbeRen.ViewModels
                         await ewsHelper.MigratePstFile(root, pst, service, ewsHelper, this, tracker, token, rootFolderId);
                     }
                     token.ThrowIfCancellationRequested();
-                    LoggingHelper.Log(LogFilePath, $"{DateTime.Now}:: Migration of '{Path.GetFileName(FilePath)}' completed: migrated: {tracker.GetSuccessEntryCount()}, skipped: {tracker.GetSkippedCount()}, failed: {tracker.GetFailedEntryCount()}");
+                    LoggingHelper.Log(LogFilePath, $"{DateTime.Now}:: Migration of '{Path.GetFileName(FilePath)}' completed.");
                 }
                 return DialogResult.Ok;
             }

@@ -16,11 +16,13 @@ namespace GarbeRen.ViewModels
         private int _generation;
         private bool _end;
         private int _refilter;
+        private int _read;
 
         public MailViewModel(IPSTDataService pstDataService, ISettingsService settingsService)
         {
             _pstDataService = pstDataService;
             _settingsService = settingsService;
+            FilteredMessages.CollectionChanged += (_, _) => { if (FilteredMessages.Count == 0) SelectedMessage = null; };
         }
 
         public ObservableCollection<TreeNode> Nodes { get; } = new();
@@ -51,7 +53,11 @@ namespace GarbeRen.ViewModels
         {
             var folders = await _pstDataService.GetEmailFoldersAsync(pstFilePath);
             var root = new TreeNode(Path.GetFileNameWithoutExtension(pstFilePath), pstFilePath, "", 0, "PersonMailRegular", false, false, "") { IsExpanded = true };
-            foreach (var node in await Task.Run(() => folders.Select(f => Node(f, pstFilePath)).ToList()))
+            foreach (var node in await Task.Run(() =>
+            {
+                using var pst = new Aspose.Email.Storage.Pst.PersonalStorage(pstFilePath);
+                return folders.Select(f => Node(pst.GetFolderById(f.EntryIdString), pstFilePath)).ToList();
+            }))
                 root.Nodes.Add(node);
             Nodes.Add(root);
         }
@@ -70,14 +76,14 @@ namespace GarbeRen.ViewModels
             "Tasks" => "TaskListRegular", "Notes" => "NoteRegular", "Journals" => "NotebookRegular", _ => "FolderRegular"
         };
 
-        /// <summary>Loads the next page of the selected folder's messages that pass the quick filters; LoadIndex = messages read so far.</summary>
+        /// <summary>Loads the next page of the selected folder's messages that pass the quick filters; LoadIndex = rows listed so far.</summary>
         public async Task LoadMoreCommand()
         {
             var node = SelectedNode;
             if (node == null || !node.IsFolder) return;
-            if (LoadIndex == 0) { _generation++; _end = false; }
+            if (LoadIndex == 0) { _generation++; _end = false; _read = 0; }
             if (_end) return;
-            int generation = _generation, start = LoadIndex;
+            int generation = _generation, start = _read;
             var (text, read, unread, attach) = (FilterText?.Trim() ?? "", IsReadChecked, IsUnreadChecked, IsHasAttachmentsChecked);
             bool Passes(MessageInfo m) => (!read || m.IsRead) && (!unread || !m.IsRead) && (!attach || m.HasAttachment) && (text.Length == 0
                 || new[] { m.Subject, m.From, m.SenderEmail, m.To }.Any(s => s?.Contains(text, StringComparison.OrdinalIgnoreCase) == true));
@@ -98,7 +104,8 @@ namespace GarbeRen.ViewModels
                 return (list, n, true);
             });
             if (generation != _generation) return;
-            LoadIndex = start + count;
+            _read = start + count;
+            LoadIndex += page.Count;
             _end = end;
             foreach (var m in page)
             {

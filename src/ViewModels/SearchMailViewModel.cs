@@ -30,7 +30,7 @@ namespace GarbeRen.ViewModels
             IEnumerable<TreeNode> Folders(IEnumerable<TreeNode> nodes) => nodes.SelectMany(n => (n.IsFolder ? new[] { n } : Array.Empty<TreeNode>()).Concat(Folders(n.Nodes)));
             var folders = Folders(_nodes).ToList();
             var found = await Task.Run(() => folders.SelectMany(f => PSTHelper.EnumerateMessages(f.File, f.EntryIdString)).Where(m => m != null &&
-                new[] { m.Subject, m.From, m.SenderEmail, m.To, m.Cc, m.Body ?? AvaloniaWebView.WebView.ToText(m.BodyHtml) }
+                new[] { m.Subject, m.From, m.SenderEmail, m.To, m.Cc, m.Body ?? System.Net.WebUtility.HtmlDecode(System.Text.RegularExpressions.Regex.Replace(m.BodyHtml ?? "", "<[^>]*>", " ")) }
                     .Any(s => s?.Contains(text, StringComparison.OrdinalIgnoreCase) == true)).ToList());
             foreach (var m in found) Results.Add(m);
             Status = $"{found.Count} message(s) found in {folders.Count} folder(s).";

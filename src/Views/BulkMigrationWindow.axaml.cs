@@ -87,8 +87,8 @@ namespace GarbeRen.Views
                 job.IsNote = NoteCheck.IsChecked == true;
                 job.IsIncrementalChecked = IncrementalCheck.IsChecked == true;
                 job.IsDateFilterChecked = DateFilterCheck.IsChecked == true;
-                job.StartDate = StartDatePicker.SelectedDate;
-                job.EndDate = EndDatePicker.SelectedDate?.AddDays(1);
+                job.StartDate = StartDatePicker.SelectedDate?.ToUniversalTime();
+                job.EndDate = EndDatePicker.SelectedDate?.AddDays(1).ToUniversalTime();
                 if (string.IsNullOrWhiteSpace(job.Server))
                     job.Server = string.IsNullOrWhiteSpace(loginWindow.SelectedServer) ? "outlook.office365.com" : loginWindow.SelectedServer;
             }

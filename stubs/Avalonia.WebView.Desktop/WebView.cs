@@ -28,7 +28,7 @@ namespace AvaloniaWebView
             if (change.Property == HtmlContentProperty) _text.Text = ToText(HtmlContent);
         }
 
-        public static string ToText(string html)
+        private static string ToText(string html)
         {
             if (string.IsNullOrEmpty(html)) return "";
             var s = Regex.Replace(html, @"<(script|style|head)\b.*?</\1\s*>", "", RegexOptions.Singleline | RegexOptions.IgnoreCase);

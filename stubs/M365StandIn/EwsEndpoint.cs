@@ -135,7 +135,7 @@ public static class EwsEndpoint
     }
 
     static readonly HashSet<string> Known = new() { "ItemClass", "Subject", "Body", "Importance", "From", "ToRecipients", "CcRecipients", "BccRecipients", "IsRead", "Categories", "Location", "Start", "End",
-        "GivenName", "Surname", "DisplayName", "CompanyName", "JobTitle", "EmailAddresses", "PhoneNumbers", "Attachments", "ExtendedProperty", "MimeContent" };
+        "GivenName", "Surname", "DisplayName", "CompanyName", "JobTitle", "EmailAddresses", "PhoneNumbers", "Attachments", "ExtendedProperty" };
     static List<string> Addrs(XElement e) => e?.Descendants(T + "EmailAddress").Select(a => a.Value).ToList() ?? new();
     static DateTime? Date(string s) => s == null ? null : DateTime.Parse(s, CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal);
 
@@ -178,35 +178,6 @@ public static class EwsEndpoint
             it.Attachments.Add(new Attachment { Name = (string)a.Element(T + "Name"), ContentType = (string)a.Element(T + "ContentType"), ContentBase64 = b64,
                 IsInline = (bool?)a.Element(T + "IsInline") ?? false, Size = Convert.FromBase64String(b64).Length });
         }
-        if (x.Element(T + "MimeContent") is { } mime) FromMime(it, Convert.FromBase64String(mime.Value));
         return it;
     }
-
-    // Fields that the item did not give, taken from the MIME headers (as Exchange parses uploaded MIME); the MIME itself is kept.
-    static void FromMime(Item it, byte[] mime)
-    {
-        it.Extra["MimeContent"] = Convert.ToBase64String(mime);
-        var text = Encoding.UTF8.GetString(mime);
-        var blank = Regex.Match(text, @"\r?\n\r?\n");
-        var headers = Regex.Replace(blank.Success ? text[..blank.Index] : text, @"\r?\n[ \t]+", " ").Split('\n')
-            .Select(l => l.Split(':', 2)).Where(p => p.Length == 2).GroupBy(p => p[0].Trim().ToLowerInvariant()).ToDictionary(g => g.Key, g => Decode(g.First()[1].Trim()));
-        string H(string n) => headers.GetValueOrDefault(n);
-        List<string> A(string n) => H(n) == null ? new() : Regex.Matches(H(n), @"[^\s<>,;""]+@[^\s<>,;""]+").Select(m => m.Value).ToList();
-        it.Subject ??= H("subject");
-        it.From ??= A("from").FirstOrDefault();
-        if (it.To.Count == 0) it.To = A("to");
-        if (it.Cc.Count == 0) it.Cc = A("cc");
-        if (it.Sent == null && DateTimeOffset.TryParse(Regex.Replace(H("date") ?? "", @"\s*\(.*\)$", ""), CultureInfo.InvariantCulture, DateTimeStyles.None, out var d))
-        {
-            it.Sent = d.UtcDateTime;
-            it.Received ??= it.Sent;
-        }
-    }
-
-    static string Decode(string s) => Regex.Replace(s, @"=\?([^?]+)\?([BbQq])\?([^?]*)\?=", m =>
-    {
-        var bytes = m.Groups[2].Value is "B" or "b" ? Convert.FromBase64String(m.Groups[3].Value)
-            : Regex.Matches(m.Groups[3].Value.Replace('_', ' '), "=([0-9A-Fa-f]{2})|.").Select(c => c.Groups[1].Success ? Convert.ToByte(c.Groups[1].Value, 16) : (byte)c.Value[0]).ToArray();
-        try { return Encoding.GetEncoding(m.Groups[1].Value).GetString(bytes); } catch (ArgumentException) { return Encoding.UTF8.GetString(bytes); }
-    });
 }

@@ -269,13 +269,6 @@ public class MessageBody
     public string Text { get; set; }
     public static implicit operator MessageBody(string text) => new(text);
 }
-public class MimeContent
-{
-    public MimeContent() { }
-    public MimeContent(string characterSet, byte[] content) { CharacterSet = characterSet; Content = content; }
-    public string CharacterSet { get; set; }
-    public byte[] Content { get; set; }
-}
 public class EmailAddress
 {
     public EmailAddress() { }
@@ -314,7 +307,6 @@ public class Item
     public Item(ExchangeService service) => Service = service;
     public ExchangeService Service { get; }
     public ItemId Id { get; private set; }
-    public MimeContent MimeContent { get; set; }
     public string ItemClass { get; set; }
     public string Subject { get; set; }
     public MessageBody Body { get; set; }
@@ -330,7 +322,6 @@ public class Item
     internal void Create(FolderId parent, SendInvitationsMode? mode)
     {
         var item = X(Tag,
-            MimeContent?.Content == null ? null : X("MimeContent", new XAttribute("CharacterSet", MimeContent.CharacterSet ?? "UTF-8"), Convert.ToBase64String(MimeContent.Content)),
             El("ItemClass", ItemClass), El("Subject", Subject),
             Body == null ? null : X("Body", new XAttribute("BodyType", Body.BodyType), Body.Text ?? ""),
             Attachments.Count == 0 ? null : X("Attachments", Attachments.OfType<FileAttachment>().Select(a => X("FileAttachment",

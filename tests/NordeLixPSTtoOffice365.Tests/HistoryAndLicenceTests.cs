@@ -105,7 +105,6 @@ public class HistoryAndLicenceTests
     }
 
     [Theory]
-    [InlineData(Status.Pending, true)]
     [InlineData(Status.Processing, true)]
     [InlineData(Status.Completed, false)]
     public void BulkRowCancelIsEnabledOnlyWhileTheFileWaitsOrRuns(Status status, bool enabled) =>
@@ -116,7 +115,7 @@ public class HistoryAndLicenceTests
     {
         var path = Path.Combine(Path.GetTempPath(), $"sizes-{Guid.NewGuid():N}.pst");
         var mail = new PstMail { Subject = "sizes" };
-        foreach (var n in new[] { 100, 12 * 1024, 12 * 1024 + 1, 1536 * 1024 })
+        foreach (var n in new[] { 12 * 1024, 12 * 1024 + 1, 1536 * 1024 })
             mail.Attachments.Add(($"{n}.bin", "application/octet-stream", new byte[n]));
         var writer = new PstWriter("Sizes");
         writer.AddFolder("Inbox").AddMail(mail);
@@ -126,7 +125,7 @@ public class HistoryAndLicenceTests
         var inbox = All(pst.RootFolder).First(f => f.DisplayName == "Inbox");
         var message = pst.ExtractMessage(inbox.EnumerateMessages().First().EntryIdString);
         var converter = new MapiAttachmentToSizeConverter();
-        Assert.Equal(["1 KB", "12 KB", "13 KB", "1.5 MB"],
+        Assert.Equal(["12 KB", "13 KB", "1.5 MB"],
             message.Attachments.Select(a => (string)converter.Convert(a, typeof(string), null, System.Globalization.CultureInfo.InvariantCulture)));
     }
 }

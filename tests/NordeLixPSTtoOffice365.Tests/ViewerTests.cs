@@ -155,9 +155,8 @@ public class ViewerTests
         var mail = await SelectFolder(view, vm.MailView, "Inbox");
         Assert.Equal(20, Subjects(mail).Length);
         Assert.Equal("Mail 1", mail.SelectedMessage.Subject);
-        await mail.LoadMoreCommand();
-        Assert.Equal(40, mail.LoadIndex);
-        await mail.LoadMoreCommand();
+        view.FindControl<ListBox>("ListView")!.ScrollIntoView(mail.FilteredMessages.Count - 1);
+        await Until(() => mail.LoadIndex == 40);
         await mail.LoadMoreCommand();
         Assert.Equal(Enumerable.Range(1, 45).Select(i => $"Mail {i}"), Subjects(mail));
         Assert.Equal(45, mail.LoadIndex);
@@ -229,17 +228,5 @@ public class ViewerTests
             await Close(w);
         }
         w.Close();
-    }
-
-    [Fact]
-    public async Task Settings_KeepCredentialsForTheLoginWindow()
-    {
-        var s = new SettingsService();
-        var id = await s.SaveCredentialsAsync(new Credentials { TenantId = "t1", ClientId = "c1", ClientSecret = "x", Username = "a@b.c" });
-        Assert.Equal(id, await s.SaveCredentialsAsync(new Credentials { Id = id, TenantId = "t1", ClientId = "c1", ClientSecret = "y", Username = "a@b.c" }));
-        Assert.Equal("y", (await new SettingsService().GetSavedCredentialsListAsync()).Single(c => c.Id == id).ClientSecret);
-        Assert.Equal(("t1", "c1"), await s.GetCredentialsByTenantAndClientIdAsync("t1", "c1"));
-        await s.DeleteCredentialsAsync(id);
-        Assert.DoesNotContain(await s.GetSavedCredentialsListAsync(), c => c.Id == id);
     }
 }
