@@ -1,5 +1,8 @@
 using System.Collections.ObjectModel;
+using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using Avalonia.Interactivity;
+using Avalonia.LogicalTree;
 using GarbeRen;
 using GarbeRen.Helpers.Enums;
 using GarbeRen.Models;
@@ -50,6 +53,14 @@ public class MigrationTests : IDisposable
 
     private static int Count(Folder f) => f.Items.Count + f.Children.Sum(Count);
 
+    private static void Press(Button button) => button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+
+    private static async Task Until(Func<bool> done)
+    {
+        for (int i = 0; i < 600 && !done(); i++) await Task.Delay(50);
+        Assert.True(done());
+    }
+
     [AvaloniaFact]
     public async Task PrimaryMailboxGetsMailContactsCalendarTasksNotesAndAnIncrementalRerunAddsNothing()
     {
@@ -96,7 +107,25 @@ public class MigrationTests : IDisposable
     {
         var good = new Credentials { TenantId = _m365.TenantId, ClientId = _m365.ClientId, ClientSecret = _m365.ClientSecret, Username = "alice@contoso.example" };
         var wrong = new Credentials { TenantId = good.TenantId, ClientId = good.ClientId, ClientSecret = "wrong", Username = good.Username };
-        Assert.Contains("Invalid client secret", await MicrosoftLoginWindow.SignInAsync(wrong, "alice@contoso.example", MailboxType.Primary));
+        // Through the export window: Next, then the login window with a wrong secret.
+        var treeType = typeof(App).Assembly.GetType("GarbeRen.ViewModels.ExportWindowViewModel");
+        var tree = Activator.CreateInstance(treeType, new ObservableCollection<string> { NewPst() });
+        await Until(() => ((ObservableCollection<TreeNode>)treeType.GetProperty("Nodes").GetValue(tree)).Count == 1);
+        treeType.GetProperty("ArchiveName").SetValue(tree, "Imported");
+        treeType.GetProperty("DestinationPath").SetValue(tree, _dir);
+        var export = new ExportWindow(null) { DataContext = tree };
+        export.Show();
+        Press(export.GetLogicalDescendants().OfType<Button>().First(b => b.GetLogicalDescendants().OfType<TextBlock>().Any(t => t.Text == "Next")));
+        MicrosoftLoginWindow login = null;
+        await Until(() => (login = export.OwnedWindows.OfType<MicrosoftLoginWindow>().FirstOrDefault()) != null);
+        foreach (var (box, text) in new[] { ("TenantIdText", wrong.TenantId), ("ClientIdText", wrong.ClientId), ("ClientSecretText", wrong.ClientSecret),
+            ("UsernameText", wrong.Username), ("TargetMailboxText", "alice@contoso.example") })
+            login.FindControl<TextBox>(box)!.Text = text;
+        Press(login.FindControl<Button>("SignInButton"));
+        await Until(() => export.OwnedWindows.OfType<MessageBox>().Any(b => b.FindControl<TextBlock>("MessageText")!.Text == "Microsoft login failed."));
+        Assert.Contains("Invalid client secret", File.ReadAllText(Directory.GetFiles(Path.Combine(_dir, "NordeLix"), "*.log").Single()));
+        export.Close();
+
         Assert.Contains("'nobody@contoso.example' was not found", await MicrosoftLoginWindow.SignInAsync(good, "nobody@contoso.example", MailboxType.Primary));
         Assert.Null(await MicrosoftLoginWindow.SignInAsync(good, "sales@contoso.example", MailboxType.Group));
 
@@ -113,5 +142,27 @@ public class MigrationTests : IDisposable
         var run = await Export(NewPst(w => w.AddFolder("Inbox").AddMails(25)), "alice@contoso.example", MailboxType.Primary, folder);
         Assert.Equal(DialogResult.Ok, await run.MigrateAsync(CancellationToken.None));
         Assert.Equal(20, Child(_m365.Store.FindMailbox("alice@contoso.example").Root, folder, "Inbox").Items.Count);
+    }
+
+    [AvaloniaFact]
+    public async Task CancelInTheProgressWindowStopsTheRun()
+    {
+        var folder = "Cancel " + Guid.NewGuid().ToString("N")[..6];
+        var run = await Export(NewPst(w => { for (var i = 0; i < 10; i++) w.AddFolder("Mail " + i).AddMails(20); }), "alice@contoso.example", MailboxType.Primary, folder);
+        var progress = new ProgressWindow { DataContext = run };
+        progress.Show();
+        var box = _m365.Store.FindMailbox("alice@contoso.example");
+        await Until(() => box.Root.Children.Any(c => c.DisplayName == folder) && Count(Child(box.Root, folder)) > 0);
+        Press(progress.FindControl<Button>("CancelButton"));
+        MessageBox confirm = null;
+        await Until(() => (confirm = progress.OwnedWindows.OfType<MessageBox>().FirstOrDefault()) != null);
+        Press(confirm.FindControl<Button>("OkButton"));
+        await Until(() => !progress.IsVisible);
+        Assert.Equal(DialogResult.Error, progress.Result); // the caller then says "Process cancelled by user."
+        Assert.Contains("Migration cancelled by user.", File.ReadAllText(run.LogFilePath));
+        var moved = Count(Child(box.Root, folder));
+        Assert.InRange(moved, 1, 199);
+        await Task.Delay(1000);
+        Assert.Equal(moved, Count(Child(box.Root, folder)));
     }
 }
