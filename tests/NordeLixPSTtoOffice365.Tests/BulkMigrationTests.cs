@@ -8,6 +8,7 @@ using GarbeRen.Models;
 using GarbeRen.ViewModels;
 using M365StandIn;
 using NordeLixPSTtoOffice365.Tests.TestSupport;
+using static NordeLixPSTtoOffice365.Tests.TestSupport.Ui;
 using Xunit;
 
 namespace NordeLixPSTtoOffice365.Tests;
@@ -52,19 +53,10 @@ public class BulkMigrationTests : IDisposable
         Button button = null;
         await Until(() => (button = All(window).SelectMany(w => w.GetLogicalDescendants().OfType<Button>())
             .FirstOrDefault(b => b.IsVisible && (b.Content as string == text || b.GetLogicalDescendants().OfType<TextBlock>().Any(t => t.Text == text)))) != null);
-        button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Press(button);
     }
 
     private static IEnumerable<Window> All(Window w) => new[] { w }.Concat(w.OwnedWindows.SelectMany(All));
-
-    private static async Task Until(Func<bool> done)
-    {
-        for (var i = 0; !done(); i++)
-        {
-            Assert.True(i < 1200, "timed out");
-            await Task.Delay(50);
-        }
-    }
 
     private static Folder Child(Folder parent, params string[] path) =>
         path.Aggregate(parent, (f, name) => f.Children.Single(c => c.DisplayName == name));

@@ -10,6 +10,7 @@ using GarbeRen.Models;
 using GarbeRen.ViewModels;
 using GarbeRen.Views;
 using NordeLixPSTtoOffice365.Tests.TestSupport;
+using static NordeLixPSTtoOffice365.Tests.TestSupport.Ui;
 using TreeksLicensingLibrary2;
 using Xunit;
 
@@ -31,13 +32,6 @@ public class HistoryAndLicenceTests
         for (int i = 0; i < failed; i++) tracker.MarkAsProcessed($"f{i}", "F", "folder-1");
         tracker.MarkAttachmentAsFailed("s0", "graph-1", "0");
         return pst;
-    }
-
-    private static async Task Until(Func<bool> done)
-    {
-        for (int i = 0; i < 200 && !done(); i++)
-            await Task.Delay(25);
-        Assert.True(done());
     }
 
     [AvaloniaFact]
@@ -73,7 +67,7 @@ public class HistoryAndLicenceTests
 
     private static void Click(Window w, string button)
     {
-        w.FindControl<Button>(button)!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Press(w.FindControl<Button>(button)!);
         Dispatcher.UIThread.RunJobs();
     }
 

@@ -10,6 +10,7 @@ using GarbeRen.ViewModels;
 using GarbeRen.Views;
 using M365StandIn;
 using NordeLixPSTtoOffice365.Tests.TestSupport;
+using static NordeLixPSTtoOffice365.Tests.TestSupport.Ui;
 using Xunit;
 
 namespace NordeLixPSTtoOffice365.Tests;
@@ -52,14 +53,6 @@ public class MigrationTests : IDisposable
         path.Aggregate(parent, (f, name) => f.Children.Single(c => c.DisplayName == name));
 
     private static int Count(Folder f) => f.Items.Count + f.Children.Sum(Count);
-
-    private static void Press(Button button) => button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-
-    private static async Task Until(Func<bool> done)
-    {
-        for (int i = 0; i < 600 && !done(); i++) await Task.Delay(50);
-        Assert.True(done());
-    }
 
     [AvaloniaFact]
     public async Task PrimaryMailboxGetsMailContactsCalendarTasksNotesAndAnIncrementalRerunAddsNothing()

@@ -13,6 +13,7 @@ using GarbeRen.Services;
 using GarbeRen.ViewModels;
 using GarbeRen.Views;
 using NordeLixPSTtoOffice365.Tests.TestSupport;
+using static NordeLixPSTtoOffice365.Tests.TestSupport.Ui;
 using Xunit;
 
 namespace NordeLixPSTtoOffice365.Tests;
@@ -26,12 +27,6 @@ public class ViewerTests
         var path = Path.Combine(Dir, name + ".pst");
         if (!File.Exists(path)) PstWriter.WriteSample(path);
         return path;
-    }
-
-    private static async Task Until(Func<bool> done)
-    {
-        for (int i = 0; i < 500 && !done(); i++) { await Task.Delay(20); Dispatcher.UIThread.RunJobs(); }
-        Assert.True(done());
     }
 
     private static object Call(MailView view, string handler, params object[] args) =>
