@@ -8,6 +8,7 @@ using GarbeRen.Models;
 using GarbeRen.ViewModels;
 using M365StandIn;
 using NordeLixPSTtoOffice365.Tests.TestSupport;
+using static NordeLixPSTtoOffice365.Tests.TestSupport.StandInFixture;
 using static NordeLixPSTtoOffice365.Tests.TestSupport.Ui;
 using Xunit;
 
@@ -57,11 +58,6 @@ public class BulkMigrationTests : IDisposable
     }
 
     private static IEnumerable<Window> All(Window w) => new[] { w }.Concat(w.OwnedWindows.SelectMany(All));
-
-    private static Folder Child(Folder parent, params string[] path) =>
-        path.Aggregate(parent, (f, name) => f.Children.Single(c => c.DisplayName == name));
-
-    private static int Count(Folder f) => f.Items.Count + f.Children.Sum(Count);
 
     [AvaloniaFact]
     public async Task OneRunMovesPstsToAPrimaryMailboxAndAnArchiveWhileAnUnknownMailboxFails()

@@ -10,6 +10,7 @@ using GarbeRen.ViewModels;
 using GarbeRen.Views;
 using M365StandIn;
 using NordeLixPSTtoOffice365.Tests.TestSupport;
+using static NordeLixPSTtoOffice365.Tests.TestSupport.StandInFixture;
 using static NordeLixPSTtoOffice365.Tests.TestSupport.Ui;
 using Xunit;
 
@@ -48,11 +49,6 @@ public class MigrationTests : IDisposable
             UserEmail = "alice@contoso.example", TargetMailbox = mailbox, Server = "outlook.office365.com", IsIncrementalChecked = true
         };
     }
-
-    private static Folder Child(Folder parent, params string[] path) =>
-        path.Aggregate(parent, (f, name) => f.Children.Single(c => c.DisplayName == name));
-
-    private static int Count(Folder f) => f.Items.Count + f.Children.Sum(Count);
 
     [AvaloniaFact]
     public async Task PrimaryMailboxGetsMailContactsCalendarTasksNotesAndAnIncrementalRerunAddsNothing()

@@ -32,6 +32,12 @@ public sealed class StandInFixture : IAsyncLifetime
     }
 
     public async Task DisposeAsync() => await StandIn.DisposeAsync();
+
+    /// <summary>A folder of the store by its path of display names, and the items under a folder.</summary>
+    public static Folder Child(Folder parent, params string[] path) =>
+        path.Aggregate(parent, (f, name) => f.Children.Single(c => c.DisplayName == name));
+
+    public static int Count(Folder f) => f.Items.Count + f.Children.Sum(Count);
 }
 
 [CollectionDefinition("StandIn")]
