@@ -152,6 +152,11 @@ namespace GarbeRen.Helpers
                     if (message.DeliveryTime != DateTime.MinValue) mail.DateTimeReceived = message.DeliveryTime;
                     if (message.ClientSubmitTime != DateTime.MinValue) mail.DateTimeSent = message.ClientSubmitTime;
                     mail.SetExtendedProperty(new ExtendedPropertyDefinition(0x0E07, MapiPropertyType.Integer), mail.IsRead ? 1 : 0);
+                    var importance = message.GetPropertyInt32(MapiPropertyTag.PR_IMPORTANCE);
+                    if (importance == 2)
+                        mail.Importance = Importance.High;
+                    else if (importance == 0)
+                        mail.Importance = Importance.Low;
                     item = mail;
                     break;
             }

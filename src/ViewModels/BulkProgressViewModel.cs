@@ -38,9 +38,17 @@ namespace GarbeRen.ViewModels
         [ObservableProperty]
         private bool isProcessing;
 
-        /// <summary>Shows the job's PST in the Processing grid and queues it.</summary>
+        // Jobs already given a row: two rows that finish at once may pick the same next job.
+        private readonly HashSet<BulkMigrationInfo> takenJobs = new();
+
+        /// <summary>Shows the job's PST in the Processing grid and queues it, once.</summary>
         public async Task AddFileToDataGrid(BulkMigrationInfo job)
         {
+            lock (takenJobs)
+            {
+                if (!takenJobs.Add(job))
+                    return;
+            }
             var file = new PstFileInfo(job.PstFilePath, await Task.Run(() => CountItems(job)));
             await Dispatcher.UIThread.InvokeAsync(() => ProcessingFiles.Add(file));
             ConcurrentQueue.Enqueue(new QueueItem(file, job));

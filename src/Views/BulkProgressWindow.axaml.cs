@@ -206,17 +206,19 @@ public partial class BulkProgressWindow : Window
                         {
                             await ExportUsingEWS(folder, pst, item, viewModel, item.PstFileInfo.Tracker, token);
                         }
-
-                        item.PstFileInfo.Status = Status.Completed;
                     }
                     finally
                     {
                         DisposeTrackerSafely(item.PstFileInfo.Tracker);
                     }
 
-                    using (StreamWriter fileLogWriter = new StreamWriter(item.PstFileInfo.LogPath, true))
+                    if (item.PstFileInfo.Status == Status.Processing)
                     {
-                        fileLogWriter.WriteLine($"{DateTime.Now}:: Migration completed.");
+                        item.PstFileInfo.Status = Status.Completed;
+                        using (StreamWriter fileLogWriter = new StreamWriter(item.PstFileInfo.LogPath, true))
+                        {
+                            fileLogWriter.WriteLine($"{DateTime.Now}:: Migration completed.");
+                        }
                     }
                 }
                 catch (OperationCanceledException)
@@ -374,7 +376,7 @@ public partial class BulkProgressWindow : Window
     {
         try
         {
-            if (item.PstFileInfo.Status == Status.Completed || item.PstFileInfo.Status == Status.Failed)
+            if (item.PstFileInfo.Status == Status.Completed || item.PstFileInfo.Status == Status.Failed || item.PstFileInfo.Status == Status.Canceled)
             {
                 await Dispatcher.UIThread.InvokeAsync(() =>
                 {

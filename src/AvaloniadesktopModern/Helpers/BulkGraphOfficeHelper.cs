@@ -620,7 +620,7 @@ public class BulkGraphOfficeHelper : IDisposable
                 {
                     token.ThrowIfCancellationRequested();
 
-                    if (App.IsDemo && (Volatile.Read(ref success) >= 20 || Volatile.Read(ref alreadyMigrated) >= 20))
+                    if (App.IsDemo && (Volatile.Read(ref success) + batchList.Count >= 20 || Volatile.Read(ref alreadyMigrated) >= 20))
                     {
                         break;
 

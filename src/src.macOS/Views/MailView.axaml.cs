@@ -24,14 +24,16 @@ namespace GarbeRen.Views;
 public partial class MailView : UserControl
 {
     public bool IsDemo = true;
+    private bool _started;
     public MailView()
     {
         InitializeComponent();
         Loaded += async (sender, RoutedEventArgseventArgs) =>
         {
             var mainWindow = this.VisualRoot as MainWindow;
-            if (mainWindow != null)
+            if (mainWindow != null && !_started)
             {
+                _started = true;
                 IsDemo = mainWindow.IsDemo;
                 if (this.DataContext is MailViewModel viewModel)
                 {
@@ -208,6 +210,7 @@ public partial class MailView : UserControl
             viewModel.LoadIndex = 0;
             viewModel.Messages.Clear();
             viewModel.FilteredMessages.Clear();
+            viewModel.IsReadChecked = false;
             viewModel.IsUnreadChecked = false;
             viewModel.IsHasAttachmentsChecked = false;
             viewModel.FilterText = "";
