@@ -15,12 +15,13 @@ namespace GarbeRen.Helpers
     public class BulkEWSOfficeHelper : IDisposable
     {
         private static readonly string[] _scopes = { "https://outlook.office365.com/.default" };
-        private static readonly string[] _systemFolders = { "RSS Feeds", "Quick Step Settings", "Suggested Contacts", "Conversation Action Settings", "Search Folders", "Sync Issues", "Local Failures", "Server Failures", "Conflicts" };
         private EWSTokenManager _tokenManager;
         private BulkProgressViewModel _viewModel;
 
         public static EWSTokenManager CreateTokenManager(string clientId, string tenantId, string clientSecret)
-            => new EWSTokenManager(clientId, tenantId, clientSecret, _scopes);
+        {
+            return new EWSTokenManager(clientId, tenantId, clientSecret, _scopes);
+        }
 
         public BulkEWSOfficeHelper(EWSTokenManager tokenManager, BulkProgressViewModel viewModel)
         {
@@ -35,6 +36,7 @@ namespace GarbeRen.Helpers
                 LoggingHelper.Log(logPath, $"{DateTime.Now}:: [TokenManager is not initialized.]");
                 throw new InvalidOperationException("TokenManager is not initialized.");
             }
+
             return await _tokenManager.GetValidTokenAsync();
         }
 
@@ -48,46 +50,54 @@ namespace GarbeRen.Helpers
 
         // The mailbox the service acts as: the admin for a group mailbox, else the job's user.
         public string ActingMailbox(QueueItem item)
-            => item.MigrationInfo.SelectedMailboxType == MailboxType.Group ? _viewModel.Credentials.Username : item.MigrationInfo.UserName;
+        {
+            if (item.MigrationInfo.SelectedMailboxType == MailboxType.Group)
+                return _viewModel.Credentials.Username;
+
+            return item.MigrationInfo.UserName;
+        }
 
         public async Task<FolderId> GetInPlaceArchiveRootFolderId(ExchangeService service, QueueItem item)
         {
             await ConfigureAsync(service, item.MigrationInfo.UserName);
+
             return (await Task.Run(() => Folder.Bind(service, WellKnownFolderName.ArchiveMsgFolderRoot))).Id;
         }
 
         public async Task<FolderId> GetInGroupMailboxRootFolderId(ExchangeService service, QueueItem item, string username)
         {
             await ConfigureAsync(service, username);
+
             var groupRootId = new FolderId(WellKnownFolderName.MsgFolderRoot, mailbox: item.MigrationInfo.UserName);
             var propSet = new PropertySet(BasePropertySet.IdOnly, FolderSchema.DisplayName, FolderSchema.ParentFolderId);
+
             return (await Task.Run(() => Folder.Bind(service, groupRootId, propSet))).Id;
         }
 
         public async Task<FolderId> CreateSubFolder(ExchangeService service, FolderId parentFolderId, string folderName, string folderOwner, string folderClass)
         {
             await ConfigureAsync(service, folderOwner);
-            string displayName = folderName.Equals("calendar", StringComparison.OrdinalIgnoreCase) ? "Migrated Calendar" : folderName;
 
-            var existing = await Task.Run(() => service.FindFolders(parentFolderId, new FolderView(100) { Traversal = FolderTraversal.Shallow }));
-            foreach (Folder folder in existing)
-            {
-                if (folder.DisplayName.Equals(displayName, StringComparison.OrdinalIgnoreCase))
-                    return folder.Id;
-            }
+            string displayName = folderName.Equals("calendar", StringComparison.OrdinalIgnoreCase)
+                ? "Migrated Calendar"
+                : folderName;
+            string newFolderClass = string.IsNullOrWhiteSpace(folderClass) ? "IPF.Note" : folderClass;
 
-            var newFolder = new Folder(service) { DisplayName = displayName, FolderClass = string.IsNullOrWhiteSpace(folderClass) ? "IPF.Note" : folderClass };
-            await Task.Run(() => newFolder.Save(parentFolderId));
-            return newFolder.Id;
+            return await Task.Run(() => EwsUploader.FindOrCreateFolder(service, parentFolderId, displayName, newFolderClass));
         }
 
         public static bool IsIncluded(string itemOrFolderClass, BulkMigrationInfo job)
         {
             var cls = itemOrFolderClass ?? "";
-            if (cls.Contains(".Appointment")) return job.IsCalendar;
-            if (cls.Contains(".Contact")) return job.IsContact;
-            if (cls.Contains(".Task")) return job.IsTask;
-            if (cls.Contains(".StickyNote")) return job.IsNote;
+            if (cls.Contains(".Appointment"))
+                return job.IsCalendar;
+            if (cls.Contains(".Contact"))
+                return job.IsContact;
+            if (cls.Contains(".Task"))
+                return job.IsTask;
+            if (cls.Contains(".StickyNote"))
+                return job.IsNote;
+
             return job.IsMail;
         }
 
@@ -100,7 +110,7 @@ namespace GarbeRen.Helpers
             foreach (var folder in rootFolder.GetSubFolders())
             {
                 token.ThrowIfCancellationRequested();
-                if (_systemFolders.Contains(folder.DisplayName, StringComparer.OrdinalIgnoreCase))
+                if (BulkGraphOfficeHelper.IsSystemFolder(folder.DisplayName))
                 {
                     LoggingHelper.Log(logPath, $"{DateTime.Now}:: Skipping system folder: {folder.DisplayName}");
                     continue;
@@ -110,32 +120,24 @@ namespace GarbeRen.Helpers
                 int success = 0, failed = 0, skipped = 0, alreadyMigrated = 0;
                 var batch = new List<(MapiMessage message, string entryId)>();
 
-                async Task FlushAsync()
-                {
-                    var (s, f) = await BulkEWSUploader.UploadAsync(batch, service, this, item, folder.DisplayName, tracker, folderId, token);
-                    success += s;
-                    failed += f;
-                    batch.Clear();
-                }
-
                 foreach (var info in folder.EnumerateMessages())
                 {
                     token.ThrowIfCancellationRequested();
                     if (App.IsDemo && success + batch.Count + alreadyMigrated >= 20)
                         break;
+
                     try
                     {
                         var entryId = info.EntryIdString;
-                        if (job.IsIncrementalChecked && tracker.HasMigrated(entryId))
+                        if (tracker.SkipIfMigrated(job.IsIncrementalChecked, entryId))
                         {
-                            tracker.MarkAsProcessed(entryId, "K");
                             alreadyMigrated++;
                             continue;
                         }
 
                         var msg = pst.ExtractMessage(info);
-                        if (!IsIncluded(msg.MessageClass, job) ||
-                            job.IsDateFilterChecked && (msg.DeliveryTime < job.StartDate || msg.DeliveryTime > job.EndDate))
+                        bool outsideDates = job.IsDateFilterChecked && (msg.DeliveryTime < job.StartDate || msg.DeliveryTime > job.EndDate);
+                        if (!IsIncluded(msg.MessageClass, job) || outsideDates)
                         {
                             skipped++;
                             continue;
@@ -143,9 +145,17 @@ namespace GarbeRen.Helpers
 
                         batch.Add((msg, entryId));
                         if (batch.Count >= 20)
-                            await FlushAsync();
+                        {
+                            var (uploaded, notUploaded) = await BulkEWSUploader.UploadAsync(batch, service, this, item, folder.DisplayName, tracker, folderId, token);
+                            success += uploaded;
+                            failed += notUploaded;
+                            batch.Clear();
+                        }
                     }
-                    catch (OperationCanceledException) { throw; }
+                    catch (OperationCanceledException)
+                    {
+                        throw;
+                    }
                     catch (Exception ex)
                     {
                         failed++;
@@ -154,7 +164,11 @@ namespace GarbeRen.Helpers
                 }
 
                 if (batch.Count > 0)
-                    await FlushAsync();
+                {
+                    var (uploaded, notUploaded) = await BulkEWSUploader.UploadAsync(batch, service, this, item, folder.DisplayName, tracker, folderId, token);
+                    success += uploaded;
+                    failed += notUploaded;
+                }
                 LoggingHelper.Log(logPath, $"{DateTime.Now}:: Folder '{folder.DisplayName}' completed: success: {success}, failed: {failed}, skipped: {skipped}, already migrated: {alreadyMigrated}");
 
                 if (folder.HasSubFolders)

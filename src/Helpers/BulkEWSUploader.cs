@@ -14,31 +14,33 @@ namespace GarbeRen.Helpers
     {
         public static Task<(int success, int failed)> UploadCalendarEventAsync(List<(MapiMessage message, string entryId)> batch, ExchangeService service,
             BulkEWSOfficeHelper helper, QueueItem file, string folderName, IncrementalHelper tracker, CancellationToken token)
-            => UploadToFolderAsync(batch, "IPF.Appointment", service, helper, file, folderName, tracker, token);
+        {
+            return UploadToFolderAsync(batch, "IPF.Appointment", service, helper, file, folderName, tracker, token);
+        }
 
         public static Task<(int success, int failed)> UploadContactAsync(List<(MapiMessage message, string entryId)> batch, ExchangeService service,
             BulkEWSOfficeHelper helper, QueueItem file, string folderName, IncrementalHelper tracker, CancellationToken token)
-            => UploadToFolderAsync(batch, "IPF.Contact", service, helper, file, folderName, tracker, token);
+        {
+            return UploadToFolderAsync(batch, "IPF.Contact", service, helper, file, folderName, tracker, token);
+        }
 
         public static Task<(int success, int failed)> UploadTaskAsync(List<(MapiMessage message, string entryId)> batch, ExchangeService service,
             BulkEWSOfficeHelper helper, QueueItem file, string folderName, IncrementalHelper tracker, CancellationToken token)
-            => UploadToFolderAsync(batch, "IPF.Task", service, helper, file, folderName, tracker, token);
+        {
+            return UploadToFolderAsync(batch, "IPF.Task", service, helper, file, folderName, tracker, token);
+        }
 
         public static Task<(int success, int failed)> UploadNoteAsync(List<(MapiMessage message, string entryId)> batch, ExchangeService service,
             BulkEWSOfficeHelper helper, QueueItem file, string folderName, IncrementalHelper tracker, CancellationToken token)
-            => UploadToFolderAsync(batch, "IPF.StickyNote", service, helper, file, folderName, tracker, token);
+        {
+            return UploadToFolderAsync(batch, "IPF.StickyNote", service, helper, file, folderName, tracker, token);
+        }
 
         private static async Task<(int success, int failed)> UploadToFolderAsync(List<(MapiMessage message, string entryId)> batch, string folderClass,
             ExchangeService service, BulkEWSOfficeHelper helper, QueueItem file, string folderName, IncrementalHelper tracker, CancellationToken token)
         {
             await helper.ConfigureAsync(service, helper.ActingMailbox(file));
-            var target = await Task.Run(() =>
-            {
-                var parent = new FolderId(WellKnownFolderName.MsgFolderRoot);
-                if (!string.IsNullOrWhiteSpace(file.MigrationInfo.SubFolderName))
-                    parent = EwsUploader.FindOrCreateFolder(service, parent, file.MigrationInfo.SubFolderName, "IPF.Note");
-                return EwsUploader.FindOrCreateFolder(service, parent, folderName, folderClass);
-            }, token);
+            var target = await Task.Run(() => EwsUploader.FindOrCreateKindFolder(service, file.MigrationInfo.SubFolderName, folderName, folderClass), token);
             return await UploadAsync(batch, service, helper, file, folderName, tracker, target, token);
         }
 
@@ -56,9 +58,15 @@ namespace GarbeRen.Helpers
                     await Task.Run(() => EwsUploader.Save(service, message, target), token);
                     tracker.MarkAsProcessed(entryId, "S");
                     success++;
-                    await Dispatcher.UIThread.InvokeAsync(() => file.PstFileInfo.ProcessedItems++, DispatcherPriority.Background, token);
+                    await Dispatcher.UIThread.InvokeAsync(() =>
+                    {
+                        file.PstFileInfo.ProcessedItems++;
+                    }, DispatcherPriority.Background, token);
                 }
-                catch (OperationCanceledException) { throw; }
+                catch (OperationCanceledException)
+                {
+                    throw;
+                }
                 catch (Exception ex)
                 {
                     failed++;

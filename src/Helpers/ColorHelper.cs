@@ -10,9 +10,14 @@ namespace GarbeRen.Helpers
         {
             var colors = new Dictionary<string, SolidColorBrush>
             {
-                ["Blue"] = new(Color.Parse("#2B579A")), ["Green"] = new(Color.Parse("#3A7D44")), ["Orange"] = new(Color.Parse("#C8641E")),
-                ["Purple"] = new(Color.Parse("#6B4C9A")), ["Teal"] = new(Color.Parse("#1F7A7A")), ["Red"] = new(Color.Parse("#A4373A"))
+                ["Blue"] = new(Color.Parse("#2B579A")),
+                ["Green"] = new(Color.Parse("#3A7D44")),
+                ["Orange"] = new(Color.Parse("#C8641E")),
+                ["Purple"] = new(Color.Parse("#6B4C9A")),
+                ["Teal"] = new(Color.Parse("#1F7A7A")),
+                ["Red"] = new(Color.Parse("#A4373A"))
             };
+
             var values = Application.Current?.PlatformSettings?.GetColorValues();
             colors["Accent"] = new(values?.AccentColor1 ?? colors["Blue"].Color);
             return Task.FromResult(colors);

@@ -19,7 +19,8 @@ namespace GarbeRen.Helpers
         public static void Start(ExportProgressViewModel vm)
         {
             _viewModel = vm;
-            _timer ??= new Timer(async _ => await CheckAsync(), null, TimeSpan.Zero, TimeSpan.FromSeconds(10));
+            if (_timer == null)
+                _timer = new Timer(async _ => await CheckAsync(), null, TimeSpan.Zero, TimeSpan.FromSeconds(10));
         }
 
         private static async Task CheckAsync()
@@ -30,9 +31,14 @@ namespace GarbeRen.Helpers
                 using var response = await _http.SendAsync(new HttpRequestMessage(HttpMethod.Head, "https://graph.microsoft.com/v1.0/"));
                 online = true;
             }
-            catch { online = false; }
+            catch
+            {
+                online = false;
+            }
 
-            if (online == IsOnline) return;
+            if (online == IsOnline)
+                return;
+
             IsOnline = online;
             if (online)
             {
@@ -44,12 +50,26 @@ namespace GarbeRen.Helpers
             {
                 var vm = _viewModel;
                 if (vm != null)
-                    Dispatcher.UIThread.Post(() => vm.CurrentFolderName = "Waiting for the internet connection...");
+                {
+                    Dispatcher.UIThread.Post(() =>
+                    {
+                        vm.CurrentFolderName = "Waiting for the internet connection...";
+                    });
+                }
             }
         }
 
-        public static Task WaitIfOfflineAsync(CancellationToken ct) => IsOnline ? Task.CompletedTask : _nextOnline.Task.WaitAsync(ct);
+        public static Task WaitIfOfflineAsync(CancellationToken ct)
+        {
+            if (IsOnline)
+                return Task.CompletedTask;
 
-        public static Task WaitForNextOnlineAsync(CancellationToken ct) => _nextOnline.Task.WaitAsync(ct);
+            return _nextOnline.Task.WaitAsync(ct);
+        }
+
+        public static Task WaitForNextOnlineAsync(CancellationToken ct)
+        {
+            return _nextOnline.Task.WaitAsync(ct);
+        }
     }
 }

@@ -6,7 +6,9 @@ namespace GarbeRen.Helpers
     /// <summary>App-only OAuth token for EWS (client credentials), cached until shortly before it expires.</summary>
     public class EWSTokenManager : IDisposable
     {
-        private readonly string _clientId, _tenantId, _clientSecret;
+        private readonly string _clientId;
+        private readonly string _tenantId;
+        private readonly string _clientSecret;
         private readonly string[] _scopes;
         private readonly SemaphoreSlim _lock = new(1, 1);
         private ClientSecretCredential _credential;
@@ -28,9 +30,13 @@ namespace GarbeRen.Helpers
             {
                 if (string.IsNullOrEmpty(_token.Token) || _token.ExpiresOn <= DateTimeOffset.UtcNow.AddMinutes(5))
                     _token = await _credential.GetTokenAsync(new TokenRequestContext(_scopes), CancellationToken.None);
+
                 return _token.Token;
             }
-            finally { _lock.Release(); }
+            finally
+            {
+                _lock.Release();
+            }
         }
 
         public Task<string> ForceRefreshAsync()
@@ -40,6 +46,9 @@ namespace GarbeRen.Helpers
             return GetValidTokenAsync();
         }
 
-        public void Dispose() => _lock.Dispose();
+        public void Dispose()
+        {
+            _lock.Dispose();
+        }
     }
 }

@@ -11,52 +11,96 @@ namespace GarbeRen.Helpers
     public static class EwsUploader
     {
         public static Task<(int success, int failed, int alreadyMigrated)> UploadMailAsync(List<(MapiMessage, string)> items, FolderId targetFolderId,
-            ExchangeService service, EWSOfficeHelper ewsHelper, ExportProgressViewModel viewModel, string folderDisplayName, IncrementalHelper tracker, CancellationToken token) =>
-            SaveAllAsync(items, () => targetFolderId, service, ewsHelper, viewModel, folderDisplayName, m => LoggingHelper.Log(viewModel.LogFilePath, $"{DateTime.Now}:: {m}"), tracker, token);
+            ExchangeService service, EWSOfficeHelper ewsHelper, ExportProgressViewModel viewModel, string folderDisplayName, IncrementalHelper tracker, CancellationToken token)
+        {
+            return SaveAllAsync(items, () => targetFolderId, service, ewsHelper, viewModel, folderDisplayName, LogTo(viewModel.LogFilePath), tracker, token);
+        }
 
         public static Task<(int success, int failed, int alreadyMigrated)> UploadFailedMailAsync(List<(MapiMessage, string)> items, FolderId targetFolderId,
-            ExchangeService service, string folderName, EWSOfficeHelper ewsHelper, HistoryInfo history, IncrementalHelper tracker, CancellationToken token) =>
-            SaveAllAsync(items, () => targetFolderId, service, ewsHelper, null, folderName, m => LoggingHelper.Log(history.LogFilePath, $"{DateTime.Now}:: {m}"), tracker, token, history);
+            ExchangeService service, string folderName, EWSOfficeHelper ewsHelper, HistoryInfo history, IncrementalHelper tracker, CancellationToken token)
+        {
+            return SaveAllAsync(items, () => targetFolderId, service, ewsHelper, null, folderName, LogTo(history.LogFilePath), tracker, token, history);
+        }
 
         public static Task<(int success, int failed)> UploadCalendarEventAsync(List<(MapiMessage msg, string Eid)> items, ExchangeService service,
-            ExportProgressViewModel viewModel, string folderDisplayName, EWSOfficeHelper ewsHelper, IncrementalHelper tracker, CancellationToken token) =>
-            UploadToFolderAsync(items, "IPF.Appointment", service, viewModel, folderDisplayName, ewsHelper, tracker, token);
+            ExportProgressViewModel viewModel, string folderDisplayName, EWSOfficeHelper ewsHelper, IncrementalHelper tracker, CancellationToken token)
+        {
+            return UploadToFolderAsync(items, "IPF.Appointment", service, viewModel, folderDisplayName, ewsHelper, tracker, token);
+        }
 
         public static Task<(int success, int failed)> UploadContactAsync(List<MapiMessage> items, ExchangeService service,
-            ExportProgressViewModel viewModel, string folderDisplayName, EWSOfficeHelper ewsHelper, CancellationToken token) =>
-            UploadToFolderAsync(items.Select(m => (m, (string)null)).ToList(), "IPF.Contact", service, viewModel, folderDisplayName, ewsHelper, null, token);
+            ExportProgressViewModel viewModel, string folderDisplayName, EWSOfficeHelper ewsHelper, CancellationToken token)
+        {
+            var contacts = new List<(MapiMessage, string)>();
+            foreach (var message in items)
+            {
+                contacts.Add((message, null));
+            }
+            return UploadToFolderAsync(contacts, "IPF.Contact", service, viewModel, folderDisplayName, ewsHelper, null, token);
+        }
 
         public static Task<(int success, int failed)> UploadTaskAsync(List<(MapiMessage, string)> items, ExchangeService service,
-            ExportProgressViewModel viewModel, string folderDisplayName, EWSOfficeHelper ewsHelper, IncrementalHelper tracker, CancellationToken token) =>
-            UploadToFolderAsync(items, "IPF.Task", service, viewModel, folderDisplayName, ewsHelper, tracker, token);
+            ExportProgressViewModel viewModel, string folderDisplayName, EWSOfficeHelper ewsHelper, IncrementalHelper tracker, CancellationToken token)
+        {
+            return UploadToFolderAsync(items, "IPF.Task", service, viewModel, folderDisplayName, ewsHelper, tracker, token);
+        }
 
         public static Task<(int success, int failed)> UploadNoteAsync(List<(MapiMessage, string)> items, ExchangeService service,
-            ExportProgressViewModel viewModel, string folderDisplayName, EWSOfficeHelper ewsHelper, IncrementalHelper tracker, CancellationToken token) =>
-            UploadToFolderAsync(items, "IPF.StickyNote", service, viewModel, folderDisplayName, ewsHelper, tracker, token);
+            ExportProgressViewModel viewModel, string folderDisplayName, EWSOfficeHelper ewsHelper, IncrementalHelper tracker, CancellationToken token)
+        {
+            return UploadToFolderAsync(items, "IPF.StickyNote", service, viewModel, folderDisplayName, ewsHelper, tracker, token);
+        }
 
         /// <summary>Calendar, contacts, tasks and notes go into a folder of their kind, named after the PST folder, under the chosen folder.</summary>
         private static async Task<(int success, int failed)> UploadToFolderAsync(List<(MapiMessage, string)> items, string folderClass, ExchangeService service,
             ExportProgressViewModel viewModel, string folderDisplayName, EWSOfficeHelper ewsHelper, IncrementalHelper tracker, CancellationToken token)
         {
+            // The folder is looked up (or made) when the first item is saved, so a run that skips every item makes none.
             FolderId target = null;
-            var (success, failed, _) = await SaveAllAsync(items, () =>
+            Func<FolderId> findTarget = () =>
             {
-                if (target != null) return target;
-                var parent = new FolderId(WellKnownFolderName.MsgFolderRoot);
-                if (!string.IsNullOrWhiteSpace(viewModel.ArchiveName))
-                    parent = FindOrCreateFolder(service, parent, viewModel.ArchiveName, "IPF.Note");
-                return target = FindOrCreateFolder(service, parent, folderDisplayName, folderClass);
-            }, service, ewsHelper, viewModel, folderDisplayName, m => LoggingHelper.Log(viewModel.LogFilePath, $"{DateTime.Now}:: {m}"), tracker, token);
+                if (target == null)
+                    target = FindOrCreateKindFolder(service, viewModel.ArchiveName, folderDisplayName, folderClass);
+                return target;
+            };
+
+            var (success, failed, _) = await SaveAllAsync(items, findTarget, service, ewsHelper, viewModel, folderDisplayName, LogTo(viewModel.LogFilePath), tracker, token);
             return (success, failed);
+        }
+
+        /// <summary>
+        /// The folder named <paramref name="folderName"/> of class <paramref name="folderClass"/> under the mailbox root,
+        /// or under its folder <paramref name="parentName"/> if one is given; missing folders are made.
+        /// </summary>
+        internal static FolderId FindOrCreateKindFolder(ExchangeService service, string parentName, string folderName, string folderClass)
+        {
+            var parent = new FolderId(WellKnownFolderName.MsgFolderRoot);
+            if (!string.IsNullOrWhiteSpace(parentName))
+                parent = FindOrCreateFolder(service, parent, parentName, "IPF.Note");
+
+            return FindOrCreateFolder(service, parent, folderName, folderClass);
         }
 
         internal static FolderId FindOrCreateFolder(ExchangeService service, FolderId parent, string name, string folderClass)
         {
-            var existing = service.FindFolders(parent, new FolderView(100)).FirstOrDefault(f => string.Equals(f.DisplayName, name, StringComparison.OrdinalIgnoreCase));
-            if (existing != null) return existing.Id;
-            var folder = new Folder(service) { DisplayName = name, FolderClass = folderClass };
+            foreach (Folder existing in service.FindFolders(parent, new FolderView(100)))
+            {
+                if (string.Equals(existing.DisplayName, name, StringComparison.OrdinalIgnoreCase))
+                    return existing.Id;
+            }
+
+            var folder = new Folder(service)
+            {
+                DisplayName = name,
+                FolderClass = folderClass
+            };
             folder.Save(parent);
             return folder.Id;
+        }
+
+        private static Action<string> LogTo(string logFilePath)
+        {
+            return message => LoggingHelper.Log(logFilePath, $"{DateTime.Now}:: {message}");
         }
 
         private static async Task<(int success, int failed, int alreadyMigrated)> SaveAllAsync(List<(MapiMessage, string)> items, Func<FolderId> target,
@@ -64,17 +108,17 @@ namespace GarbeRen.Helpers
             IncrementalHelper tracker, CancellationToken token, HistoryInfo history = null)
         {
             int success = 0, failed = 0, alreadyMigrated = 0;
+            bool isIncremental = viewModel != null && viewModel.IsIncrementalChecked;
             foreach (var (message, entryId) in items)
             {
                 token.ThrowIfCancellationRequested();
                 string subject = message.Subject ?? "No Subject";
-                if (viewModel != null && viewModel.IsIncrementalChecked && entryId != null && tracker != null && tracker.HasMigrated(entryId))
+                if (tracker != null && tracker.SkipIfMigrated(isIncremental, entryId, log, $"Skipped (already migrated) '{subject}' in folder '{folderDisplayName}'"))
                 {
-                    tracker.MarkAsProcessed(entryId, "K");
                     alreadyMigrated++;
-                    log($"Skipped (already migrated) '{subject}' in folder '{folderDisplayName}'");
                     continue;
                 }
+
                 FolderId folderId = null;
                 try
                 {
@@ -88,17 +132,30 @@ namespace GarbeRen.Helpers
                         await ewsHelper.RefreshOAuthCredentialsAsync(service, true);
                         await Task.Run(() => Save(service, message, folderId), token);
                     }
-                    if (entryId != null) tracker?.MarkAsProcessed(entryId, "S");
+
+                    if (entryId != null)
+                        tracker?.MarkAsProcessed(entryId, "S");
                     success++;
-                    if (history != null) history.RetryFailedCount++;
+                    if (history != null)
+                        history.RetryFailedCount++;
                     log($"Migrated '{subject}' in folder '{folderDisplayName}'");
+
                     if (viewModel != null)
-                        await Dispatcher.UIThread.InvokeAsync(() => viewModel.ProgressValue++, DispatcherPriority.Background, token);
+                    {
+                        await Dispatcher.UIThread.InvokeAsync(() =>
+                        {
+                            viewModel.ProgressValue++;
+                        }, DispatcherPriority.Background, token);
+                    }
                 }
-                catch (OperationCanceledException) { throw; }
+                catch (OperationCanceledException)
+                {
+                    throw;
+                }
                 catch (Exception ex)
                 {
-                    if (entryId != null) tracker?.MarkAsProcessed(entryId, "F", folderId?.UniqueId);
+                    if (entryId != null)
+                        tracker?.MarkAsProcessed(entryId, "F", folderId?.UniqueId);
                     failed++;
                     log($"[ERROR] Failed to migrate '{subject}' in folder '{folderDisplayName}': {ex.Message}");
                 }
@@ -108,62 +165,135 @@ namespace GarbeRen.Helpers
 
         internal static void Save(ExchangeService service, MapiMessage message, FolderId folderId)
         {
-            var body = string.IsNullOrEmpty(message.BodyHtml) ? new MessageBody(BodyType.Text, message.Body ?? "") : new MessageBody(BodyType.HTML, message.BodyHtml);
+            MessageBody body;
+            if (string.IsNullOrEmpty(message.BodyHtml))
+                body = new MessageBody(BodyType.Text, message.Body ?? "");
+            else
+                body = new MessageBody(BodyType.HTML, message.BodyHtml);
+
             Item item;
             switch (message.ToMapiMessageItem())
             {
                 case MapiCalendar calendar:
-                    new Appointment(service) { Subject = calendar.Subject, Body = body, Location = calendar.Location, Start = calendar.StartDate, End = calendar.EndDate }
-                        .Save(folderId, SendInvitationsMode.SendToNone);
+                    var appointment = new Appointment(service)
+                    {
+                        Subject = calendar.Subject,
+                        Body = body,
+                        Location = calendar.Location,
+                        Start = calendar.StartDate,
+                        End = calendar.EndDate
+                    };
+                    appointment.Save(folderId, SendInvitationsMode.SendToNone);
                     return;
                 case MapiContact contact:
-                    var ewsContact = new Contact(service)
-                    {
-                        Subject = contact.Subject, DisplayName = contact.NameInfo?.DisplayName ?? contact.Subject, GivenName = contact.NameInfo?.GivenName,
-                        Surname = contact.NameInfo?.Surname, CompanyName = contact.ProfessionalInfo?.CompanyName, JobTitle = contact.ProfessionalInfo?.Title,
-                        Department = contact.ProfessionalInfo?.DepartmentName
-                    };
-                    if (!string.IsNullOrEmpty(contact.ElectronicAddresses?.Email1?.EmailAddress))
-                        ewsContact.EmailAddresses[EmailAddressKey.EmailAddress1] = contact.ElectronicAddresses.Email1.EmailAddress;
-                    if (!string.IsNullOrEmpty(contact.Telephones?.MobileTelephoneNumber))
-                        ewsContact.PhoneNumbers[PhoneNumberKey.MobilePhone] = contact.Telephones.MobileTelephoneNumber;
-                    if (!string.IsNullOrEmpty(contact.Telephones?.BusinessTelephoneNumber))
-                        ewsContact.PhoneNumbers[PhoneNumberKey.BusinessPhone] = contact.Telephones.BusinessTelephoneNumber;
-                    item = ewsContact;
+                    item = BuildContact(service, contact);
                     break;
                 case MapiTask task:
-                    item = new EmailMessage(service) { ItemClass = "IPM.Task", Subject = task.Subject, Body = body };
-                    if (task.StartDate != null) item.SetExtendedProperty(new ExtendedPropertyDefinition(DefaultExtendedPropertySet.Task, 0x8104, MapiPropertyType.SystemTime), task.StartDate.Value);
-                    if (task.DueDate != null) item.SetExtendedProperty(new ExtendedPropertyDefinition(DefaultExtendedPropertySet.Task, 0x8105, MapiPropertyType.SystemTime), task.DueDate.Value);
-                    item.SetExtendedProperty(new ExtendedPropertyDefinition(DefaultExtendedPropertySet.Task, 0x8101, MapiPropertyType.Integer), task.Status);
-                    item.SetExtendedProperty(new ExtendedPropertyDefinition(DefaultExtendedPropertySet.Task, 0x8102, MapiPropertyType.Double), task.PercentComplete);
+                    item = BuildTask(service, task, body);
                     break;
                 case MapiNote note:
-                    item = new EmailMessage(service) { ItemClass = "IPM.StickyNote", Subject = note.Subject, Body = new MessageBody(BodyType.Text, note.Body ?? "") };
+                    item = new EmailMessage(service)
+                    {
+                        ItemClass = "IPM.StickyNote",
+                        Subject = note.Subject,
+                        Body = new MessageBody(BodyType.Text, note.Body ?? "")
+                    };
                     break;
                 default:
-                    var mail = new EmailMessage(service)
-                    {
-                        ItemClass = message.MessageClass, Subject = message.Subject, Body = body, IsRead = message.Flags.HasFlag(MapiMessageFlags.MSGFLAG_READ),
-                        From = new EmailAddress(message.SenderName, message.SenderEmailAddress)
-                    };
-                    foreach (var r in message.Recipients.Where(r => !string.IsNullOrEmpty(r.EmailAddress)))
-                        (r.RecipientType == MapiRecipientType.MAPI_CC ? mail.CcRecipients : r.RecipientType == MapiRecipientType.MAPI_BCC ? mail.BccRecipients : mail.ToRecipients).Add(r.DisplayName, r.EmailAddress);
-                    if (message.DeliveryTime != DateTime.MinValue) mail.DateTimeReceived = message.DeliveryTime;
-                    if (message.ClientSubmitTime != DateTime.MinValue) mail.DateTimeSent = message.ClientSubmitTime;
-                    mail.SetExtendedProperty(new ExtendedPropertyDefinition(0x0E07, MapiPropertyType.Integer), mail.IsRead ? 1 : 0);
-                    var importance = message.GetPropertyInt32(MapiPropertyTag.PR_IMPORTANCE);
-                    if (importance == 2)
-                        mail.Importance = Importance.High;
-                    else if (importance == 0)
-                        mail.Importance = Importance.Low;
-                    item = mail;
+                    item = BuildMail(service, message, body);
                     break;
             }
-            if (message.Categories != null) item.Categories.AddRange(message.Categories);
-            foreach (var attachment in message.Attachments.Where(a => a.BinaryData != null))
-                item.Attachments.AddFileAttachment(attachment.FileName ?? "attachment", attachment.BinaryData).ContentType = attachment.MimeTag;
+
+            if (message.Categories != null)
+                item.Categories.AddRange(message.Categories);
+
+            foreach (var attachment in message.Attachments)
+            {
+                if (attachment.BinaryData != null)
+                    item.Attachments.AddFileAttachment(attachment.FileName ?? "attachment", attachment.BinaryData).ContentType = attachment.MimeTag;
+            }
             item.Save(folderId);
+        }
+
+        private static Contact BuildContact(ExchangeService service, MapiContact contact)
+        {
+            var ewsContact = new Contact(service)
+            {
+                Subject = contact.Subject,
+                DisplayName = contact.NameInfo?.DisplayName ?? contact.Subject,
+                GivenName = contact.NameInfo?.GivenName,
+                Surname = contact.NameInfo?.Surname,
+                CompanyName = contact.ProfessionalInfo?.CompanyName,
+                JobTitle = contact.ProfessionalInfo?.Title,
+                Department = contact.ProfessionalInfo?.DepartmentName
+            };
+
+            if (!string.IsNullOrEmpty(contact.ElectronicAddresses?.Email1?.EmailAddress))
+                ewsContact.EmailAddresses[EmailAddressKey.EmailAddress1] = contact.ElectronicAddresses.Email1.EmailAddress;
+            if (!string.IsNullOrEmpty(contact.Telephones?.MobileTelephoneNumber))
+                ewsContact.PhoneNumbers[PhoneNumberKey.MobilePhone] = contact.Telephones.MobileTelephoneNumber;
+            if (!string.IsNullOrEmpty(contact.Telephones?.BusinessTelephoneNumber))
+                ewsContact.PhoneNumbers[PhoneNumberKey.BusinessPhone] = contact.Telephones.BusinessTelephoneNumber;
+
+            return ewsContact;
+        }
+
+        private static EmailMessage BuildTask(ExchangeService service, MapiTask task, MessageBody body)
+        {
+            var item = new EmailMessage(service)
+            {
+                ItemClass = "IPM.Task",
+                Subject = task.Subject,
+                Body = body
+            };
+
+            if (task.StartDate != null)
+                item.SetExtendedProperty(new ExtendedPropertyDefinition(DefaultExtendedPropertySet.Task, 0x8104, MapiPropertyType.SystemTime), task.StartDate.Value);
+            if (task.DueDate != null)
+                item.SetExtendedProperty(new ExtendedPropertyDefinition(DefaultExtendedPropertySet.Task, 0x8105, MapiPropertyType.SystemTime), task.DueDate.Value);
+            item.SetExtendedProperty(new ExtendedPropertyDefinition(DefaultExtendedPropertySet.Task, 0x8101, MapiPropertyType.Integer), task.Status);
+            item.SetExtendedProperty(new ExtendedPropertyDefinition(DefaultExtendedPropertySet.Task, 0x8102, MapiPropertyType.Double), task.PercentComplete);
+
+            return item;
+        }
+
+        private static EmailMessage BuildMail(ExchangeService service, MapiMessage message, MessageBody body)
+        {
+            var mail = new EmailMessage(service)
+            {
+                ItemClass = message.MessageClass,
+                Subject = message.Subject,
+                Body = body,
+                IsRead = message.Flags.HasFlag(MapiMessageFlags.MSGFLAG_READ),
+                From = new EmailAddress(message.SenderName, message.SenderEmailAddress)
+            };
+
+            foreach (var recipient in message.Recipients)
+            {
+                if (string.IsNullOrEmpty(recipient.EmailAddress))
+                    continue;
+
+                if (recipient.RecipientType == MapiRecipientType.MAPI_CC)
+                    mail.CcRecipients.Add(recipient.DisplayName, recipient.EmailAddress);
+                else if (recipient.RecipientType == MapiRecipientType.MAPI_BCC)
+                    mail.BccRecipients.Add(recipient.DisplayName, recipient.EmailAddress);
+                else
+                    mail.ToRecipients.Add(recipient.DisplayName, recipient.EmailAddress);
+            }
+
+            if (message.DeliveryTime != DateTime.MinValue)
+                mail.DateTimeReceived = message.DeliveryTime;
+            if (message.ClientSubmitTime != DateTime.MinValue)
+                mail.DateTimeSent = message.ClientSubmitTime;
+            mail.SetExtendedProperty(new ExtendedPropertyDefinition(0x0E07, MapiPropertyType.Integer), mail.IsRead ? 1 : 0);
+
+            var importance = message.GetPropertyInt32(MapiPropertyTag.PR_IMPORTANCE);
+            if (importance == 2)
+                mail.Importance = Importance.High;
+            else if (importance == 0)
+                mail.Importance = Importance.Low;
+
+            return mail;
         }
     }
 }

@@ -17,43 +17,28 @@ namespace GarbeRen.Helpers
 
         public async Task<string> GetOrCreateO365Folder(string folderName, string parentFolderId)
         {
-            var id = await GetMailFolderIdByDisplayNameAsync(parentFolderId, folderName, CancellationToken.None)
-                ?? await CreateSubFolder(folderName, parentFolderId);
+            var id = await GetMailFolderIdByDisplayNameAsync(parentFolderId, folderName, CancellationToken.None);
+            if (id == null)
+                id = await CreateSubFolder(folderName, parentFolderId);
+
             _lastFolder = (folderName, id);
             return id;
         }
 
-        private static bool IsRetryableGraphError(ServiceException ex) => IsRetryable<object>(ex);
-
-        private static TimeSpan CalculateRetryDelay(ServiceException ex, int attempt) => GetRetryAfterDelay<object>(ex, attempt);
-
-        private Microsoft.Graph.Models.Contact BuildGraphContact(MapiContact contact)
+        private static bool IsRetryableGraphError(ServiceException ex)
         {
-            PhysicalAddress Address(MapiContactPhysicalAddress a) => a == null ? null : new PhysicalAddress
-                { Street = a.Street, City = a.City, State = a.StateOrProvince, CountryOrRegion = a.Country, PostalCode = a.PostalCode };
-            var emails = new[] { contact.ElectronicAddresses?.Email1, contact.ElectronicAddresses?.Email2, contact.ElectronicAddresses?.Email3 };
-            return new Microsoft.Graph.Models.Contact
-            {
-                GivenName = contact.NameInfo?.GivenName,
-                Surname = contact.NameInfo?.Surname,
-                DisplayName = contact.NameInfo?.DisplayName ?? contact.Subject,
-                CompanyName = contact.ProfessionalInfo?.CompanyName,
-                JobTitle = contact.ProfessionalInfo?.Title,
-                Department = contact.ProfessionalInfo?.DepartmentName,
-                OfficeLocation = contact.ProfessionalInfo?.OfficeLocation,
-                BusinessHomePage = contact.PersonalInfo?.BusinessHomePage,
-                SpouseName = contact.PersonalInfo?.SpouseName,
-                Categories = contact.Categories?.ToList() ?? new List<string>(),
-                Children = contact.PersonalInfo?.Children?.ToList() ?? new List<string>(),
-                EmailAddresses = emails.Where(e => !string.IsNullOrEmpty(e?.EmailAddress)).Select(e => new EmailAddress { Address = e.EmailAddress, Name = e.DisplayName }).ToList(),
-                MobilePhone = contact.Telephones?.MobileTelephoneNumber,
-                BusinessPhones = new[] { contact.Telephones?.BusinessTelephoneNumber }.Where(p => !string.IsNullOrEmpty(p)).ToList(),
-                HomePhones = new[] { contact.Telephones?.HomeTelephoneNumber }.Where(p => !string.IsNullOrEmpty(p)).ToList(),
-                HomeAddress = Address(contact.PhysicalAddresses?.HomeAddress),
-                BusinessAddress = Address(contact.PhysicalAddresses?.WorkAddress),
-                OtherAddress = Address(contact.PhysicalAddresses?.OtherAddress),
-                PersonalNotes = string.IsNullOrEmpty(contact.PersonalInfo?.Notes) ? null : RtfToPlainText(contact.PersonalInfo.Notes)
-            };
+            return IsRetryable<object>(ex);
+        }
+
+        private static TimeSpan CalculateRetryDelay(ServiceException ex, int attempt)
+        {
+            return GetRetryAfterDelay<object>(ex, attempt);
+        }
+
+        // The bulk migration's contact mapping serves the single-file migration too.
+        private static Microsoft.Graph.Models.Contact BuildGraphContact(MapiContact contact)
+        {
+            return BulkGraphOfficeHelper.BuildGraphContact(contact);
         }
 
         #region mail threads
@@ -68,6 +53,7 @@ namespace GarbeRen.Helpers
                 _lastFolder = default;
                 if (name != folderDisplayName)
                     folderId = await GetOrCreateO365Folder(folderDisplayName);
+
                 int total = App.IsDemo ? Math.Min(folderInfo.ContentCount, GraphBatchMaxRequests) : folderInfo.ContentCount;
                 await Dispatcher.UIThread.InvokeAsync(() =>
                 {
@@ -75,76 +61,113 @@ namespace GarbeRen.Helpers
                     viewModel.ProgressMaximum = total;
                     viewModel.TotalMessagesInCurrentFolder = total.ToString();
                 }, DispatcherPriority.Background, token);
+
                 int index = 0, alreadyMigrated = 0;
                 foreach (var info in folderInfo.EnumerateMessages())
                 {
                     token.ThrowIfCancellationRequested();
                     if (App.IsDemo && (index >= GraphBatchMaxRequests || alreadyMigrated >= GraphBatchMaxRequests))
                         break;
+
                     var entryId = info.EntryIdString;
-                    if (viewModel.IsIncrementalChecked && tracker.HasMigrated(entryId))
+                    if (tracker.SkipIfMigrated(viewModel.IsIncrementalChecked, entryId, Log, $"Skipped (already migrated) {entryId} in folder '{folderDisplayName}'"))
                     {
-                        tracker.MarkAsProcessed(entryId, "K");
                         alreadyMigrated++;
-                        Log($"Skipped (already migrated) {entryId} in folder '{folderDisplayName}'");
                         continue;
                     }
+
                     MapiMessage message;
-                    try { message = pst.ExtractMessage(info); }
+                    try
+                    {
+                        message = pst.ExtractMessage(info);
+                    }
                     catch (Exception ex)
                     {
                         tracker.MarkAsProcessed(entryId, "F", folderId);
                         Log($"Failed to extract message {entryId} in folder '{folderDisplayName}': {ex.Message}");
                         continue;
                     }
+
                     if (viewModel.IsDateFilterChecked && (message.DeliveryTime < viewModel.StartDate || message.DeliveryTime > viewModel.EndDate))
                     {
                         Log($"Skipped (date filter) '{message.Subject}' in folder '{folderDisplayName}'");
                         continue;
                     }
+
                     await ChannelGlobal.Writer.WriteAsync((message, ++index, folderDisplayName, folderId, entryId, total, 0), token);
                 }
             }
-            finally { ChannelGlobal.Writer.TryComplete(); }
+            finally
+            {
+                ChannelGlobal.Writer.TryComplete();
+            }
         }
 
-        private Task MessageUploadThreadV2(string folderDisplayName, CancellationToken token) => UploadChannelAsync(folderDisplayName, null, token);
+        private Task MessageUploadThreadV2(string folderDisplayName, CancellationToken token)
+        {
+            return UploadChannelAsync(folderDisplayName, null, token);
+        }
 
         private async Task SelectedMessageLoadThreadV2(string folderName, List<MapiMessage> messages, CancellationToken token)
         {
             try
             {
+                int limit = App.IsDemo ? GraphBatchMaxRequests : messages.Count;
                 int index = 0;
-                foreach (var message in messages.Take(App.IsDemo ? GraphBatchMaxRequests : messages.Count))
+                foreach (var message in messages.Take(limit))
+                {
                     await ChannelGlobal.Writer.WriteAsync((message, ++index, folderName, null, null, messages.Count, 0), token);
+                }
             }
-            finally { ChannelGlobal.Writer.TryComplete(); }
+            finally
+            {
+                ChannelGlobal.Writer.TryComplete();
+            }
         }
 
-        private Task SelectedMessageUploadThreasV2(string targetFolderId, string folderName, CancellationToken token) => UploadChannelAsync(folderName, targetFolderId, token);
+        private Task SelectedMessageUploadThreasV2(string targetFolderId, string folderName, CancellationToken token)
+        {
+            return UploadChannelAsync(folderName, targetFolderId, token);
+        }
 
         private async Task MessageLoadThreadRetryMail(PersonalStorage pst, List<(string entryId, string payload)> failedEntries, CancellationToken token, string folderName)
         {
             try
             {
+                int limit = App.IsDemo ? GraphBatchMaxRequests : failedEntries.Count;
                 int index = 0;
-                foreach (var (entryId, payload) in failedEntries.Take(App.IsDemo ? GraphBatchMaxRequests : failedEntries.Count))
+                foreach (var (entryId, payload) in failedEntries.Take(limit))
                 {
                     token.ThrowIfCancellationRequested();
                     var parts = payload.Split(':');
-                    if (parts.Length < 2 || string.IsNullOrEmpty(parts[1])) { Log("[SKIP] Invalid failed entry format for EntryId=" + entryId); continue; }
+                    if (parts.Length < 2 || string.IsNullOrEmpty(parts[1]))
+                    {
+                        Log("[SKIP] Invalid failed entry format for EntryId=" + entryId);
+                        continue;
+                    }
+
                     try
                     {
                         var message = pst.ExtractMessage(entryId);
-                        await ChannelGlobal.Writer.WriteAsync((message, ++index, pst.GetParentFolder(entryId)?.DisplayName ?? folderName, parts[1], entryId, failedEntries.Count, 0), token);
+                        var messageFolderName = pst.GetParentFolder(entryId)?.DisplayName ?? folderName;
+                        await ChannelGlobal.Writer.WriteAsync((message, ++index, messageFolderName, parts[1], entryId, failedEntries.Count, 0), token);
                     }
-                    catch (Exception ex) when (ex is not OperationCanceledException) { Log($"Failed to extract message {entryId}: {ex.Message}"); }
+                    catch (Exception ex) when (ex is not OperationCanceledException)
+                    {
+                        Log($"Failed to extract message {entryId}: {ex.Message}");
+                    }
                 }
             }
-            finally { ChannelGlobal.Writer.TryComplete(); }
+            finally
+            {
+                ChannelGlobal.Writer.TryComplete();
+            }
         }
 
-        private Task MessageUploadToCloudRetryMail(string folderName, CancellationToken token) => UploadChannelAsync(folderName, null, token);
+        private Task MessageUploadToCloudRetryMail(string folderName, CancellationToken token)
+        {
+            return UploadChannelAsync(folderName, null, token);
+        }
 
         /// <summary>Reads the channel and posts its messages to Graph in $batch requests of up to 20; oversized ones alone.</summary>
         private async Task UploadChannelAsync(string folderDisplayName, string targetFolderId, CancellationToken token)
@@ -154,7 +177,10 @@ namespace GarbeRen.Helpers
             while (await ChannelGlobal.Reader.WaitToReadAsync(token))
             {
                 while (batch.Count < maxRequests && ChannelGlobal.Reader.TryRead(out var item))
+                {
                     batch.Add((item.Item1, item.Item3, targetFolderId ?? item.Item4, item.Item5));
+                }
+
                 if (batch.Count == maxRequests || !ChannelGlobal.Reader.TryPeek(out _))
                 {
                     await PostMessageBatchAsync(batch, token);
@@ -162,6 +188,7 @@ namespace GarbeRen.Helpers
                     await Task.Delay(_config?.BatchDelayMs ?? 200, token);
                 }
             }
+
             if (batch.Count > 0)
                 await PostMessageBatchAsync(batch, token);
         }
@@ -174,20 +201,29 @@ namespace GarbeRen.Helpers
             foreach (var item in items)
             {
                 var graphMessage = BuildGraphMessage(item.message, item.folder);
+                var messages = _graphClient.Users[viewModel.TargetMailbox].MailFolders[item.folderId].Messages;
                 if (EstimateMessageRequestSize(item.message) > GraphSingleMaxBytesInBatch - BatchSafetyHeadroomBytes)
                 {
                     try
                     {
-                        var posted = await ExecuteWithRetryAsync(() => _graphClient.Users[viewModel.TargetMailbox].MailFolders[item.folderId].Messages.PostAsync(graphMessage, cancellationToken: token), "PostMessageSingle", token);
+                        var posted = await ExecuteWithRetryAsync(() => messages.PostAsync(graphMessage, cancellationToken: token), "PostMessageSingle", token);
                         await MessageDoneAsync(item, posted, null, tracker, token);
                     }
-                    catch (Exception ex) when (ex is not OperationCanceledException) { await MessageDoneAsync(item, null, ex.Message, tracker, token); }
+                    catch (Exception ex) when (ex is not OperationCanceledException)
+                    {
+                        await MessageDoneAsync(item, null, ex.Message, tracker, token);
+                    }
                     continue;
                 }
-                var requestInfo = _graphClient.Users[viewModel.TargetMailbox].MailFolders[item.folderId].Messages.ToPostRequestInformation(graphMessage);
-                requests[await batchContent.AddBatchRequestStepAsync(requestInfo)] = item;
+
+                var requestInfo = messages.ToPostRequestInformation(graphMessage);
+                var requestId = await batchContent.AddBatchRequestStepAsync(requestInfo);
+                requests[requestId] = item;
             }
-            if (requests.Count == 0) return;
+
+            if (requests.Count == 0)
+                return;
+
             BatchResponseContentCollection response;
             try
             {
@@ -195,13 +231,24 @@ namespace GarbeRen.Helpers
             }
             catch (Exception ex) when (ex is not OperationCanceledException)
             {
-                foreach (var item in requests.Values) await MessageDoneAsync(item, null, ex.Message, tracker, token);
+                foreach (var item in requests.Values)
+                {
+                    await MessageDoneAsync(item, null, ex.Message, tracker, token);
+                }
                 return;
             }
+
             foreach (var (requestId, item) in requests)
             {
-                try { await MessageDoneAsync(item, await response.GetResponseByIdAsync<Message>(requestId), null, tracker, token); }
-                catch (Exception ex) when (ex is not OperationCanceledException) { await MessageDoneAsync(item, null, ex.Message, tracker, token); }
+                try
+                {
+                    var posted = await response.GetResponseByIdAsync<Message>(requestId);
+                    await MessageDoneAsync(item, posted, null, tracker, token);
+                }
+                catch (Exception ex) when (ex is not OperationCanceledException)
+                {
+                    await MessageDoneAsync(item, null, ex.Message, tracker, token);
+                }
             }
         }
 
@@ -210,22 +257,36 @@ namespace GarbeRen.Helpers
             string subject = item.message.Subject ?? "No Subject";
             if (posted?.Id == null)
             {
-                if (item.entryId != null) tracker?.MarkAsProcessed(item.entryId, "F", item.folderId);
+                if (item.entryId != null)
+                    tracker?.MarkAsProcessed(item.entryId, "F", item.folderId);
                 Log($"[ERROR] Failed to migrate message '{subject}' in folder '{item.folder}': {error ?? "no response"}");
                 return;
             }
-            foreach (var attachment in item.message.Attachments.Where(a => a.BinaryData?.Length > 0))
+
+            foreach (var attachment in item.message.Attachments)
             {
+                if (!(attachment.BinaryData?.Length > 0))
+                    continue;
+
                 try
                 {
                     if (attachment.BinaryData.Length > SimpleAttachmentMaxBytes)
+                    {
                         await UploadLargeAttachmentAsync(viewModel.TargetMailbox, posted.Id, item.entryId, attachment, tracker, token);
+                    }
                     else
-                        await ExecuteWithRetryAsync(() => _graphClient.Users[viewModel.TargetMailbox].Messages[posted.Id].Attachments.PostAsync(new FileAttachment
+                    {
+                        var fileAttachment = new FileAttachment
                         {
-                            OdataType = "#microsoft.graph.fileAttachment", Name = attachment.FileName ?? "attachment", ContentBytes = attachment.BinaryData,
-                            ContentType = attachment.MimeTag ?? "application/octet-stream", IsInline = attachment.IsInline
-                        }, cancellationToken: token), "UploadSmallAttachment", token);
+                            OdataType = "#microsoft.graph.fileAttachment",
+                            Name = attachment.FileName ?? "attachment",
+                            ContentBytes = attachment.BinaryData,
+                            ContentType = attachment.MimeTag ?? "application/octet-stream",
+                            IsInline = attachment.IsInline
+                        };
+                        var attachments = _graphClient.Users[viewModel.TargetMailbox].Messages[posted.Id].Attachments;
+                        await ExecuteWithRetryAsync(() => attachments.PostAsync(fileAttachment, cancellationToken: token), "UploadSmallAttachment", token);
+                    }
                 }
                 catch (Exception ex) when (ex is not OperationCanceledException)
                 {
@@ -233,7 +294,9 @@ namespace GarbeRen.Helpers
                     Log($"Failed to upload attachment '{attachment.FileName}' of '{subject}' in folder '{item.folder}': {ex.Message}");
                 }
             }
-            if (item.entryId != null) tracker?.MarkAsProcessed(item.entryId, "S");
+
+            if (item.entryId != null)
+                tracker?.MarkAsProcessed(item.entryId, "S");
             Log($"Migrated message '{subject}' in folder '{item.folder}'");
             await Dispatcher.UIThread.InvokeAsync(() =>
             {
@@ -244,21 +307,43 @@ namespace GarbeRen.Helpers
         #endregion
 
         #region EWS items
-        private Task<(int success, int failed, int alreadyMigrated)> ImportCalendarItemsAsyncUsingEWS(FolderInfo folder, ExchangeService ewsService, PersonalStorage pst, IncrementalHelper tracker, CancellationToken token) =>
-            ImportItemsUsingEws(folder, "IPM.Appointment", pst, tracker, token, items => EwsUploader.UploadCalendarEventAsync(items, ewsService, viewModel, folder.DisplayName, null, tracker, token));
+        private Task<(int success, int failed, int alreadyMigrated)> ImportCalendarItemsAsyncUsingEWS(FolderInfo folder, ExchangeService ewsService, PersonalStorage pst, IncrementalHelper tracker, CancellationToken token)
+        {
+            return ImportItemsUsingEws(folder, "IPM.Appointment", pst, tracker, token, items =>
+            {
+                return EwsUploader.UploadCalendarEventAsync(items, ewsService, viewModel, folder.DisplayName, null, tracker, token);
+            });
+        }
 
         private async Task<(int success, int failed)> ImportContactItemsAsyncUsingEws(FolderInfo folder, ExchangeService ewsService, PersonalStorage pst, IncrementalHelper tracker, CancellationToken token)
         {
-            var (success, failed, _) = await ImportItemsUsingEws(folder, "IPM.Contact", pst, tracker, token,
-                items => EwsUploader.UploadContactAsync(items.Select(i => i.Item1).ToList(), ewsService, viewModel, folder.DisplayName, null, token));
+            var (success, failed, _) = await ImportItemsUsingEws(folder, "IPM.Contact", pst, tracker, token, items =>
+            {
+                var contacts = new List<MapiMessage>();
+                foreach (var (message, _) in items)
+                {
+                    contacts.Add(message);
+                }
+                return EwsUploader.UploadContactAsync(contacts, ewsService, viewModel, folder.DisplayName, null, token);
+            });
             return (success, failed);
         }
 
-        private Task<(int success, int failed, int alreadyMigrated)> ImportTaskItemsAsyncUsingEWS(FolderInfo folder, ExchangeService ewsService, PersonalStorage pst, IncrementalHelper tracker, CancellationToken token) =>
-            ImportItemsUsingEws(folder, "IPM.Task", pst, tracker, token, items => EwsUploader.UploadTaskAsync(items, ewsService, viewModel, folder.DisplayName, null, tracker, token));
+        private Task<(int success, int failed, int alreadyMigrated)> ImportTaskItemsAsyncUsingEWS(FolderInfo folder, ExchangeService ewsService, PersonalStorage pst, IncrementalHelper tracker, CancellationToken token)
+        {
+            return ImportItemsUsingEws(folder, "IPM.Task", pst, tracker, token, items =>
+            {
+                return EwsUploader.UploadTaskAsync(items, ewsService, viewModel, folder.DisplayName, null, tracker, token);
+            });
+        }
 
-        private Task<(int success, int failed, int alreadyMigrated)> ImportNoteItemsAsyncUsingEWS(FolderInfo folder, ExchangeService ewsService, PersonalStorage pst, IncrementalHelper tracker, CancellationToken token) =>
-            ImportItemsUsingEws(folder, "IPM.StickyNote", pst, tracker, token, items => EwsUploader.UploadNoteAsync(items, ewsService, viewModel, folder.DisplayName, null, tracker, token));
+        private Task<(int success, int failed, int alreadyMigrated)> ImportNoteItemsAsyncUsingEWS(FolderInfo folder, ExchangeService ewsService, PersonalStorage pst, IncrementalHelper tracker, CancellationToken token)
+        {
+            return ImportItemsUsingEws(folder, "IPM.StickyNote", pst, tracker, token, items =>
+            {
+                return EwsUploader.UploadNoteAsync(items, ewsService, viewModel, folder.DisplayName, null, tracker, token);
+            });
+        }
 
         private async Task<(int success, int failed, int alreadyMigrated)> ImportItemsUsingEws(FolderInfo folder, string messageClass, PersonalStorage pst,
             IncrementalHelper tracker, CancellationToken token, Func<List<(MapiMessage, string)>, Task<(int success, int failed)>> upload)
@@ -271,7 +356,46 @@ namespace GarbeRen.Helpers
                 viewModel.ProgressMaximum = App.IsDemo && folder.ContentCount >= GraphBatchMaxRequests ? GraphBatchMaxRequests : folder.ContentCount;
             }, DispatcherPriority.Background, token);
 
-            async Task UploadAsync()
+            foreach (var info in folder.EnumerateMessages())
+            {
+                token.ThrowIfCancellationRequested();
+                if (App.IsDemo && (processedCount + items.Count >= GraphBatchMaxRequests || alreadyMigrated >= GraphBatchMaxRequests))
+                    break;
+
+                try
+                {
+                    var entryId = info.EntryIdString;
+                    if (tracker.SkipIfMigrated(viewModel.IsIncrementalChecked, entryId, Log, $"Skipped (already migrated) {entryId} in folder '{folder.DisplayName}'"))
+                    {
+                        alreadyMigrated++;
+                        continue;
+                    }
+
+                    var message = pst.ExtractMessage(info);
+                    if (message.MessageClass?.StartsWith(messageClass, StringComparison.OrdinalIgnoreCase) == true)
+                        items.Add((message, entryId));
+
+                    if (items.Count == GraphBatchMaxRequests)
+                    {
+                        var (uploaded, notUploaded) = await upload(items);
+                        success += uploaded;
+                        failed += notUploaded;
+                        processedCount += items.Count;
+                        items.Clear();
+                    }
+                }
+                catch (OperationCanceledException)
+                {
+                    throw;
+                }
+                catch (Exception ex)
+                {
+                    failed++;
+                    Log("[EWS ERROR] Failed to extract item: " + ex.Message);
+                }
+            }
+
+            if (items.Count > 0)
             {
                 var (uploaded, notUploaded) = await upload(items);
                 success += uploaded;
@@ -279,37 +403,6 @@ namespace GarbeRen.Helpers
                 processedCount += items.Count;
                 items.Clear();
             }
-
-            foreach (var info in folder.EnumerateMessages())
-            {
-                token.ThrowIfCancellationRequested();
-                if (App.IsDemo && (processedCount + items.Count >= GraphBatchMaxRequests || alreadyMigrated >= GraphBatchMaxRequests))
-                    break;
-                try
-                {
-                    var entryId = info.EntryIdString;
-                    if (viewModel.IsIncrementalChecked && tracker.HasMigrated(entryId))
-                    {
-                        tracker.MarkAsProcessed(entryId, "K");
-                        alreadyMigrated++;
-                        Log($"Skipped (already migrated) {entryId} in folder '{folder.DisplayName}'");
-                        continue;
-                    }
-                    var message = pst.ExtractMessage(info);
-                    if (message.MessageClass?.StartsWith(messageClass, StringComparison.OrdinalIgnoreCase) == true)
-                        items.Add((message, entryId));
-                    if (items.Count == GraphBatchMaxRequests)
-                        await UploadAsync();
-                }
-                catch (OperationCanceledException) { throw; }
-                catch (Exception ex)
-                {
-                    failed++;
-                    Log("[EWS ERROR] Failed to extract item: " + ex.Message);
-                }
-            }
-            if (items.Count > 0)
-                await UploadAsync();
             Log($"Folder '{folder.DisplayName}' completed. Success: {success}, Failed: {failed}, Already migrated: {alreadyMigrated}");
             return (success, failed, alreadyMigrated);
         }

@@ -9,14 +9,19 @@ namespace GarbeRen.Helpers
         {
             try
             {
-                if (string.IsNullOrWhiteSpace(logFilePath)) return;
+                if (string.IsNullOrWhiteSpace(logFilePath))
+                    return;
+
                 lock (_logSync)
                 {
                     Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(logFilePath))!);
                     File.AppendAllText(logFilePath, message + Environment.NewLine);
                 }
             }
-            catch { }
+            catch
+            {
+                // ignored: a log line must not stop a migration
+            }
         }
     }
 }

@@ -2030,7 +2030,7 @@ public class BulkGraphOfficeHelper : IDisposable
         }
     }
 
-    public bool IsSystemFolder(string folderName)
+    public static bool IsSystemFolder(string folderName)
     {
         var systemFolders = new[]
         {
@@ -2052,7 +2052,7 @@ public class BulkGraphOfficeHelper : IDisposable
         return exchangeFolders.Contains(folderName, StringComparer.OrdinalIgnoreCase);
     }
 
-    private string RtfToPlainText(string rtf)
+    private static string RtfToPlainText(string rtf)
     {
         if (string.IsNullOrEmpty(rtf)) return string.Empty;
         try
@@ -2179,7 +2179,7 @@ public class BulkGraphOfficeHelper : IDisposable
         return size;
     }
 
-    private Contact BuildGraphContact(MapiContact mapiContact)
+    internal static Contact BuildGraphContact(MapiContact mapiContact)
     {
         var graphContact = new Contact
         {

@@ -184,7 +184,7 @@ namespace GarbeRen.ViewModels
             }
         }
 
-        public bool IsSystemFolder(string folderName)
+        public static bool IsSystemFolder(string folderName)
         {
             return new[] {
              "conversation history", "sync issues", "local failures", "server failures",
