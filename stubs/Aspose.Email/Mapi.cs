@@ -12,18 +12,17 @@ public static class MapiPropertyTag
     public const long PR_TRANSPORT_MESSAGE_HEADERS = 0x007D001F;
 }
 
-public enum MapiRecipientType { MAPI_ORIG = 0, MAPI_TO = 1, MAPI_CC = 2, MAPI_BCC = 3, TO = 1, CC = 2, BCC = 3 }
+public enum MapiRecipientType { MAPI_TO = 1, MAPI_CC = 2, MAPI_BCC = 3, TO = 1, CC = 2, BCC = 3 }
 
 [Flags]
-public enum MapiMessageFlags { MSGFLAG_READ = 1, MSGFLAG_UNMODIFIED = 2, MSGFLAG_SUBMIT = 4, MSGFLAG_UNSENT = 8, MSGFLAG_HASATTACH = 0x10 }
+public enum MapiMessageFlags { MSGFLAG_READ = 1 }
 
-/// <summary>One MAPI property: full tag, decoded value and raw bytes.</summary>
+/// <summary>One MAPI property: full tag and decoded value.</summary>
 public class MapiProperty
 {
-    internal MapiProperty(long tag, object value, byte[] data) { Tag = tag; Value = value; Data = data; }
+    internal MapiProperty(long tag, object value) { Tag = tag; Value = value; }
     public long Tag { get; }
     public object Value { get; }
-    public byte[] Data { get; }
     internal string Name { get; set; }
 
     public string GetString() => Value switch { string s => s, string[] a => string.Join("; ", a), byte[] b => Encoding.UTF8.GetString(b), _ => ToString() };
@@ -68,12 +67,7 @@ public class MapiPropertyCollection : Dictionary<long, MapiProperty>
     internal string NamedStr(string set, int id) => NamedVal(set, id) as string;
 }
 
-public interface IMapiMessageItem
-{
-    string Subject { get; }
-    string Body { get; }
-    string MessageClass { get; }
-}
+public interface IMapiMessageItem { }
 
 /// <summary>Common base of messages and their contact / calendar / task / note views.</summary>
 public abstract class MapiMessageItemBase : IMapiMessageItem

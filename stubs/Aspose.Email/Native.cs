@@ -225,7 +225,7 @@ internal sealed class PstFile
             raw = RawData(re);
             v = MapiProperty.Decode(vt, raw);
         }
-        return new MapiProperty(((long)et << 16) | vt, v, raw) { Name = name };
+        return new MapiProperty(((long)et << 16) | vt, v) { Name = name };
     }
 
     static byte[] RawData(IntPtr re)
@@ -256,7 +256,7 @@ internal sealed class PstFile
             IntPtr a = IntPtr.Zero, ai = IntPtr.Zero;
             if (!Pff.Ok(Pff.libpff_message_get_attachment(item, x, out a, out e), ref e)) continue;
             var ap = ReadSet(a, 0);
-            ap[MapiPropertyTag.PR_ATTACH_NUM] ??= new MapiProperty(MapiPropertyTag.PR_ATTACH_NUM, x, BitConverter.GetBytes(x));
+            ap[MapiPropertyTag.PR_ATTACH_NUM] ??= new MapiProperty(MapiPropertyTag.PR_ATTACH_NUM, x);
             byte[] data = null; MapiMessage embedded = null;
             Pff.Ok(Pff.libpff_attachment_get_type(a, out int type, out e), ref e);
             if (type == 'd' && Pff.Ok(Pff.libpff_attachment_get_data_size(a, out var size, out e), ref e))

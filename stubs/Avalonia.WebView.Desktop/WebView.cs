@@ -17,9 +17,6 @@ namespace AvaloniaWebView
 
         public string HtmlContent { get => GetValue(HtmlContentProperty); set => SetValue(HtmlContentProperty, value); }
 
-        /// <summary>The text the page shows.</summary>
-        public string Text => _text.Text;
-
         public Task<string> ExecuteScriptAsync(string script) => Task.FromResult<string>(null);
 
         protected override void OnPropertyChanged(AvaloniaPropertyChangedEventArgs change)

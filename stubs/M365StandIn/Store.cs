@@ -152,11 +152,6 @@ public class Store
         }
     }
 
-    public Folder FindOrCreateFolder(Folder parent, string name, string folderClass = null)
-    {
-        lock (_lock) return FindChild(parent, name) ?? CreateFolder(parent, name, folderClass);
-    }
-
     // ---- items ----
     /// <summary>Stores the item in the folder; gives it a new Id (and attachment ids) and returns it.</summary>
     public Item AddItem(Folder folder, Item item)
@@ -182,9 +177,6 @@ public class Store
         lock (_lock) { a.Id = "A" + Guid.NewGuid().ToString("N"); item.Attachments.Add(a); Save(); }
         return a;
     }
-
-    /// <summary>Runs a change under the store's lock and then writes the store file.</summary>
-    public void Change(Action change) { lock (_lock) { change(); Save(); } }
 
     public void Save()
     {

@@ -16,20 +16,20 @@ using static Microsoft.Exchange.WebServices.Data.Ews;
 
 namespace Microsoft.Exchange.WebServices.Data;
 
-public enum ExchangeVersion { Exchange2007_SP1, Exchange2010, Exchange2010_SP1, Exchange2010_SP2, Exchange2013, Exchange2013_SP1 }
-public enum ConnectingIdType { PrincipalName, SID, SmtpAddress }
-public enum WellKnownFolderName { Calendar, Contacts, DeletedItems, Drafts, Inbox, Journal, Notes, Outbox, SentItems, Tasks, MsgFolderRoot, Root, JunkEmail, ArchiveRoot, ArchiveMsgFolderRoot }
+public enum ExchangeVersion { Exchange2013_SP1 }
+public enum ConnectingIdType { SmtpAddress }
+public enum WellKnownFolderName { MsgFolderRoot, ArchiveMsgFolderRoot }
 public enum BasePropertySet { IdOnly, FirstClassProperties }
-public enum FolderTraversal { Shallow, Deep, SoftDeleted }
-public enum ResolveNameSearchLocation { DirectoryOnly, DirectoryThenContacts, ContactsOnly, ContactsThenDirectory }
+public enum FolderTraversal { Shallow }
+public enum ResolveNameSearchLocation { DirectoryOnly }
 public enum BodyType { HTML, Text }
 public enum Importance { Low, Normal, High }
-public enum SendInvitationsMode { SendToNone, SendOnlyToAll, SendToAllAndSaveCopy }
-public enum EmailAddressKey { EmailAddress1, EmailAddress2, EmailAddress3 }
-public enum PhoneNumberKey { AssistantPhone, BusinessFax, BusinessPhone, BusinessPhone2, CarPhone, CompanyMainPhone, HomeFax, HomePhone, HomePhone2, MobilePhone, OtherFax, OtherTelephone, Pager, PrimaryPhone }
-public enum MapiPropertyType { Binary, Boolean, Double, Integer, Long, String, SystemTime }
-public enum DefaultExtendedPropertySet { Meeting, Appointment, Common, PublicStrings, Address, InternetHeaders, CalendarAssistant, UnifiedMessaging, Task }
-public enum ServiceError { NoError, ErrorAccessDenied, ErrorFolderExists, ErrorFolderNotFound, ErrorInternalServerError, ErrorInternalServerTransientError, ErrorInvalidExchangeImpersonationHeaderData, ErrorInvalidRequest, ErrorItemNotFound, ErrorNameResolutionNoResults, ErrorNonExistentMailbox, ErrorSchemaValidation, ErrorServerBusy }
+public enum SendInvitationsMode { SendToNone }
+public enum EmailAddressKey { EmailAddress1 }
+public enum PhoneNumberKey { BusinessPhone, MobilePhone }
+public enum MapiPropertyType { Double, Integer, SystemTime }
+public enum DefaultExtendedPropertySet { Task }
+public enum ServiceError { ErrorInternalServerError, ErrorInternalServerTransientError, ErrorNameResolutionNoResults }
 
 public class ServiceRemoteException : Exception { public ServiceRemoteException(string m, Exception inner = null) : base(m, inner) { } }
 public class ServiceRequestException : ServiceRemoteException { public ServiceRequestException(string m, Exception inner = null) : base(m, inner) { } }
@@ -54,7 +54,6 @@ public class ImpersonatedUserId
 
 public class Mailbox
 {
-    public Mailbox() { }
     public Mailbox(string smtpAddress) => Address = smtpAddress;
     public string Address { get; set; }
     public static implicit operator Mailbox(string smtpAddress) => new Mailbox(smtpAddress);
@@ -68,19 +67,11 @@ public class FolderId
     public string UniqueId { get; }
     public WellKnownFolderName? FolderName { get; }
     public Mailbox Mailbox { get; }
-    public override string ToString() => UniqueId ?? FolderName?.ToString();
     internal XElement Xml() => UniqueId != null
         ? X("FolderId", new XAttribute("Id", UniqueId))
         : X("DistinguishedFolderId", new XAttribute("Id", FolderName.ToString().ToLowerInvariant()),
             Mailbox?.Address == null ? null : X("Mailbox", X("EmailAddress", Mailbox.Address)));
     internal static FolderId Parse(XElement e) => e == null ? null : new FolderId((string)e.Attribute("Id"));
-}
-
-public class ItemId
-{
-    public ItemId(string uniqueId) => UniqueId = uniqueId;
-    public string UniqueId { get; }
-    public override string ToString() => UniqueId;
 }
 
 public abstract class PropertyDefinitionBase { internal abstract XElement Xml(); }
@@ -92,7 +83,7 @@ public class PropertyDefinition : PropertyDefinitionBase
 }
 public static class FolderSchema
 {
-    public static readonly PropertyDefinition DisplayName = new("folder:DisplayName"), ParentFolderId = new("folder:ParentFolderId"), FolderClass = new("folder:FolderClass");
+    public static readonly PropertyDefinition DisplayName = new("folder:DisplayName"), ParentFolderId = new("folder:ParentFolderId");
 }
 public class ExtendedPropertyDefinition : PropertyDefinitionBase
 {
@@ -118,25 +109,13 @@ public class FolderView
     public FolderTraversal Traversal { get; set; }
 }
 
-public abstract class SearchFilter
-{
-    internal abstract XElement Xml();
-    public sealed class IsEqualTo : SearchFilter
-    {
-        readonly PropertyDefinitionBase _p; readonly object _v;
-        public IsEqualTo(PropertyDefinitionBase propertyDefinition, object value) { _p = propertyDefinition; _v = value; }
-        internal override XElement Xml() => X("IsEqualTo", _p.Xml(), X("FieldURIOrConstant", X("Constant", new XAttribute("Value", Str(_v)))));
-    }
-}
-
 public class FindFoldersResults : IEnumerable<Folder>
 {
     public List<Folder> Folders { get; } = new();
-    public int TotalCount { get; internal set; }
     public IEnumerator<Folder> GetEnumerator() => Folders.GetEnumerator();
     IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
 }
-public class NameResolution { public EmailAddress Mailbox { get; internal set; } }
+public class NameResolution { }
 public class NameResolutionCollection : List<NameResolution> { }
 
 public class ExchangeService
@@ -156,16 +135,14 @@ public class ExchangeService
     public int Timeout { get; set; } = 100000;
     public IDictionary<string, string> HttpHeaders { get; } = new Dictionary<string, string>();
 
-    public FindFoldersResults FindFolders(FolderId parentFolderId, FolderView view) => FindFolders(parentFolderId, null, view);
-    public FindFoldersResults FindFolders(FolderId parentFolderId, SearchFilter searchFilter, FolderView view)
+    public FindFoldersResults FindFolders(FolderId parentFolderId, FolderView view)
     {
         var r = Call(Mx("FindFolder", new XAttribute("Traversal", view.Traversal),
             Mx("FolderShape", X("BaseShape", "AllProperties")),
             Mx("IndexedPageFolderView", new XAttribute("MaxEntriesReturned", view.PageSize), new XAttribute("Offset", view.Offset), new XAttribute("BasePoint", "Beginning")),
-            searchFilter == null ? null : Mx("Restriction", searchFilter.Xml()),
             Mx("ParentFolderIds", parentFolderId.Xml())));
         var root = r.Element(M + "RootFolder");
-        var res = new FindFoldersResults { TotalCount = (int?)root?.Attribute("TotalItemsInView") ?? 0 };
+        var res = new FindFoldersResults();
         res.Folders.AddRange(root?.Element(T + "Folders")?.Elements().Select(e => Folder.Parse(this, e)) ?? Enumerable.Empty<Folder>());
         return res;
     }
@@ -180,8 +157,8 @@ public class ExchangeService
                 parentFolderIds == null ? null : Mx("ParentFolderIds", parentFolderIds.Select(f => f.Xml())), Mx("UnresolvedEntry", nameToResolve)));
         }
         catch (ServiceResponseException e) when (e.ErrorCode == ServiceError.ErrorNameResolutionNoResults) { return res; }
-        foreach (var m in r.Descendants(T + "Resolution").Select(x => x.Element(T + "Mailbox")))
-            res.Add(new NameResolution { Mailbox = new EmailAddress((string)m?.Element(T + "Name"), (string)m?.Element(T + "EmailAddress")) });
+        foreach (var _ in r.Descendants(T + "Resolution"))
+            res.Add(new NameResolution());
         return res;
     }
 
@@ -233,10 +210,9 @@ public class ServiceLocalException : Exception { public ServiceLocalException(st
 
 public class Folder
 {
-    public Folder(ExchangeService service) => Service = service;
-    public ExchangeService Service { get; }
+    readonly ExchangeService _service;
+    public Folder(ExchangeService service) => _service = service;
     public FolderId Id { get; private set; }
-    public FolderId ParentFolderId { get; private set; }
     public string DisplayName { get; set; }
     public string FolderClass { get; set; }
 
@@ -249,29 +225,25 @@ public class Folder
     }
     public void Save(FolderId parentFolderId)
     {
-        var r = Service.Call(Mx("CreateFolder", Mx("ParentFolderId", parentFolderId.Xml()),
+        var r = _service.Call(Mx("CreateFolder", Mx("ParentFolderId", parentFolderId.Xml()),
             Mx("Folders", X("Folder", El("FolderClass", FolderClass), El("DisplayName", DisplayName)))));
         Id = FolderId.Parse(r.Element(M + "Folders").Elements().First().Element(T + "FolderId"));
     }
     internal static Folder Parse(ExchangeService s, XElement e) => new(s)
     {
-        Id = FolderId.Parse(e.Element(T + "FolderId")), ParentFolderId = FolderId.Parse(e.Element(T + "ParentFolderId")),
+        Id = FolderId.Parse(e.Element(T + "FolderId")),
         DisplayName = (string)e.Element(T + "DisplayName"), FolderClass = (string)e.Element(T + "FolderClass"),
     };
 }
 
 public class MessageBody
 {
-    public MessageBody() { }
-    public MessageBody(string text) : this(BodyType.HTML, text) { }
     public MessageBody(BodyType bodyType, string text) { BodyType = bodyType; Text = text; }
     public BodyType BodyType { get; set; }
     public string Text { get; set; }
-    public static implicit operator MessageBody(string text) => new(text);
 }
 public class EmailAddress
 {
-    public EmailAddress() { }
     public EmailAddress(string smtpAddress) => Address = smtpAddress;
     public EmailAddress(string name, string smtpAddress) { Name = name; Address = smtpAddress; }
     public string Name { get; set; }
@@ -281,7 +253,6 @@ public class EmailAddress
 }
 public class EmailAddressCollection : List<EmailAddress>
 {
-    public void Add(string smtpAddress) => Add(new EmailAddress(smtpAddress));
     public void Add(string name, string smtpAddress) => Add(new EmailAddress(name, smtpAddress));
 }
 public class EmailAddressDictionary : Dictionary<EmailAddressKey, EmailAddress> { }
@@ -291,8 +262,6 @@ public abstract class Attachment
 {
     public string Name { get; set; }
     public string ContentType { get; set; }
-    public string ContentId { get; set; }
-    public bool IsInline { get; set; }
 }
 public class FileAttachment : Attachment { public byte[] Content { get; internal set; } }
 public class AttachmentCollection : List<Attachment>
@@ -304,9 +273,8 @@ public class AttachmentCollection : List<Attachment>
 public class Item
 {
     readonly Dictionary<string, (ExtendedPropertyDefinition d, object v)> _ext = new();
-    public Item(ExchangeService service) => Service = service;
-    public ExchangeService Service { get; }
-    public ItemId Id { get; private set; }
+    readonly ExchangeService _service;
+    public Item(ExchangeService service) => _service = service;
     public string ItemClass { get; set; }
     public string Subject { get; set; }
     public MessageBody Body { get; set; }
@@ -315,7 +283,6 @@ public class Item
     public Importance Importance { get; set; } = Importance.Normal;
     public void SetExtendedProperty(ExtendedPropertyDefinition extendedPropertyDefinition, object value) => _ext[extendedPropertyDefinition.Key] = (extendedPropertyDefinition, value);
 
-    public void Save(WellKnownFolderName parentFolderName) => Save(new FolderId(parentFolderName));
     public void Save(FolderId parentFolderId) => Create(parentFolderId, null);
     internal virtual string Tag => "Item";
     internal virtual IEnumerable<XElement> Fields() => Enumerable.Empty<XElement>();
@@ -325,16 +292,14 @@ public class Item
             El("ItemClass", ItemClass), El("Subject", Subject),
             Body == null ? null : X("Body", new XAttribute("BodyType", Body.BodyType), Body.Text ?? ""),
             Attachments.Count == 0 ? null : X("Attachments", Attachments.OfType<FileAttachment>().Select(a => X("FileAttachment",
-                El("Name", a.Name), El("ContentType", a.ContentType), El("ContentId", a.ContentId), X("IsInline", a.IsInline), X("Content", Convert.ToBase64String(a.Content ?? Array.Empty<byte>()))))),
+                El("Name", a.Name), El("ContentType", a.ContentType), X("Content", Convert.ToBase64String(a.Content ?? Array.Empty<byte>()))))),
             Categories == null || Categories.Count == 0 ? null : X("Categories", Categories.Select(c => X("String", c))),
             X("Importance", Importance),
             _ext.Values.Select(p => X("ExtendedProperty", p.d.Xml(), X("Value", Str(p.v)))),
             Fields());
-        var r = Service.Call(Mx("CreateItem",
+        _service.Call(Mx("CreateItem",
             this is EmailMessage ? new XAttribute("MessageDisposition", "SaveOnly") : null, mode == null ? null : new XAttribute("SendMeetingInvitations", mode),
             Mx("SavedItemFolderId", parent.Xml()), Mx("Items", item)));
-        var id = r.Element(M + "Items")?.Elements().First().Element(T + "ItemId");
-        Id = new ItemId((string)id?.Attribute("Id"));
     }
 }
 
@@ -363,13 +328,11 @@ public class Appointment : Item
     public Appointment(ExchangeService service) : base(service) { }
     public DateTime Start { get; set; }
     public DateTime End { get; set; }
-    public bool IsAllDayEvent { get; set; }
     public string Location { get; set; }
     public void Save(FolderId parentFolderId, SendInvitationsMode sendInvitationsMode) => Create(parentFolderId, sendInvitationsMode);
-    public void Save(WellKnownFolderName parentFolderName, SendInvitationsMode sendInvitationsMode) => Create(new FolderId(parentFolderName), sendInvitationsMode);
     internal override string Tag => "CalendarItem";
     internal override IEnumerable<XElement> Fields() => new[]
-        { X("Start", Str(Start)), X("End", Str(End)), X("IsAllDayEvent", IsAllDayEvent), El("Location", Location) };
+        { X("Start", Str(Start)), X("End", Str(End)), El("Location", Location) };
 }
 
 public class Contact : Item

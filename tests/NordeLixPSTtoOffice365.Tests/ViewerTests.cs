@@ -76,11 +76,11 @@ public class ViewerTests
         Assert.Equal(new[] { "Quarterly report", "Lunch on Friday", "Project kickoff" }, Subjects(mail));
         await Until(() => mail.Attachments.Count == 2);
         Assert.Equal(new[] { "report.txt", "chart.png" }, mail.Attachments.Select(a => a.FileName));
-        Assert.Contains("Please find the quarterly report attached.", mail.MailViewer.Text);
+        Assert.Contains("Please find the quarterly report attached.", mail.MailViewer.HtmlContent);
 
         view.FindControl<ListBox>("ListView")!.SelectedItem = mail.FilteredMessages[2];
         Assert.Equal("Test User; Ann Archer", mail.SelectedMessage.To);
-        Assert.Equal("Shall we meet for lunch on Friday at noon?", mail.MailViewer.Text);
+        Assert.Equal("<html><body><p>Shall we meet for <b>lunch</b> on Friday at noon?</p></body></html>", mail.MailViewer.HtmlContent);
         Assert.Empty(mail.Attachments);
         w.Close();
     }
