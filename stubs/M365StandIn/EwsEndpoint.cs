@@ -110,13 +110,6 @@ public static class EwsEndpoint
     {
         IEnumerable<Folder> Walk(Folder p, bool deep) => store.Children(p).SelectMany(c => deep ? Walk(c, true).Prepend(c) : new[] { c });
         var all = Walk(parent, (string)op.Attribute("Traversal") == "Deep");
-        var eq = op.Element(M + "Restriction")?.Element(T + "IsEqualTo");
-        if (op.Element(M + "Restriction") != null)
-        {
-            if ((string)eq?.Element(T + "FieldURI")?.Attribute("FieldURI") != "folder:DisplayName") throw new EwsError("ErrorInvalidRequest", "Only IsEqualTo on folder:DisplayName is supported.");
-            var value = (string)eq.Element(T + "FieldURIOrConstant")?.Element(T + "Constant")?.Attribute("Value");
-            all = all.Where(f => string.Equals(f.DisplayName, value, StringComparison.OrdinalIgnoreCase));
-        }
         var list = all.ToList();
         var view = op.Element(M + "IndexedPageFolderView");
         int offset = (int?)view?.Attribute("Offset") ?? 0, max = (int?)view?.Attribute("MaxEntriesReturned") ?? int.MaxValue;

@@ -105,7 +105,6 @@ public class FolderView
 {
     public FolderView(int pageSize) => PageSize = pageSize;
     public int PageSize { get; set; }
-    public int Offset { get; set; }
     public FolderTraversal Traversal { get; set; }
 }
 
@@ -132,14 +131,13 @@ public class ExchangeService
     public bool ReturnClientRequestId { get; set; }
     public string ClientRequestId { get; set; }
     public bool UseDefaultCredentials { get; set; }
-    public int Timeout { get; set; } = 100000;
     public IDictionary<string, string> HttpHeaders { get; } = new Dictionary<string, string>();
 
     public FindFoldersResults FindFolders(FolderId parentFolderId, FolderView view)
     {
         var r = Call(Mx("FindFolder", new XAttribute("Traversal", view.Traversal),
             Mx("FolderShape", X("BaseShape", "AllProperties")),
-            Mx("IndexedPageFolderView", new XAttribute("MaxEntriesReturned", view.PageSize), new XAttribute("Offset", view.Offset), new XAttribute("BasePoint", "Beginning")),
+            Mx("IndexedPageFolderView", new XAttribute("MaxEntriesReturned", view.PageSize), new XAttribute("Offset", 0), new XAttribute("BasePoint", "Beginning")),
             Mx("ParentFolderIds", parentFolderId.Xml())));
         var root = r.Element(M + "RootFolder");
         var res = new FindFoldersResults();
@@ -183,7 +181,7 @@ public class ExchangeService
         HttpStatusCode status;
         try
         {
-            using var cts = new CancellationTokenSource(Timeout);
+            using var cts = new CancellationTokenSource(100000);
             using var resp = Http.Send(req, cts.Token);
             status = resp.StatusCode;
             if (status == HttpStatusCode.Unauthorized)
