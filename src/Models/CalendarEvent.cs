@@ -9,7 +9,15 @@ namespace GarbeRen.Models
         public DateTime Start { get; set; }
         public DateTime End { get; set; }
         public string BackgroundColor { get; set; }
-        public bool IsAllDay => Start.TimeOfDay == TimeSpan.Zero && (End - Start).TotalHours >= 24 && (End - Start).TotalHours % 24 == 0;
-        public string TimeRange => IsAllDay ? "All day" : $"{Start:t} - {End:t}";
+
+        public bool IsAllDay
+        {
+            get => Start.TimeOfDay == TimeSpan.Zero && (End - Start).TotalHours >= 24 && (End - Start).TotalHours % 24 == 0;
+        }
+
+        public string TimeRange
+        {
+            get => IsAllDay ? "All day" : $"{Start:t} - {End:t}";
+        }
     }
 }

@@ -15,7 +15,11 @@ namespace GarbeRen.Models
         public string Body { get; set; }
         public string BodyHtml { get; set; }
         public string FolderName { get; set; }
+
         /// <summary>The page the message's web view shows: the HTML body, else the plain body.</summary>
-        public string Html => !string.IsNullOrEmpty(BodyHtml) ? BodyHtml : "<pre>" + System.Net.WebUtility.HtmlEncode(Body ?? "") + "</pre>";
+        public string Html
+        {
+            get => !string.IsNullOrEmpty(BodyHtml) ? BodyHtml : "<pre>" + System.Net.WebUtility.HtmlEncode(Body ?? "") + "</pre>";
+        }
     }
 }

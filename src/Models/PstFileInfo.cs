@@ -1,15 +1,13 @@
-using Avalonia.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using GarbeRen.Helpers;
 using GarbeRen.Helpers.Enums;
-using System.ComponentModel;
 
 namespace GarbeRen.Models
 {
     /// <summary>
     /// A PST file's row in the bulk progress grids; changes are raised on the UI thread.
     /// </summary>
-    public partial class PstFileInfo : ObservableObject
+    public partial class PstFileInfo : UIThreadObservableObject
     {
         public PstFileInfo(string filePath, int totalItems)
         {
@@ -20,12 +18,20 @@ namespace GarbeRen.Models
             LastModified = info.Exists ? info.LastWriteTime : null;
         }
 
-        public string PstFileName => Path.GetFileName(FilePath);
+        public string PstFileName
+        {
+            get => Path.GetFileName(FilePath);
+        }
+
         public string FilePath { get; }
         public string Size { get; }
         public DateTime? LastModified { get; }
         public int TotalItems { get; }
-        public string ItemsProcessed => $"{ProcessedItems} / {TotalItems}";
+
+        public string ItemsProcessed
+        {
+            get => $"{ProcessedItems} / {TotalItems}";
+        }
 
         [ObservableProperty]
         [NotifyPropertyChangedFor(nameof(ItemsProcessed))]
@@ -48,14 +54,10 @@ namespace GarbeRen.Models
 
         public IncrementalHelper? Tracker { get; set; }
         public CancellationTokenSource? ProcessingCancellationTokenSource { get; set; }
-        public CancellationToken ProcessingCancellationToken => ProcessingCancellationTokenSource?.Token ?? CancellationToken.None;
 
-        protected override void OnPropertyChanged(PropertyChangedEventArgs e)
+        public CancellationToken ProcessingCancellationToken
         {
-            if (Dispatcher.UIThread.CheckAccess())
-                base.OnPropertyChanged(e);
-            else
-                Dispatcher.UIThread.Post(() => base.OnPropertyChanged(e));
+            get => ProcessingCancellationTokenSource?.Token ?? CancellationToken.None;
         }
     }
 }

@@ -1,4 +1,5 @@
 using System.Collections.ObjectModel;
+using Aspose.Email.Storage.Pst;
 using CommunityToolkit.Mvvm.ComponentModel;
 
 namespace GarbeRen.Models
@@ -8,25 +9,22 @@ namespace GarbeRen.Models
     /// </summary>
     public partial class TreeNode : ObservableObject
     {
+        // The icon and folder type stay parameters as ExportWindowViewModel passes them; no view shows them, so they are not kept.
         public TreeNode(string name, string file, string entryIdString, int contentCount, string icon, bool isChecked, bool isFolder, string folderType)
         {
             Name = name;
             File = file;
             EntryIdString = entryIdString;
             ContentCount = contentCount;
-            Icon = icon;
             this.isChecked = isChecked;
             IsFolder = isFolder;
-            FolderType = folderType;
         }
 
         public string Name { get; }
         public string File { get; set; }
         public string EntryIdString { get; }
         public int ContentCount { get; }
-        public string Icon { get; }
         public bool IsFolder { get; }
-        public string FolderType { get; }
         public ObservableCollection<TreeNode> Nodes { get; } = new ObservableCollection<TreeNode>();
 
         [ObservableProperty]
@@ -40,6 +38,25 @@ namespace GarbeRen.Models
         {
             foreach (var node in Nodes)
                 node.IsChecked = value;
+        }
+
+        /// <summary>The root node of an open PST in the main window's trees, expanded; its folders go under it.</summary>
+        public static TreeNode CreatePstRoot(string pstFilePath)
+        {
+            TreeNode rootNode = new TreeNode(Path.GetFileNameWithoutExtension(pstFilePath), pstFilePath, "", 0, "PersonMailRegular", false, false, "");
+            rootNode.IsExpanded = true;
+            return rootNode;
+        }
+
+        /// <summary>An open PST's root node with the given folders under it (the calendar and contact trees).</summary>
+        public static TreeNode CreatePstTree(string pstFilePath, IEnumerable<FolderInfo> folders, string icon, string folderType)
+        {
+            TreeNode rootNode = CreatePstRoot(pstFilePath);
+            foreach (FolderInfo folder in folders)
+            {
+                rootNode.Nodes.Add(new TreeNode(folder.DisplayName, pstFilePath, folder.EntryIdString, folder.ContentCount, icon, false, true, folderType));
+            }
+            return rootNode;
         }
     }
 }

@@ -6,18 +6,13 @@ using GarbeRen.Helpers.Enums;
 using GarbeRen.Models;
 using System.Collections.Concurrent;
 using System.Collections.ObjectModel;
-using System.ComponentModel;
 
 namespace GarbeRen.ViewModels
 {
-    public partial class BulkProgressViewModel : ViewModelBase
+    // Its changes are raised on the UI thread: the migration workers change it.
+    public partial class BulkProgressViewModel : UIThreadObservableObject
     {
-        public BulkProgressViewModel(IEnumerable<BulkMigrationInfo> jobs, Credentials credentials, string logDestinationPath)
-        {
-            MigrationJobs = new ObservableCollection<BulkMigrationInfo>(jobs);
-            Credentials = credentials;
-            LogDestinationPath = logDestinationPath;
-        }
+        #region Properties
 
         public Credentials Credentials { get; }
         public string LogDestinationPath { get; }
@@ -41,6 +36,21 @@ namespace GarbeRen.ViewModels
         // Jobs already given a row: two rows that finish at once may pick the same next job.
         private readonly HashSet<BulkMigrationInfo> takenJobs = new();
 
+        #endregion
+
+        #region Constructor
+
+        public BulkProgressViewModel(IEnumerable<BulkMigrationInfo> jobs, Credentials credentials, string logDestinationPath)
+        {
+            MigrationJobs = new ObservableCollection<BulkMigrationInfo>(jobs);
+            Credentials = credentials;
+            LogDestinationPath = logDestinationPath;
+        }
+
+        #endregion
+
+        #region Methods
+
         /// <summary>Shows the job's PST in the Processing grid and queues it, once.</summary>
         public async Task AddFileToDataGrid(BulkMigrationInfo job)
         {
@@ -49,7 +59,8 @@ namespace GarbeRen.ViewModels
                 if (!takenJobs.Add(job))
                     return;
             }
-            var file = new PstFileInfo(job.PstFilePath, await Task.Run(() => CountItems(job)));
+            int totalItems = await Task.Run(() => CountItems(job));
+            var file = new PstFileInfo(job.PstFilePath, totalItems);
             await Dispatcher.UIThread.InvokeAsync(() => ProcessingFiles.Add(file));
             ConcurrentQueue.Enqueue(new QueueItem(file, job));
         }
@@ -61,13 +72,25 @@ namespace GarbeRen.ViewModels
             {
                 using var stream = new FileStream(job.PstFilePath, FileMode.Open, FileAccess.Read, FileShare.Read);
                 using var pst = PersonalStorage.FromStream(stream);
-                return Count(pst.RootFolder);
+                return CountFolderItems(pst.RootFolder, job);
             }
-            catch { return 0; }
+            catch
+            {
+                return 0;
+            }
+        }
 
-            int Count(FolderInfo parent) => parent.GetSubFolders().Sum(f =>
-                (BulkEWSOfficeHelper.IsIncluded(f.ContainerClass, job) ? (App.IsDemo ? Math.Min(20, f.ContentCount) : f.ContentCount) : 0)
-                + (f.HasSubFolders ? Count(f) : 0));
+        private static int CountFolderItems(FolderInfo parentFolder, BulkMigrationInfo job)
+        {
+            int count = 0;
+            foreach (FolderInfo folder in parentFolder.GetSubFolders())
+            {
+                if (BulkEWSOfficeHelper.IsIncluded(folder.ContainerClass, job))
+                    count += App.IsDemo ? Math.Min(20, folder.ContentCount) : folder.ContentCount;
+                if (folder.HasSubFolders)
+                    count += CountFolderItems(folder, job);
+            }
+            return count;
         }
 
         public async Task StopProcessing()
@@ -75,7 +98,9 @@ namespace GarbeRen.ViewModels
             globalCancellationTokenSource?.Cancel();
             ConcurrentQueue.Clear();
             foreach (var file in ProcessingFiles.ToList())
+            {
                 CancelSource(file);
+            }
             await Dispatcher.UIThread.InvokeAsync(() => IsProcessing = false);
         }
 
@@ -85,9 +110,13 @@ namespace GarbeRen.ViewModels
             CancelSource(file);
             if (file.Status != Status.Pending)
                 return;
+
             var rest = ConcurrentQueue.Where(q => q.PstFileInfo != file).ToList();
             ConcurrentQueue.Clear();
-            rest.ForEach(ConcurrentQueue.Enqueue);
+            foreach (var item in rest)
+            {
+                ConcurrentQueue.Enqueue(item);
+            }
             file.Status = Status.Canceled;
             file.Error = "Cancelled by user.";
             ProcessingFiles.Remove(file);
@@ -97,7 +126,14 @@ namespace GarbeRen.ViewModels
 
         private static void CancelSource(PstFileInfo file)
         {
-            try { file.ProcessingCancellationTokenSource?.Cancel(); } catch (ObjectDisposedException) { }
+            try
+            {
+                file.ProcessingCancellationTokenSource?.Cancel();
+            }
+            catch (ObjectDisposedException)
+            {
+                // the row's migration has ended and disposed it
+            }
         }
 
         /// <summary>Opens a log file, or the log folder, with the system's handler.</summary>
@@ -107,12 +143,6 @@ namespace GarbeRen.ViewModels
                 FileHelper.OpenUrl(path);
         }
 
-        protected override void OnPropertyChanged(PropertyChangedEventArgs e)
-        {
-            if (Dispatcher.UIThread.CheckAccess())
-                base.OnPropertyChanged(e);
-            else
-                Dispatcher.UIThread.Post(() => base.OnPropertyChanged(e));
-        }
+        #endregion
     }
 }

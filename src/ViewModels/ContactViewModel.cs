@@ -1,4 +1,5 @@
 using System.Collections.ObjectModel;
+using System.Collections.Specialized;
 using Aspose.Email.Mapi;
 using CommunityToolkit.Mvvm.ComponentModel;
 using GarbeRen.Helpers;
@@ -11,42 +12,101 @@ namespace GarbeRen.ViewModels
 
     public partial class ContactViewModel : ViewModelBase, IPstTreeView
     {
+        #region Properties
+
         private readonly IPSTDataService _pstDataService;
+
+        public ObservableCollection<TreeNode> Nodes { get; } = new();
+
+        /// <summary>The contacts of the selected folder, or of every contact folder when none is selected.</summary>
+        public ObservableCollection<ContactItem> Contacts { get; } = new();
+
+        [ObservableProperty]
+        private TreeNode selectedNode;
+
+        #endregion
+
+        #region Constructor
 
         public ContactViewModel(IPSTDataService pstDataService)
         {
             _pstDataService = pstDataService;
-            Nodes.CollectionChanged += (s, e) => { if (Nodes.Count == 0) Contacts.Clear(); };
+            Nodes.CollectionChanged += Nodes_CollectionChanged;
         }
 
-        public ObservableCollection<TreeNode> Nodes { get; } = new();
-        /// <summary>The contacts of the selected folder, or of every contact folder when none is selected.</summary>
-        public ObservableCollection<ContactItem> Contacts { get; } = new();
-        [ObservableProperty] private TreeNode selectedNode;
+        #endregion
 
-        partial void OnSelectedNodeChanged(TreeNode value) => _ = LoadContacts();
+        #region Methods
+
+        // The last PST was removed: no contacts are left to show.
+        private void Nodes_CollectionChanged(object sender, NotifyCollectionChangedEventArgs e)
+        {
+            if (Nodes.Count == 0)
+                Contacts.Clear();
+        }
+
+        partial void OnSelectedNodeChanged(TreeNode value)
+        {
+            _ = LoadContacts();
+        }
 
         public async Task PopulateTree(string pstFilePath)
         {
-            var root = new TreeNode(Path.GetFileNameWithoutExtension(pstFilePath), pstFilePath, "", 0, "PersonMailRegular", false, false, "") { IsExpanded = true };
-            foreach (var f in await _pstDataService.GetContactFoldersAsync(pstFilePath))
-                root.Nodes.Add(new TreeNode(f.DisplayName, pstFilePath, f.EntryIdString, f.ContentCount, "ContactsRegular", false, true, "Contacts"));
-            Nodes.Add(root);
+            var folders = await _pstDataService.GetContactFoldersAsync(pstFilePath);
+            Nodes.Add(TreeNode.CreatePstTree(pstFilePath, folders, "ContactsRegular", "Contacts"));
             await LoadContacts();
         }
 
         private async Task LoadContacts()
         {
             var node = SelectedNode;
-            var folders = node?.IsFolder == true ? new List<TreeNode> { node } : (node != null ? new[] { node } : Nodes.ToArray()).SelectMany(n => n.Nodes).ToList();
-            var contacts = await Task.Run(() => folders.SelectMany(Read).ToList());
+            var folders = new List<TreeNode>();
+            if (node?.IsFolder == true)
+            {
+                folders.Add(node);
+            }
+            else if (node != null)
+            {
+                folders.AddRange(node.Nodes);
+            }
+            else
+            {
+                foreach (var rootNode in Nodes)
+                {
+                    folders.AddRange(rootNode.Nodes);
+                }
+            }
+
+            var contacts = await Task.Run(() => ReadContacts(folders));
             Contacts.Clear();
-            foreach (var c in contacts.OrderBy(c => c.Name)) Contacts.Add(c);
+            foreach (var contact in contacts.OrderBy(c => c.Name))
+            {
+                Contacts.Add(contact);
+            }
         }
 
-        private static IEnumerable<ContactItem> Read(TreeNode folder) =>
-            PSTHelper.ReadItems(folder.File, folder.EntryIdString).OfType<MapiContact>().Select(c => new ContactItem(
-                c.NameInfo?.DisplayName ?? c.Subject ?? "", c.ElectronicAddresses?.Email1?.EmailAddress ?? "", c.ProfessionalInfo?.CompanyName ?? "",
-                c.Telephones?.MobileTelephoneNumber ?? c.Telephones?.BusinessTelephoneNumber ?? c.Telephones?.HomeTelephoneNumber ?? ""));
+        private static List<ContactItem> ReadContacts(List<TreeNode> folders)
+        {
+            var contacts = new List<ContactItem>();
+            foreach (var folder in folders)
+            {
+                foreach (var contact in PSTHelper.ReadItems(folder.File, folder.EntryIdString).OfType<MapiContact>())
+                {
+                    contacts.Add(ToContactItem(contact));
+                }
+            }
+            return contacts;
+        }
+
+        private static ContactItem ToContactItem(MapiContact contact)
+        {
+            string name = contact.NameInfo?.DisplayName ?? contact.Subject ?? "";
+            string email = contact.ElectronicAddresses?.Email1?.EmailAddress ?? "";
+            string company = contact.ProfessionalInfo?.CompanyName ?? "";
+            string phone = contact.Telephones?.MobileTelephoneNumber ?? contact.Telephones?.BusinessTelephoneNumber ?? contact.Telephones?.HomeTelephoneNumber ?? "";
+            return new ContactItem(name, email, company, phone);
+        }
+
+        #endregion
     }
 }

@@ -12,18 +12,7 @@ namespace GarbeRen.ViewModels
 {
     public partial class ExportProgressViewModel : ViewModelBase
     {
-        public ExportProgressViewModel(IEnumerable<TreeNode> nodes, string destinationPath, MailboxType mailbox, string? archiveName)
-        {
-            Nodes = nodes.ToList();
-            DestinationPath = destinationPath;
-            SelectedMailboxOption = mailbox;
-            ArchiveName = archiveName;
-            var name = Nodes.Count == 1 ? Path.GetFileNameWithoutExtension(Nodes[0].File) : "Export";
-            LogFilePath = Path.Combine(destinationPath ?? "", "NordeLix", $"{name}_{DateTime.Now:yyyyMMdd_HHmmss}.log");
-        }
-
-        public ExportProgressViewModel(List<MapiMessage> messages, string destinationPath, MailboxType mailbox, string? archiveName)
-            : this(new List<TreeNode>(), destinationPath, mailbox, archiveName) => Messages = messages;
+        #region Properties
 
         /// <summary>The PST root nodes (one a PST) whose checked folders are migrated.</summary>
         public List<TreeNode> Nodes { get; }
@@ -73,6 +62,30 @@ namespace GarbeRen.ViewModels
         /// <summary>Why the migration stopped, when it failed.</summary>
         public string ErrorMessage { get; private set; }
 
+        #endregion
+
+        #region Constructor
+
+        public ExportProgressViewModel(IEnumerable<TreeNode> nodes, string destinationPath, MailboxType mailbox, string? archiveName)
+        {
+            Nodes = nodes.ToList();
+            DestinationPath = destinationPath;
+            SelectedMailboxOption = mailbox;
+            ArchiveName = archiveName;
+            var name = Nodes.Count == 1 ? Path.GetFileNameWithoutExtension(Nodes[0].File) : "Export";
+            LogFilePath = Path.Combine(destinationPath ?? "", "NordeLix", $"{name}_{DateTime.Now:yyyyMMdd_HHmmss}.log");
+        }
+
+        public ExportProgressViewModel(List<MapiMessage> messages, string destinationPath, MailboxType mailbox, string? archiveName)
+            : this(new List<TreeNode>(), destinationPath, mailbox, archiveName)
+        {
+            Messages = messages;
+        }
+
+        #endregion
+
+        #region Methods
+
         /// <summary>
         /// Migrates the checked folders of every PST: to the primary mailbox through Graph (calendar, tasks and notes through EWS),
         /// to the archive or a group mailbox through EWS. Ok when done, Cancel when cancelled, Error (with ErrorMessage) when it failed.
@@ -86,11 +99,25 @@ namespace GarbeRen.ViewModels
                     FilePath = root.File;
                     await Dispatcher.UIThread.InvokeAsync(() => CurrentFileName = Path.GetFileName(FilePath));
                     LoggingHelper.Log(LogFilePath, $"{DateTime.Now}:: Starting Migration of '{Path.GetFileName(FilePath)}' to '{TargetMailbox}' [{SelectedMailboxOption} Mailbox]{(IsIncrementalChecked ? " [Incremental]" : "")}");
+                    string mailboxPrefix = SelectedMailboxOption switch
+                    {
+                        MailboxType.Archive => "I",
+                        MailboxType.Group => "G",
+                        _ => "P"
+                    };
                     var info = new MigrationInfo
                     {
-                        Server = Server, CredentialId = CredentialId, PstFilePath = FilePath, UserEmail = TargetMailbox, LogFilePath = LogFilePath,
-                        Prefix = SelectedMailboxOption switch { MailboxType.Archive => "I", MailboxType.Group => "G", _ => "P" } + "$" + (string.IsNullOrEmpty(ArchiveName) ? "Root" : ArchiveName),
-                        Mails = IsMail, Contacts = IsContact, Calendar = IsCalendar, Tasks = IsTask, Notes = IsNote
+                        Server = Server,
+                        CredentialId = CredentialId,
+                        PstFilePath = FilePath,
+                        UserEmail = TargetMailbox,
+                        LogFilePath = LogFilePath,
+                        Prefix = mailboxPrefix + "$" + (string.IsNullOrEmpty(ArchiveName) ? "Root" : ArchiveName),
+                        Mails = IsMail,
+                        Contacts = IsContact,
+                        Calendar = IsCalendar,
+                        Tasks = IsTask,
+                        Notes = IsNote
                     };
                     using var tracker = new IncrementalHelper(info);
                     using var pst = new PersonalStorage(FilePath);
@@ -104,7 +131,10 @@ namespace GarbeRen.ViewModels
                     else
                     {
                         using var ewsHelper = new EWSOfficeHelper(ClientId, TenantId, ClientSecret, config, this);
-                        var service = new ExchangeService(ExchangeVersion.Exchange2013_SP1) { Url = new Uri($"https://{Server}/EWS/Exchange.asmx") };
+                        var service = new ExchangeService(ExchangeVersion.Exchange2013_SP1)
+                        {
+                            Url = new Uri($"https://{Server}/EWS/Exchange.asmx")
+                        };
                         FolderId rootFolderId;
                         try
                         {
@@ -143,6 +173,11 @@ namespace GarbeRen.ViewModels
         }
 
         /// <summary>A folder takes part when it or a folder under it is checked.</summary>
-        public bool IsNodeChecked(TreeNode node) => node.IsChecked || node.Nodes.Any(IsNodeChecked);
+        public bool IsNodeChecked(TreeNode node)
+        {
+            return node.IsChecked || ExportWindowViewModel.IsAnyNodeChecked(node.Nodes);
+        }
+
+        #endregion
     }
 }

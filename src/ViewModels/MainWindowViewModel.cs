@@ -12,12 +12,7 @@ namespace GarbeRen.ViewModels
 
     public class MainWindowViewModel : ViewModelBase
     {
-        public MainWindowViewModel(MailViewModel mailView, CalendarViewModel calendarView, ContactViewModel contactView)
-        {
-            MailView = mailView;
-            CalendarView = calendarView;
-            ContactView = contactView;
-        }
+        #region Properties
 
         /// <summary>The open PST files.</summary>
         public ObservableCollection<string> PstFilePaths { get; } = new();
@@ -27,5 +22,18 @@ namespace GarbeRen.ViewModels
         // No task or note screen in this version: left unset.
         public IPstTreeView TaskView { get; }
         public IPstTreeView NoteView { get; }
+
+        #endregion
+
+        #region Constructor
+
+        public MainWindowViewModel(MailViewModel mailView, CalendarViewModel calendarView, ContactViewModel contactView)
+        {
+            MailView = mailView;
+            CalendarView = calendarView;
+            ContactView = contactView;
+        }
+
+        #endregion
     }
 }

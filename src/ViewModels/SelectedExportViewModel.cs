@@ -1,33 +1,27 @@
 using Aspose.Email.Mapi;
-using Avalonia.Platform.Storage;
-using CommunityToolkit.Mvvm.ComponentModel;
-using CommunityToolkit.Mvvm.Input;
-using GarbeRen.Helpers.Enums;
+using System.Collections.ObjectModel;
 
 namespace GarbeRen.ViewModels
 {
-    public partial class SelectedExportViewModel : ViewModelBase
+    /// <summary>
+    /// The export of selected messages: SelectedExportWindow binds the destination path, its folder picker
+    /// (DestinationPathFolder), the mailbox option and the folder name of ExportWindowViewModel; no PST tree is built.
+    /// </summary>
+    partial class SelectedExportViewModel : ExportWindowViewModel
     {
-        public SelectedExportViewModel(List<MapiMessage> messages) => Messages = messages;
+        #region Properties
 
         public List<MapiMessage> Messages { get; }
 
-        [ObservableProperty]
-        private string destinationPath;
+        #endregion
 
-        [ObservableProperty]
-        private MailboxType selectedMailboxOption;
+        #region Constructor
 
-        [ObservableProperty]
-        private string? archiveName;
-
-        [RelayCommand]
-        public async Task DestinationPathFolder()
+        public SelectedExportViewModel(List<MapiMessage> messages) : base(new ObservableCollection<string>())
         {
-            if (App.TopLevel?.StorageProvider is not { } provider) return;
-            var folders = await provider.OpenFolderPickerAsync(new FolderPickerOpenOptions { Title = "Select Destination Folder" });
-            if (folders.Count > 0)
-                DestinationPath = folders[0].Path.LocalPath;
+            Messages = messages;
         }
+
+        #endregion
     }
 }

@@ -24,7 +24,7 @@ namespace GarbeRen.Views
         private async void NextButton_Click(object? sender, RoutedEventArgs e)
         {
             if (DataContext is not ExportWindowViewModel vm) return;
-            if (!vm.IsAnyNodeChecked(vm.Nodes))
+            if (!ExportWindowViewModel.IsAnyNodeChecked(vm.Nodes))
             {
                 await MessageBox.ShowAsync(this, "Please select at least one folder to migrate!", "Message", false, "OK");
                 return;

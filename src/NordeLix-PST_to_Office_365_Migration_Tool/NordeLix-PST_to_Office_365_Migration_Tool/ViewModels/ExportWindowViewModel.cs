@@ -144,7 +144,7 @@ namespace GarbeRen.ViewModels
             }
         }
 
-        private string GetFolderIcon(string folderName)
+        public static string GetFolderIcon(string folderName)
         {
             string iconName = folderName switch
             {
@@ -201,7 +201,7 @@ namespace GarbeRen.ViewModels
         }
 
 
-        public bool IsAnyNodeChecked(ObservableCollection<TreeNode> nodes)
+        public static bool IsAnyNodeChecked(ObservableCollection<TreeNode> nodes)
         {
             return nodes.Any(node => node.IsChecked || IsAnyNodeChecked(node.Nodes));
         }
