@@ -1,21 +1,19 @@
 using System.Globalization;
-using Avalonia.Data.Converters;
-using Avalonia.Media;
+using GarbeRen.Helpers.Converters;
 
 namespace GarbeRen.Converters
 {
-    /// <summary>CalendarEvent.BackgroundColor (a name of App.ColorDictionary or a colour text) to the event's brush.</summary>
-    public class EventColorConverter : IValueConverter
+    /// <summary>
+    /// CalendarEvent.BackgroundColor (a name of App.ColorDictionary or a colour text) to the event's brush,
+    /// for the calendar views' x:Static binding; the brush is ObjectToColorConverter's.
+    /// </summary>
+    public class EventColorConverter : OneWayConverter
     {
-        public static readonly EventColorConverter Instance = new();
+        public static readonly EventColorConverter Instance = new EventColorConverter();
 
-        public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
+        public override object? Convert(object? value, Type targetType, object? parameter, CultureInfo culture)
         {
-            var name = value as string ?? "Blue";
-            if (App.ColorDictionary != null && App.ColorDictionary.TryGetValue(name, out var brush)) return brush;
-            return Color.TryParse(name, out var color) ? new SolidColorBrush(color) : new SolidColorBrush(Color.Parse("#2B579A"));
+            return ObjectToColorConverter.ToBrush(value as string ?? "Blue");
         }
-
-        public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture) => throw new NotSupportedException();
     }
 }

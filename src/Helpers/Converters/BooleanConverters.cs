@@ -8,71 +8,182 @@ using GarbeRen.Models;
 
 namespace GarbeRen.Helpers.Converters
 {
-    // One-way converters: each class passes its rule (value, parameter) => result to these bases.
-    public abstract class FuncConverter(Func<object?, object?, object?> convert) : IValueConverter
+    /// <summary>
+    /// The base of the one-way converters: each converter writes its Convert; none converts back.
+    /// </summary>
+    public abstract class OneWayConverter : IValueConverter
     {
-        public object? Convert(object? value, Type targetType, object? parameter, CultureInfo culture) => convert(value, parameter);
-        public object? ConvertBack(object? value, Type targetType, object? parameter, CultureInfo culture) => throw new NotSupportedException();
-    }
+        public abstract object? Convert(object? value, Type targetType, object? parameter, CultureInfo culture);
 
-    public abstract class MultiFuncConverter(Func<IList<object?>, object?, object?> convert) : IMultiValueConverter
-    {
-        public object? Convert(IList<object?> values, Type targetType, object? parameter, CultureInfo culture) => convert(values, parameter);
+        public object? ConvertBack(object? value, Type targetType, object? parameter, CultureInfo culture)
+        {
+            throw new NotSupportedException();
+        }
     }
 
     internal static class Conv
     {
-        public static double Num(object? v, double fallback = 0) => v switch
+        public static double Num(object? value, double fallback = 0)
         {
-            null => fallback,
-            string s => double.TryParse(s, NumberStyles.Any, CultureInfo.InvariantCulture, out var d) ? d : fallback,
-            IConvertible c => c.ToDouble(CultureInfo.InvariantCulture),
-            _ => fallback
-        };
+            return value switch
+            {
+                null => fallback,
+                string text => double.TryParse(text, NumberStyles.Any, CultureInfo.InvariantCulture, out var number) ? number : fallback,
+                IConvertible convertible => convertible.ToDouble(CultureInfo.InvariantCulture),
+                _ => fallback
+            };
+        }
 
         public static IBrush Resource(string key, IBrush fallback)
         {
             var app = Application.Current;
-            if (app != null && app.TryGetResource(key, app.ActualThemeVariant, out var r))
-                return r as IBrush ?? (r is Color c ? new SolidColorBrush(c) : fallback);
+            if (app != null && app.TryGetResource(key, app.ActualThemeVariant, out var resource))
+            {
+                if (resource is IBrush brush)
+                    return brush;
+                return resource is Color color ? new SolidColorBrush(color) : fallback;
+            }
             return fallback;
         }
 
-        public static IBrush Accent => Resource("SystemAccentColor", Brushes.DodgerBlue);
-        public static IBrush Normal => Resource("SystemControlForegroundBaseHighBrush", Brushes.Black);
-
-        public static bool IsEmpty(object? v) => v switch
+        public static IBrush Accent
         {
-            null => true,
-            ICollection c => c.Count == 0,
-            IEnumerable e => !e.GetEnumerator().MoveNext(),
-            _ => Num(v) == 0
-        };
+            get => Resource("SystemAccentColor", Brushes.DodgerBlue);
+        }
+
+        public static IBrush Normal
+        {
+            get => Resource("SystemControlForegroundBaseHighBrush", Brushes.Black);
+        }
+
+        public static bool IsEmpty(object? value)
+        {
+            return value switch
+            {
+                null => true,
+                ICollection collection => collection.Count == 0,
+                IEnumerable enumerable => !enumerable.GetEnumerator().MoveNext(),
+                _ => Num(value) == 0
+            };
+        }
     }
 
     // History row: the retry button is enabled while the migration has failed items and no retry runs.
-    public class FailedButtonEnabledConverter() : FuncConverter((v, p) =>
-        v is HistoryInfo h ? h.FailedCount > 0 && !h.IsFailedProcessing : Conv.Num(v) > 0);
+    public class FailedButtonEnabledConverter : OneWayConverter
+    {
+        public override object? Convert(object? value, Type targetType, object? parameter, CultureInfo culture)
+        {
+            if (value is HistoryInfo historyInfo)
+                return historyInfo.FailedCount > 0 && !historyInfo.IsFailedProcessing;
+            return Conv.Num(value) > 0;
+        }
+    }
 
     // Bulk row: the Cancel button is enabled while the file waits or runs.
-    public class StatusToBooleanConverter() : FuncConverter((v, p) => v is Status.Processing or Status.Pending);
+    public class StatusToBooleanConverter : OneWayConverter
+    {
+        public override object? Convert(object? value, Type targetType, object? parameter, CultureInfo culture)
+        {
+            return value is Status.Processing or Status.Pending;
+        }
+    }
 
-    public class GreaterThanZeroToBoolConverter() : FuncConverter((v, p) => Conv.Num(v) > 0);
-    public class StringToBoolConverter() : FuncConverter((v, p) => !string.IsNullOrWhiteSpace(v as string));
-    public class IsNullConverter() : FuncConverter((v, p) => v is null);
-    public class IsNotNullConverter() : FuncConverter((v, p) => v is not null);
-    public class IsListEmptyConverter() : FuncConverter((v, p) => Conv.IsEmpty(v));
-    public class IsListNotEmptyConverter() : FuncConverter((v, p) => !Conv.IsEmpty(v));
+    public class GreaterThanZeroToBoolConverter : OneWayConverter
+    {
+        public override object? Convert(object? value, Type targetType, object? parameter, CultureInfo culture)
+        {
+            return Conv.Num(value) > 0;
+        }
+    }
 
-    public class AndBooleanMultiConverter() : MultiFuncConverter((vs, p) => vs.Count > 0 && vs.All(x => x is true));
+    public class StringToBoolConverter : OneWayConverter
+    {
+        public override object? Convert(object? value, Type targetType, object? parameter, CultureInfo culture)
+        {
+            return !string.IsNullOrWhiteSpace(value as string);
+        }
+    }
+
+    public class IsNullConverter : OneWayConverter
+    {
+        public override object? Convert(object? value, Type targetType, object? parameter, CultureInfo culture)
+        {
+            return value is null;
+        }
+    }
+
+    public class IsNotNullConverter : OneWayConverter
+    {
+        public override object? Convert(object? value, Type targetType, object? parameter, CultureInfo culture)
+        {
+            return value is not null;
+        }
+    }
+
+    public class IsListEmptyConverter : OneWayConverter
+    {
+        public override object? Convert(object? value, Type targetType, object? parameter, CultureInfo culture)
+        {
+            return Conv.IsEmpty(value);
+        }
+    }
+
+    public class IsListNotEmptyConverter : OneWayConverter
+    {
+        public override object? Convert(object? value, Type targetType, object? parameter, CultureInfo culture)
+        {
+            return !Conv.IsEmpty(value);
+        }
+    }
+
+    public class AndBooleanMultiConverter : IMultiValueConverter
+    {
+        public object? Convert(IList<object?> values, Type targetType, object? parameter, CultureInfo culture)
+        {
+            if (values.Count == 0)
+                return false;
+            foreach (var value in values)
+            {
+                if (value is not true)
+                    return false;
+            }
+            return true;
+        }
+    }
 
     // Password and its confirmation: true when both are given and equal.
-    public class PasswordMatchToBoolConverter() : MultiFuncConverter((vs, p) =>
-        vs.Count == 2 && vs[0] is string a && a.Length > 0 && a == vs[1] as string);
+    public class PasswordMatchToBoolConverter : IMultiValueConverter
+    {
+        public object? Convert(IList<object?> values, Type targetType, object? parameter, CultureInfo culture)
+        {
+            if (values.Count != 2)
+                return false;
+            return values[0] is string password && password.Length > 0 && password == values[1] as string;
+        }
+    }
 
-    public class BooleanToOpacityConverter() : FuncConverter((v, p) => v is true ? 1.0 : 0.0);
-    public class BoolToOpacityConverter() : FuncConverter((v, p) => v is true ? 1.0 : Conv.Num(p, 0.5));
+    public class BooleanToOpacityConverter : OneWayConverter
+    {
+        public override object? Convert(object? value, Type targetType, object? parameter, CultureInfo culture)
+        {
+            return value is true ? 1.0 : 0.0;
+        }
+    }
+
+    public class BoolToOpacityConverter : OneWayConverter
+    {
+        public override object? Convert(object? value, Type targetType, object? parameter, CultureInfo culture)
+        {
+            return value is true ? 1.0 : Conv.Num(parameter, 0.5);
+        }
+    }
 
     // Slide-in panel: shown (true) at 0, hidden pushed right by the parameter's width.
-    public class BooleanToTranslateXConverter() : FuncConverter((v, p) => v is true ? 0.0 : Conv.Num(p, 300));
+    public class BooleanToTranslateXConverter : OneWayConverter
+    {
+        public override object? Convert(object? value, Type targetType, object? parameter, CultureInfo culture)
+        {
+            return value is true ? 0.0 : Conv.Num(parameter, 300);
+        }
+    }
 }

@@ -1,55 +1,137 @@
+using System.Globalization;
 using Avalonia;
+using Avalonia.Data.Converters;
 using Avalonia.Media;
 using GarbeRen.Models;
 
 namespace GarbeRen.Helpers.Converters
 {
     // Calendar layout. Heights are in pixels per hour (parameter; the day view's slots are 120 high).
-    public class DateTimeToTimeOffsetConverter() : FuncConverter((v, p) =>
-        Dates.Of(v) is DateTime d ? d.TimeOfDay.TotalHours * Conv.Num(p, 120) : 0.0);
-
-    // [left, top] → Margin; a single number is the top offset.
-    public class OffsetsToMarginConverter() : MultiFuncConverter((vs, p) =>
-        vs.Count >= 2 ? new Thickness(Conv.Num(vs[0]), Conv.Num(vs[1]), 0, 0) : new Thickness(0, Conv.Num(vs.FirstOrDefault()), 0, 0));
-
-    // Week view: [day index, top, day column width] → Margin in the week grid.
-    public class WeekOffsetsToMarginConverter() : MultiFuncConverter((vs, p) =>
-        vs.Count >= 3 ? new Thickness(Conv.Num(vs[0]) * Conv.Num(vs[2]), Conv.Num(vs[1]), 0, 0) : new Thickness(0));
-
-    public class DoubleToIntConverter() : FuncConverter((v, p) => (int)Math.Round(Conv.Num(v)));
-
-    // [percentage, available width] → width; a single percentage takes the width from the parameter.
-    public class PercentageToWidthConverter() : MultiFuncConverter((vs, p) =>
-        Conv.Num(vs.FirstOrDefault()) / 100 * (vs.Count >= 2 ? Conv.Num(vs[1]) : Conv.Num(p)));
-
-    // Week view: [percentage, week width] → share of one day column (a seventh); MinWidth keeps the parameter (default 20).
-    public class WeekDayPercentageToWidthConverter() : MultiFuncConverter((vs, p) =>
-        vs.Count >= 2 ? Conv.Num(vs[0]) / 100 * Conv.Num(vs[1]) / 7 : 0.0);
-
-    public class WeekDayPercentageToMinWidthConverter() : MultiFuncConverter((vs, p) =>
-        Math.Max(Conv.Num(p, 20), vs.Count >= 2 ? Conv.Num(vs[0]) / 100 * Conv.Num(vs[1]) / 7 : 0.0));
-
-    // A brush, colour, colour text or colour name (App.ColorDictionary), or an appointment's colour → brush; else accent.
-    public class ObjectToColorConverter() : FuncConverter((v, p) => ToBrush(v is CalendarEvent e ? e.BackgroundColor : v))
+    public class DateTimeToTimeOffsetConverter : OneWayConverter
     {
-        public static IBrush ToBrush(object? v) => v switch
+        public override object? Convert(object? value, Type targetType, object? parameter, CultureInfo culture)
         {
-            IBrush b => b,
-            Color c => new SolidColorBrush(c),
-            string s when App.ColorDictionary?.TryGetValue(s, out var named) == true => named,
-            string s when Color.TryParse(s, out var c) => new SolidColorBrush(c),
-            _ => Conv.Accent
-        };
+            if (Dates.Of(value) is DateTime date)
+                return date.TimeOfDay.TotalHours * Conv.Num(parameter, 120);
+            return 0.0;
+        }
     }
 
-    public class ObjectToSubjectConverter() : FuncConverter((v, p) => v switch
+    // [left, top] → Margin; a single number is the top offset.
+    public class OffsetsToMarginConverter : IMultiValueConverter
     {
-        CalendarEvent e => e.Title,
-        MessageInfo m => m.Subject,
-        _ => v as string ?? ""
-    });
+        public object? Convert(IList<object?> values, Type targetType, object? parameter, CultureInfo culture)
+        {
+            if (values.Count >= 2)
+                return new Thickness(Conv.Num(values[0]), Conv.Num(values[1]), 0, 0);
+            return new Thickness(0, Conv.Num(values.FirstOrDefault()), 0, 0);
+        }
+    }
+
+    // Week view: [day index, top, day column width] → Margin in the week grid.
+    public class WeekOffsetsToMarginConverter : IMultiValueConverter
+    {
+        public object? Convert(IList<object?> values, Type targetType, object? parameter, CultureInfo culture)
+        {
+            if (values.Count >= 3)
+                return new Thickness(Conv.Num(values[0]) * Conv.Num(values[2]), Conv.Num(values[1]), 0, 0);
+            return new Thickness(0);
+        }
+    }
+
+    public class DoubleToIntConverter : OneWayConverter
+    {
+        public override object? Convert(object? value, Type targetType, object? parameter, CultureInfo culture)
+        {
+            return (int)Math.Round(Conv.Num(value));
+        }
+    }
+
+    // [percentage, available width] → width; a single percentage takes the width from the parameter.
+    public class PercentageToWidthConverter : IMultiValueConverter
+    {
+        public object? Convert(IList<object?> values, Type targetType, object? parameter, CultureInfo culture)
+        {
+            double width = values.Count >= 2 ? Conv.Num(values[1]) : Conv.Num(parameter);
+            return Conv.Num(values.FirstOrDefault()) / 100 * width;
+        }
+    }
+
+    // Week view: [percentage, week width] → share of one day column (a seventh).
+    public class WeekDayPercentageToWidthConverter : IMultiValueConverter
+    {
+        public object? Convert(IList<object?> values, Type targetType, object? parameter, CultureInfo culture)
+        {
+            return DayColumnShare(values);
+        }
+
+        public static double DayColumnShare(IList<object?> values)
+        {
+            if (values.Count >= 2)
+                return Conv.Num(values[0]) / 100 * Conv.Num(values[1]) / 7;
+            return 0.0;
+        }
+    }
+
+    // The same share of a day column, at least the parameter (default 20).
+    public class WeekDayPercentageToMinWidthConverter : IMultiValueConverter
+    {
+        public object? Convert(IList<object?> values, Type targetType, object? parameter, CultureInfo culture)
+        {
+            return Math.Max(Conv.Num(parameter, 20), WeekDayPercentageToWidthConverter.DayColumnShare(values));
+        }
+    }
+
+    // A brush, colour, colour text or colour name (App.ColorDictionary), or an appointment's colour → brush; else accent.
+    public class ObjectToColorConverter : OneWayConverter
+    {
+        public override object? Convert(object? value, Type targetType, object? parameter, CultureInfo culture)
+        {
+            if (value is CalendarEvent calendarEvent)
+                return ToBrush(calendarEvent.BackgroundColor);
+            return ToBrush(value);
+        }
+
+        public static IBrush ToBrush(object? value)
+        {
+            return value switch
+            {
+                IBrush brush => brush,
+                Color color => new SolidColorBrush(color),
+                string name when App.ColorDictionary?.TryGetValue(name, out var named) == true => named,
+                string text when Color.TryParse(text, out var color) => new SolidColorBrush(color),
+                _ => Conv.Accent
+            };
+        }
+    }
+
+    public class ObjectToSubjectConverter : OneWayConverter
+    {
+        public override object? Convert(object? value, Type targetType, object? parameter, CultureInfo culture)
+        {
+            return value switch
+            {
+                CalendarEvent calendarEvent => calendarEvent.Title,
+                MessageInfo message => message.Subject,
+                _ => value as string ?? ""
+            };
+        }
+    }
 
     // Outlook's words: an event lasts whole days, an appointment has times.
-    public class ObjectToIsEventBoolConverter() : FuncConverter((v, p) => v is CalendarEvent { IsAllDay: true });
-    public class ObjectToIsAppointmentConverter() : FuncConverter((v, p) => v is CalendarEvent { IsAllDay: false });
+    public class ObjectToIsEventBoolConverter : OneWayConverter
+    {
+        public override object? Convert(object? value, Type targetType, object? parameter, CultureInfo culture)
+        {
+            return value is CalendarEvent { IsAllDay: true };
+        }
+    }
+
+    public class ObjectToIsAppointmentConverter : OneWayConverter
+    {
+        public override object? Convert(object? value, Type targetType, object? parameter, CultureInfo culture)
+        {
+            return value is CalendarEvent { IsAllDay: false };
+        }
+    }
 }

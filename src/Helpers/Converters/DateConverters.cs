@@ -1,4 +1,5 @@
 using System.Globalization;
+using Avalonia.Data.Converters;
 using GarbeRen.Models;
 
 namespace GarbeRen.Helpers.Converters
@@ -6,43 +7,125 @@ namespace GarbeRen.Helpers.Converters
     // Date and time texts (of a date or of an appointment's start); a string parameter, where given, is the format.
     internal static class Dates
     {
-        public static DateTime? Of(object? v) => v switch
+        public static DateTime? Of(object? value)
         {
-            DateTime d => d,
-            DateTimeOffset o => o.LocalDateTime,
-            CalendarEvent e => e.Start,
-            _ => null
-        };
+            return value switch
+            {
+                DateTime date => date,
+                DateTimeOffset offset => offset.LocalDateTime,
+                CalendarEvent calendarEvent => calendarEvent.Start,
+                _ => null
+            };
+        }
 
-        public static object? Format(object? v, object? p, string format) => Of(v)?.ToString(p as string ?? format) ?? "";
-
-        public static DateTime WeekStart(DateTime d)
+        public static object? Format(object? value, object? parameter, string format)
         {
-            int diff = (7 + (d.DayOfWeek - CultureInfo.CurrentCulture.DateTimeFormat.FirstDayOfWeek)) % 7;
-            return d.Date.AddDays(-diff);
+            return Of(value)?.ToString(parameter as string ?? format) ?? "";
+        }
+
+        public static DateTime WeekStart(DateTime date)
+        {
+            int diff = (7 + (date.DayOfWeek - CultureInfo.CurrentCulture.DateTimeFormat.FirstDayOfWeek)) % 7;
+            return date.Date.AddDays(-diff);
         }
     }
 
-    public class DateTimeToStringConverter() : FuncConverter((v, p) => Dates.Format(v, p, "g"));
+    public class DateTimeToStringConverter : OneWayConverter
+    {
+        public override object? Convert(object? value, Type targetType, object? parameter, CultureInfo culture)
+        {
+            return Dates.Format(value, parameter, "g");
+        }
+    }
 
     // Message list: today's mails show the time, older ones the date.
-    public class DateToStringConverter() : FuncConverter((v, p) =>
-        Dates.Of(v) is DateTime d ? d.ToString(p as string ?? (d.Date == DateTime.Today ? "t" : "d")) : "");
+    public class DateToStringConverter : OneWayConverter
+    {
+        public override object? Convert(object? value, Type targetType, object? parameter, CultureInfo culture)
+        {
+            if (Dates.Of(value) is DateTime date)
+                return date.ToString(parameter as string ?? (date.Date == DateTime.Today ? "t" : "d"));
+            return "";
+        }
+    }
 
-    public class DateToDayMonthYearConverter() : FuncConverter((v, p) => Dates.Format(v, p, "dd MMMM yyyy"));
-    public class DateTimeToWeekDayDayConverter() : FuncConverter((v, p) => Dates.Format(v, p, "ddd dd"));
-    public class EventDateToStringConverter() : FuncConverter((v, p) => Dates.Format(v, p, "dddd, dd MMMM yyyy"));
-    public class StartDateToStringConverter() : FuncConverter((v, p) => Dates.Of(v) is DateTime d ? $"Start: {d:f}" : "");
-    public class EndDateToStringConverter() : FuncConverter((v, p) => Dates.Of(v is CalendarEvent e ? e.End : v) is DateTime d ? $"End: {d:f}" : "");
+    public class DateToDayMonthYearConverter : OneWayConverter
+    {
+        public override object? Convert(object? value, Type targetType, object? parameter, CultureInfo culture)
+        {
+            return Dates.Format(value, parameter, "dd MMMM yyyy");
+        }
+    }
+
+    public class DateTimeToWeekDayDayConverter : OneWayConverter
+    {
+        public override object? Convert(object? value, Type targetType, object? parameter, CultureInfo culture)
+        {
+            return Dates.Format(value, parameter, "ddd dd");
+        }
+    }
+
+    public class EventDateToStringConverter : OneWayConverter
+    {
+        public override object? Convert(object? value, Type targetType, object? parameter, CultureInfo culture)
+        {
+            return Dates.Format(value, parameter, "dddd, dd MMMM yyyy");
+        }
+    }
+
+    public class StartDateToStringConverter : OneWayConverter
+    {
+        public override object? Convert(object? value, Type targetType, object? parameter, CultureInfo culture)
+        {
+            if (Dates.Of(value) is DateTime date)
+                return $"Start: {date:f}";
+            return "";
+        }
+    }
+
+    public class EndDateToStringConverter : OneWayConverter
+    {
+        public override object? Convert(object? value, Type targetType, object? parameter, CultureInfo culture)
+        {
+            var end = value is CalendarEvent calendarEvent ? calendarEvent.End : value;
+            if (Dates.Of(end) is DateTime date)
+                return $"End: {date:f}";
+            return "";
+        }
+    }
 
     // [start, end] → "09:00 - 10:30"
-    public class DateTimeToTimeRangeConverter() : MultiFuncConverter((vs, p) =>
-        vs.Count == 2 && Dates.Of(vs[0]) is DateTime s && Dates.Of(vs[1]) is DateTime e ? $"{s:t} - {e:t}" : "");
+    public class DateTimeToTimeRangeConverter : IMultiValueConverter
+    {
+        public object? Convert(IList<object?> values, Type targetType, object? parameter, CultureInfo culture)
+        {
+            if (values.Count == 2 && Dates.Of(values[0]) is DateTime start && Dates.Of(values[1]) is DateTime end)
+                return $"{start:t} - {end:t}";
+            return "";
+        }
+    }
 
     // Any day → its week, e.g. "07 Dec - 13 Dec 2026".
-    public class DayToWeekStringConverter() : FuncConverter((v, p) =>
-        Dates.Of(v) is DateTime d ? $"{Dates.WeekStart(d):dd MMM} - {Dates.WeekStart(d).AddDays(6):dd MMM yyyy}" : "");
+    public class DayToWeekStringConverter : OneWayConverter
+    {
+        public override object? Convert(object? value, Type targetType, object? parameter, CultureInfo culture)
+        {
+            if (Dates.Of(value) is DateTime date)
+            {
+                var weekStart = Dates.WeekStart(date);
+                return $"{weekStart:dd MMM} - {weekStart.AddDays(6):dd MMM yyyy}";
+            }
+            return "";
+        }
+    }
 
-    public class DateToWeekNumberConverter() : FuncConverter((v, p) =>
-        Dates.Of(v) is DateTime d ? $"Week {ISOWeek.GetWeekOfYear(d)}" : "");
+    public class DateToWeekNumberConverter : OneWayConverter
+    {
+        public override object? Convert(object? value, Type targetType, object? parameter, CultureInfo culture)
+        {
+            if (Dates.Of(value) is DateTime date)
+                return $"Week {ISOWeek.GetWeekOfYear(date)}";
+            return "";
+        }
+    }
 }
