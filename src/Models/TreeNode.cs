@@ -9,7 +9,7 @@ namespace GarbeRen.Models
     /// </summary>
     public partial class TreeNode : ObservableObject
     {
-        // The icon and folder type stay parameters as ExportWindowViewModel passes them; no view shows them, so they are not kept.
+        // icon and folderType stay because ExportWindowViewModel passes them; no view binds them, so they are not stored.
         public TreeNode(string name, string file, string entryIdString, int contentCount, string icon, bool isChecked, bool isFolder, string folderType)
         {
             Name = name;

@@ -7,7 +7,7 @@ namespace GarbeRen.ViewModels
     /// The export of selected messages: SelectedExportWindow binds the destination path, its folder picker
     /// (DestinationPathFolder), the mailbox option and the folder name of ExportWindowViewModel; no PST tree is built.
     /// </summary>
-    partial class SelectedExportViewModel : ExportWindowViewModel
+    class SelectedExportViewModel : ExportWindowViewModel
     {
         #region Properties
 

@@ -18,11 +18,6 @@ namespace GarbeRen.Helpers.Converters
             };
         }
 
-        public static object? Format(object? value, object? parameter, string format)
-        {
-            return Of(value)?.ToString(parameter as string ?? format) ?? "";
-        }
-
         public static DateTime WeekStart(DateTime date)
         {
             int diff = (7 + (date.DayOfWeek - CultureInfo.CurrentCulture.DateTimeFormat.FirstDayOfWeek)) % 7;
@@ -30,11 +25,26 @@ namespace GarbeRen.Helpers.Converters
         }
     }
 
-    public class DateTimeToStringConverter : OneWayConverter
+    // A date in its converter's format, or in the parameter's where given.
+    public abstract class DateFormatConverter : OneWayConverter
     {
+        private readonly string _format;
+
+        protected DateFormatConverter(string format)
+        {
+            _format = format;
+        }
+
         public override object? Convert(object? value, Type targetType, object? parameter, CultureInfo culture)
         {
-            return Dates.Format(value, parameter, "g");
+            return Dates.Of(value)?.ToString(parameter as string ?? _format) ?? "";
+        }
+    }
+
+    public class DateTimeToStringConverter : DateFormatConverter
+    {
+        public DateTimeToStringConverter() : base("g")
+        {
         }
     }
 
@@ -49,27 +59,24 @@ namespace GarbeRen.Helpers.Converters
         }
     }
 
-    public class DateToDayMonthYearConverter : OneWayConverter
+    public class DateToDayMonthYearConverter : DateFormatConverter
     {
-        public override object? Convert(object? value, Type targetType, object? parameter, CultureInfo culture)
+        public DateToDayMonthYearConverter() : base("dd MMMM yyyy")
         {
-            return Dates.Format(value, parameter, "dd MMMM yyyy");
         }
     }
 
-    public class DateTimeToWeekDayDayConverter : OneWayConverter
+    public class DateTimeToWeekDayDayConverter : DateFormatConverter
     {
-        public override object? Convert(object? value, Type targetType, object? parameter, CultureInfo culture)
+        public DateTimeToWeekDayDayConverter() : base("ddd dd")
         {
-            return Dates.Format(value, parameter, "ddd dd");
         }
     }
 
-    public class EventDateToStringConverter : OneWayConverter
+    public class EventDateToStringConverter : DateFormatConverter
     {
-        public override object? Convert(object? value, Type targetType, object? parameter, CultureInfo culture)
+        public EventDateToStringConverter() : base("dddd, dd MMMM yyyy")
         {
-            return Dates.Format(value, parameter, "dddd, dd MMMM yyyy");
         }
     }
 
