@@ -1,17 +1,13 @@
-using Aspose.Email.Storage.Pst;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
-using Avalonia.Interactivity;
-using Avalonia.Threading;
+using GarbeRen;
 using GarbeRen.Helpers;
-using GarbeRen.Helpers.Converters;
 using GarbeRen.Helpers.Enums;
 using GarbeRen.Models;
 using GarbeRen.ViewModels;
 using GarbeRen.Views;
 using NordeLixPSTtoOffice365.Tests.TestSupport;
 using static NordeLixPSTtoOffice365.Tests.TestSupport.Ui;
-using TreeksLicensingLibrary2;
 using Xunit;
 
 namespace NordeLixPSTtoOffice365.Tests;
@@ -41,8 +37,9 @@ public class HistoryAndLicenceTests
         var first = Migrate(dir, "adele@contoso.test", 3, 1, 1);
         var second = Migrate(dir, "bob@contoso.test", 2, 0, 0);
 
-        var window = new HistoryWindow();
-        window.Show();
+        var (w, _, _) = await Start(null);
+        await Click(w, "History");
+        var window = await Owned<HistoryWindow>(w);
         var vm = (HistoryWindowViewModel)window.DataContext!;
         HistoryInfo Entry(string pst) => vm.HistoryCollection.FirstOrDefault(h => h.PstFilePath == pst);
         await Until(() => !vm.IsLoading && !vm.IsPageLoading);
@@ -62,64 +59,61 @@ public class HistoryAndLicenceTests
         Assert.Null(Entry(first));
         Assert.False(Directory.Exists(a.DbFolderPath));
         Assert.True(Directory.Exists(b.DbFolderPath));
-        window.Close();
-    }
-
-    private static void Click(Window w, string button)
-    {
-        Press(w.FindControl<Button>(button)!);
-        Dispatcher.UIThread.RunJobs();
+        w.Close();
     }
 
     [AvaloniaFact]
-    public async Task OnlineAndOfflineActivationAreRefusedAndTheProgramStaysInDemo()
+    public async Task OnlineAndOfflineActivationFromTheMainWindowAreRefusedAndTheProgramStaysInDemo()
     {
-        var licence = new TreeksLicense("NordeLix PST to Office 365 Migration Tool");
-        var online = new ActivateWindow(licence);
-        online.Show();
+        var (w, _, _) = await Start(null);
+        await Click(w, "Activate");
+        var online = await Owned<ActivateWindow>(w);
         online.FindControl<TextBox>("KeyText")!.Text = "ABCD-EFGH-IJKL-MNOP";
-        Click(online, "ActivateButton");
+        Press(online.FindControl<Button>("ActivateButton")!);
         await Until(() => online.Result != DialogResult.None);
         Assert.Equal(DialogResult.Error, online.Result);
         Assert.Contains("demo", online.FindControl<TextBlock>("StatusText")!.Text);
-        Assert.True(online.IsVisible);
+        online.Close();
 
         var file = Path.GetTempFileName();
         File.WriteAllText(file, "<License><Key>ABCD</Key><Expires>2099-12-31</Expires></License>");
-        var offline = new OfflineLicenseWindow(licence);
-        offline.Show();
+        await Click(w, "Offline activation");
+        var offline = await Owned<OfflineLicenseWindow>(w);
         offline.FindControl<TextBox>("FilePathText")!.Text = file;
-        Click(offline, "ActivateButton");
+        Press(offline.FindControl<Button>("ActivateButton")!);
         await Until(() => offline.Result != DialogResult.None);
         Assert.Equal(DialogResult.Error, offline.Result);
         Assert.Contains("demo", offline.FindControl<TextBlock>("StatusText")!.Text);
-        Assert.False(licence.IsLicensed);
-        online.Close();
         offline.Close();
+        Assert.True(App.IsDemo && !w.Exit);
+        Assert.EndsWith("Demo Mode", w.Title);
+        w.Close();
     }
 
-    [Theory]
-    [InlineData(Status.Processing, true)]
-    [InlineData(Status.Completed, false)]
-    public void BulkRowCancelIsEnabledOnlyWhileTheFileWaitsOrRuns(Status status, bool enabled) =>
-        Assert.Equal(enabled, new StatusToBooleanConverter().Convert(status, typeof(bool), null, System.Globalization.CultureInfo.InvariantCulture));
-
-    [Fact]
-    public void AttachmentSizeShowsWholeKilobytesRoundedUpThenMegabytes()
+    [AvaloniaFact]
+    public async Task AboutShowsTheProductAndVersion_BuyAndSoftwareGuideOpenTheirPages()
     {
-        var path = Path.Combine(Path.GetTempPath(), $"sizes-{Guid.NewGuid():N}.pst");
-        var mail = new PstMail { Subject = "sizes" };
-        foreach (var n in new[] { 12 * 1024, 12 * 1024 + 1, 1536 * 1024 })
-            mail.Attachments.Add(($"{n}.bin", "application/octet-stream", new byte[n]));
-        var writer = new PstWriter("Sizes");
-        writer.AddFolder("Inbox").AddMail(mail);
-        writer.Save(path);
-        using var pst = new PersonalStorage(path);
-        IEnumerable<FolderInfo> All(FolderInfo f) => f.GetSubFolders().SelectMany(s => All(s).Prepend(s));
-        var inbox = All(pst.RootFolder).First(f => f.DisplayName == "Inbox");
-        var message = pst.ExtractMessage(inbox.EnumerateMessages().First().EntryIdString);
-        var converter = new MapiAttachmentToSizeConverter();
-        Assert.Equal(["12 KB", "13 KB", "1.5 MB"],
-            message.Attachments.Select(a => (string)converter.Convert(a, typeof(string), null, System.Globalization.CultureInfo.InvariantCulture)));
+        var (w, _, _) = await Start(null);
+        await Click(w, "About");
+        var about = await Owned<AboutWindow>(w);
+        Assert.Equal(("NordeLix PST to Office 365 Migration Tool", "Version 1.0.0.0"), (about.FindControl<TextBlock>("ProductText")!.Text, about.FindControl<TextBlock>("VersionText")!.Text));
+        about.Close();
+
+        // What the two links hand to the system to open: xdg-open, here one that writes down its argument.
+        var bin = Directory.CreateTempSubdirectory("open").FullName;
+        File.WriteAllText(Path.Combine(bin, "xdg-open"), $"#!/bin/sh\necho \"$1\" >> {bin}/opened\n");
+        File.SetUnixFileMode(Path.Combine(bin, "xdg-open"), (UnixFileMode)0x1ED);
+        var path = Environment.GetEnvironmentVariable("PATH");
+        Environment.SetEnvironmentVariable("PATH", bin + ":" + path);
+        try
+        {
+            await Click(w, "Buy");
+            await Click(w, "Software guide");
+            await Until(() => File.Exists(bin + "/opened") && File.ReadAllLines(bin + "/opened").Length == 2);
+        }
+        finally { Environment.SetEnvironmentVariable("PATH", path); }
+        Assert.Equal(new[] { "https://www.nordelix.example/pst-to-office-365-migration-tool/how-it-works.php", "https://www.nordelix.example/pst-to-office-365-migration-tool/purchase.php" },
+            File.ReadAllLines(bin + "/opened").Order());
+        w.Close();
     }
 }

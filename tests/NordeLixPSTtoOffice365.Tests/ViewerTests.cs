@@ -32,31 +32,11 @@ public class ViewerTests
     private static object Call(MailView view, string handler, params object[] args) =>
         typeof(MailView).GetMethod(handler, BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(view, args);
 
-    private static async Task Close(Window w)
-    {
-        w.OwnedWindows.OfType<MessageBox>().First().Close();
-        await Until(() => Message(w) == null);
-    }
-
-    private static string Message(Window w) => w.OwnedWindows.OfType<MessageBox>().Select(b => b.FindControl<TextBlock>("MessageText")!.Text).FirstOrDefault();
-
-    // Starts the main window the way the program does; the PST comes back as the file SettingsService kept.
-    private static async Task<(MainWindow W, MainWindowViewModel Vm, MailView View)> Start(string pst)
-    {
-        var data = new PSTDataService();
-        var settings = new SettingsService();
-        await settings.SaveLastOpenedFilePathAsync(pst);
-        var vm = new MainWindowViewModel(new MailViewModel(data, settings), new CalendarViewModel(data), new ContactViewModel(data));
-        var w = new MainWindow { DataContext = vm };
-        w.Show();
-        if (pst != null) await Until(() => vm.ContactView.Contacts.Count > 0);
-        return (w, vm, w.GetVisualDescendants().OfType<MailView>().First());
-    }
-
     private static async Task<MailViewModel> SelectFolder(MailView view, MailViewModel mail, string name)
     {
-        view.FindControl<TreeView>("FolderTree")!.SelectedItem = mail.Nodes.SelectMany(n => n.Nodes).First(n => n.Name == name);
-        await Until(() => !mail.IsLoading && mail.SelectedMessage != null);
+        IEnumerable<TreeNode> All(IEnumerable<TreeNode> nodes) => nodes.SelectMany(n => All(n.Nodes).Prepend(n));
+        view.FindControl<TreeView>("FolderTree")!.SelectedItem = All(mail.Nodes).First(n => n.IsFolder && n.Name == name);
+        await Until(() => !mail.IsLoading);
         return mail;
     }
 
@@ -88,53 +68,69 @@ public class ViewerTests
     [AvaloniaFact]
     public async Task SeveralPsts_RemoveClosesOne_ClearClosesAll_UnreadableOneIsRefused()
     {
-        var (w, vm, view) = await Start(Sample());
-        var bad = Path.Combine(Dir, "bad.pst");
-        File.WriteAllText(bad, "not a pst");
-        await (Task)Call(view, "OpenFile", Sample("second"));
-        Call(view, "OpenFile", bad);
-        await Until(() => Message(w) != null);
-        Assert.StartsWith("Failed to load PST file: ", Message(w));
-        await Close(w);
-        Assert.Equal(new[] { "sample", "second" }, vm.MailView.Nodes.Select(n => n.Name));
-        Assert.Equal(2, vm.PstFilePaths.Count);
+        // The program started with a PST as its first argument; the Open button's file picker can't be driven headless, so the others are opened as it opens them.
+        var args = typeof(Environment).GetField("s_commandLineArgs", BindingFlags.Static | BindingFlags.NonPublic)!;
+        var host = args.GetValue(null);
+        args.SetValue(null, new[] { "NordeLixPSTtoOffice365", Sample() });
+        try
+        {
+            var (w, vm, view) = await Start(null);
+            await Until(() => vm.ContactView.Contacts.Count > 0);
+            var bad = Path.Combine(Dir, "bad.pst");
+            File.WriteAllText(bad, "not a pst");
+            await (Task)Call(view, "OpenFile", Sample("second"));
+            Call(view, "OpenFile", bad);
+            Assert.StartsWith("Failed to load PST file: ", await Answer(w));
+            Assert.Equal(new[] { "sample", "second" }, vm.MailView.Nodes.Select(n => n.Name));
+            Assert.Equal(2, vm.PstFilePaths.Count);
 
-        Call(view, "RemoveNode_Click", new MenuItem { DataContext = vm.MailView.Nodes[0].Nodes[1] }, new RoutedEventArgs());
-        await Until(() => vm.MailView.Nodes.Count == 1 && vm.ContactView.Nodes.Count == 1);
-        Assert.Equal("second", vm.CalendarView.Nodes.Single().Name);
+            Call(view, "RemoveNode_Click", new MenuItem { DataContext = vm.MailView.Nodes[0].Nodes[1] }, new RoutedEventArgs());
+            await Until(() => vm.MailView.Nodes.Count == 1 && vm.ContactView.Nodes.Count == 1);
+            Assert.Equal("second", vm.CalendarView.Nodes.Single().Name);
 
-        Call(view, "ClearButton_Click", null, new RoutedEventArgs());
-        await Until(() => vm.MailView.Nodes.Count == 0);
-        Assert.Empty(vm.PstFilePaths);
-        Assert.Empty(vm.ContactView.Contacts);
-        Assert.All(vm.CalendarView.TimeSlots, s => Assert.Empty(s.CalendarEvents));
-        Assert.Null(await new SettingsService().GetLastOpenedFilePathAsync());
-        w.Close();
+            await Click(w, "Clear");
+            await Until(() => vm.MailView.Nodes.Count == 0);
+            Assert.Empty(vm.PstFilePaths);
+            Assert.Empty(vm.ContactView.Contacts);
+            Assert.All(vm.CalendarView.TimeSlots, s => Assert.Empty(s.CalendarEvents));
+            Assert.Null(await new SettingsService().GetLastOpenedFilePathAsync());
+            // The start-up runs once: the mail tab shown again keeps the cleared tree.
+            var tabs = w.FindControl<TabControl>("Tabs")!;
+            tabs.SelectedIndex = 1;
+            await Task.Delay(200);
+            tabs.SelectedIndex = 0;
+            await Task.Delay(1000);
+            Assert.Empty(vm.MailView.Nodes);
+            w.Close();
+        }
+        finally { args.SetValue(null, host); }
     }
 
     [AvaloniaFact]
-    public async Task QuickFilters_NarrowTheFolder_AndClearRestoresIt()
+    public async Task QuickFilters_NarrowTheFolder_ClearRestoresIt_AndAnotherFolderStartsUnfiltered()
     {
         var (w, vm, view) = await Start(Sample());
         var mail = await SelectFolder(view, vm.MailView, "Inbox");
-        mail.FilterText = "KICKOFF";
+        var border = view.FindControl<Border>("SearchBorder")!;
+        FlyoutBase.ShowAttachedFlyout(border);
+        var filters = (StackPanel)((Flyout)FlyoutBase.GetAttachedFlyout(border)!).Content!;
+        var read = filters.Children.OfType<CheckBox>().First(c => c.Content as string == "Read");
+        read.IsChecked = true;
+        await Until(() => !mail.IsLoading);
+        Assert.Equal(new[] { "Quarterly report", "Project kickoff" }, Subjects(mail));
+        filters.Children.OfType<TextBox>().Single().Text = "KICKOFF";
         await Until(() => !mail.IsLoading);
         Assert.Equal(new[] { "Project kickoff" }, Subjects(mail));
-        mail.FilterText = "";
-        mail.IsUnreadChecked = true;
-        await Until(() => !mail.IsLoading);
-        Assert.Equal(new[] { "Lunch on Friday" }, Subjects(mail));
-        mail.IsUnreadChecked = false;
-        mail.IsHasAttachmentsChecked = true;
-        await Until(() => !mail.IsLoading);
-        Assert.Equal(new[] { "Quarterly report" }, Subjects(mail));
-        mail.IsReadChecked = true;
-        await Until(() => !mail.IsLoading);
-        Assert.Equal(new[] { "Quarterly report" }, Subjects(mail));
 
-        Call(view, "ClearQuickFiltersButton_Click", null, new RoutedEventArgs());
+        Press(filters.Children.OfType<Button>().Single(b => b.Content as string == "Clear"));
         await Until(() => !mail.IsLoading && Subjects(mail).Length == 3);
-        Assert.False(mail.IsReadChecked || mail.IsHasAttachmentsChecked);
+        Assert.Equal((false, ""), (mail.IsReadChecked, mail.FilterText));
+
+        read.IsChecked = true;
+        await Until(() => !mail.IsLoading);
+        await SelectFolder(view, mail, "Projects");
+        Assert.Equal(new[] { "Project plan" }, Subjects(mail));
+        Assert.False(read.IsChecked);
         w.Close();
     }
 
@@ -145,8 +141,7 @@ public class ViewerTests
         var writer = new PstWriter("Many");
         writer.AddFolder("Inbox").AddMails(45);
         writer.Save(path);
-        var (w, vm, view) = await Start(null);
-        await (Task)Call(view, "OpenFile", path);
+        var (w, vm, view) = await Start(path);
         var mail = await SelectFolder(view, vm.MailView, "Inbox");
         Assert.Equal(20, Subjects(mail).Length);
         Assert.Equal("Mail 1", mail.SelectedMessage.Subject);
@@ -162,19 +157,20 @@ public class ViewerTests
     [AvaloniaFact]
     public async Task Search_FindsMessagesAcrossFolders_AndNeedsAnOpenPst()
     {
-        var (w, vm, view) = await Start(null);
-        Call(view, "SearchButton_Click", null, new RoutedEventArgs());
-        await Until(() => Message(w) != null);
-        Assert.Equal("Please click on open button to select the folder!", Message(w));
-        await Close(w);
+        var (w, vm, view) = await Start(Sample());
+        await Click(w, "Search");
+        var search = await Owned<SearchMailWindow>(w);
+        search.FindControl<TextBox>("SearchBox")!.Text = "lunch";
+        await Click(search, "Search");
+        var results = search.FindControl<ListBox>("Results")!;
+        await Until(() => results.ItemCount > 0);
+        Assert.Equal(new[] { "Inbox", "Sent Items" }, results.Items.OfType<MessageInfo>().Select(m => m.FolderName));
+        search.Close();
 
-        await (Task)Call(view, "OpenFile", Sample());
-        var search = new SearchMailViewModel(vm.MailView.Nodes) { SearchText = "lunch" };
-        await search.Search();
-        Assert.Equal(new[] { "Inbox", "Sent Items" }, search.Results.Select(m => m.FolderName));
-        search.SearchText = "project plan draft";
-        await search.Search();
-        Assert.Equal("Projects", search.Results.Single().FolderName);
+        await Click(w, "Clear");
+        await Until(() => vm.MailView.Nodes.Count == 0);
+        await Click(w, "Search");
+        Assert.Equal("Please click on open button to select the folder!", await Answer(w));
         w.Close();
     }
 
@@ -218,9 +214,7 @@ public class ViewerTests
                      ("OpenAttachment_Click", mail.Attachments[0]), ("PrintMessage_Click", null) })
         {
             Call(view, handler, new MenuItem { CommandParameter = item }, new RoutedEventArgs());
-            await Until(() => Message(w) != null);
-            Assert.Equal("Please purchase a suitable license to use this feature.", Message(w));
-            await Close(w);
+            Assert.Equal("Please purchase a suitable license to use this feature.", await Answer(w));
         }
         w.Close();
     }

@@ -363,6 +363,15 @@ public class PstWriter
         File.WriteAllBytes(path, f.ToArray());
     }
 
+    /// <summary>A new PST in the folder: the sample, or what fill puts into it.</summary>
+    public static string Write(string dir, Action<PstWriter> fill = null)
+    {
+        var path = Path.Combine(dir, $"{Guid.NewGuid():N}.pst");
+        if (fill == null) WriteSample(path);
+        else { var w = new PstWriter("Test"); fill(w); w.Save(path); }
+        return path;
+    }
+
     public static void WriteSample(string path)
     {
         var pst = new PstWriter("Test Personal Folders");
