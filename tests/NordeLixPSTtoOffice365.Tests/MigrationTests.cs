@@ -126,6 +126,7 @@ public class MigrationTests : IDisposable
         Assert.Equal("Do you want to stop the migration?", await Answer(w));
         Assert.Equal("Process cancelled by user.", await Answer(w));
         Assert.Contains("Migration cancelled by user.", Log());
+        await Task.Delay(1000); // a batch already sent may still land
         var moved = Count(Child(box.Root, _folder));
         Assert.InRange(moved, 1, 199);
         await Task.Delay(1000);
