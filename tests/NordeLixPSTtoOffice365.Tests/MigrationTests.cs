@@ -1,7 +1,6 @@
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.LogicalTree;
-using GarbeRen;
 using GarbeRen.Views;
 using M365StandIn;
 using NordeLixPSTtoOffice365.Tests.TestSupport;
