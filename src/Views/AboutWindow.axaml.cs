@@ -15,8 +15,14 @@ namespace GarbeRen.Views
             VersionText.Text = $"Version {assembly.GetName().Version}";
         }
 
-        private void Border_PointerPressed(object? sender, PointerPressedEventArgs e) => BeginMoveDrag(e);
+        private void Border_PointerPressed(object? sender, PointerPressedEventArgs e)
+        {
+            BeginMoveDrag(e);
+        }
 
-        private void CloseButton_Click(object? sender, RoutedEventArgs e) => Close();
+        private void CloseButton_Click(object sender, RoutedEventArgs e)
+        {
+            Close();
+        }
     }
 }

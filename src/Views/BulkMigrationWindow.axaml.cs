@@ -12,7 +12,9 @@ namespace GarbeRen.Views
     public partial class BulkMigrationWindow : Window
     {
         private readonly Window _owner;
+
         public ObservableCollection<BulkMigrationInfo> Jobs { get; } = new();
+
         public MailboxType[] MailboxTypes { get; } = Enum.GetValues<MailboxType>();
 
         public BulkMigrationWindow(Window owner)
@@ -22,9 +24,15 @@ namespace GarbeRen.Views
             JobsList.ItemsSource = Jobs;
         }
 
-        private void Border_PointerPressed(object sender, PointerPressedEventArgs e) => BeginMoveDrag(e);
+        private void Border_PointerPressed(object sender, PointerPressedEventArgs e)
+        {
+            BeginMoveDrag(e);
+        }
 
-        private void CloseButton_Click(object sender, RoutedEventArgs e) => Close();
+        private void CloseButton_Click(object sender, RoutedEventArgs e)
+        {
+            Close();
+        }
 
         private void RemoveButton_Click(object sender, RoutedEventArgs e)
         {
@@ -40,8 +48,10 @@ namespace GarbeRen.Views
                 AllowMultiple = true,
                 FileTypeFilter = new[] { new FilePickerFileType("PST Files") { Patterns = new[] { "*.pst" } } }
             });
-            foreach (var path in files.Select(f => f.TryGetLocalPath()))
+
+            foreach (var file in files)
             {
+                var path = file.TryGetLocalPath();
                 if (path != null && !Jobs.Any(j => j.PstFilePath == path))
                     Jobs.Add(new BulkMigrationInfo { PstFilePath = path });
             }
@@ -56,24 +66,25 @@ namespace GarbeRen.Views
 
         private async void NextButton_Click(object sender, RoutedEventArgs e)
         {
-            string problem =
-                Jobs.Count == 0 ? "Please add at least one PST file." :
-                Jobs.Any(j => string.IsNullOrWhiteSpace(j.UserName)) ? "Please enter the target mailbox for every PST file." :
-                new[] { MailCheck, ContactCheck, CalendarCheck, TaskCheck, NoteCheck }.All(c => c.IsChecked != true) ? "Please select at least one item type." :
-                string.IsNullOrWhiteSpace(LogPathText.Text) ? "Select a location to create and store logs." : null;
+            string problem = GetInputProblem();
             if (problem != null)
             {
                 await MessageBox.ShowAsync(this, problem, "Message", false, "OK");
                 return;
             }
 
-            var loginWindow = new MicrosoftLoginWindow { WindowStartupLocation = WindowStartupLocation.CenterOwner, SelectedMailboxOption = Jobs[0].SelectedMailboxType };
+            var loginWindow = new MicrosoftLoginWindow
+            {
+                WindowStartupLocation = WindowStartupLocation.CenterOwner,
+                SelectedMailboxOption = Jobs[0].SelectedMailboxType
+            };
             loginWindow.TargetMailboxText.Text = Jobs[0].UserName;
             await loginWindow.ShowDialog(this);
             if (loginWindow.Result != DialogResult.Ok)
             {
                 if (loginWindow.Result == DialogResult.Error)
                     await MessageBox.ShowAsync(this, "Microsoft login failed.", "Message", false, "OK");
+
                 return;
             }
 
@@ -99,6 +110,30 @@ namespace GarbeRen.Views
             };
             Close();
             await progressWindow.ShowDialog(_owner);
+        }
+
+        /// <summary>What is missing before the bulk migration can start, or null when nothing is.</summary>
+        private string GetInputProblem()
+        {
+            if (Jobs.Count == 0)
+                return "Please add at least one PST file.";
+
+            if (Jobs.Any(j => string.IsNullOrWhiteSpace(j.UserName)))
+                return "Please enter the target mailbox for every PST file.";
+
+            if (MailCheck.IsChecked != true &&
+                ContactCheck.IsChecked != true &&
+                CalendarCheck.IsChecked != true &&
+                TaskCheck.IsChecked != true &&
+                NoteCheck.IsChecked != true)
+            {
+                return "Please select at least one item type.";
+            }
+
+            if (string.IsNullOrWhiteSpace(LogPathText.Text))
+                return "Select a location to create and store logs.";
+
+            return null;
         }
     }
 }

@@ -16,20 +16,26 @@ namespace GarbeRen.Views
             InitializeComponent();
         }
 
-        private void ContinueButton_Click(object? sender, RoutedEventArgs e)
+        private void ContinueButton_Click(object sender, RoutedEventArgs e)
         {
             Result = DialogResult.Ok;
             Close();
         }
 
-        private void ActivateNowButton_Click(object? sender, RoutedEventArgs e)
+        private void ActivateNowButton_Click(object sender, RoutedEventArgs e)
         {
             ActivateNowRequested = true;
             Close();
         }
 
-        private void Border_PointerPressed(object? sender, PointerPressedEventArgs e) => BeginMoveDrag(e);
+        private void Border_PointerPressed(object? sender, PointerPressedEventArgs e)
+        {
+            BeginMoveDrag(e);
+        }
 
-        private void CloseButton_Click(object? sender, RoutedEventArgs e) => Close();
+        private void CloseButton_Click(object sender, RoutedEventArgs e)
+        {
+            Close();
+        }
     }
 }

@@ -26,8 +26,14 @@ namespace GarbeRen.Views
                 vm.LoadMoreHistoryCommand.Execute(null);
         }
 
-        private void Border_PointerPressed(object? sender, PointerPressedEventArgs e) => BeginMoveDrag(e);
+        private void Border_PointerPressed(object? sender, PointerPressedEventArgs e)
+        {
+            BeginMoveDrag(e);
+        }
 
-        private void CloseButton_Click(object? sender, RoutedEventArgs e) => Close();
+        private void CloseButton_Click(object sender, RoutedEventArgs e)
+        {
+            Close();
+        }
     }
 }

@@ -12,11 +12,15 @@ namespace GarbeRen.Views
             IsDemo = !tlli.IsLicensed;
             App.IsDemo = IsDemo;
             InitializeComponent();
-            if (IsDemo) Title += " - Demo Mode";
+            if (IsDemo)
+            {
+                Title += " - Demo Mode";
+            }
         }
 
         /// <summary>No licence: the demo limits apply.</summary>
         public bool IsDemo { get; }
+
         /// <summary>Set when an activation asks the program to close (so it starts again licensed).</summary>
         public bool Exit { get; set; }
     }

@@ -21,8 +21,11 @@ namespace GarbeRen.Views
             box.MessageText.Text = message;
             box.OkButton.Content = okButtonText;
             box.CancelButton.IsVisible = showCancel;
+
             if (owner is { IsVisible: true })
+            {
                 await box.ShowDialog(owner);
+            }
             else
             {
                 var closed = new TaskCompletionSource();
@@ -30,17 +33,24 @@ namespace GarbeRen.Views
                 box.Show();
                 await closed.Task;
             }
+
             return box.result;
         }
 
-        private void Border_PointerPressed(object? sender, PointerPressedEventArgs e) => BeginMoveDrag(e);
+        private void Border_PointerPressed(object? sender, PointerPressedEventArgs e)
+        {
+            BeginMoveDrag(e);
+        }
 
-        private void OkButton_Click(object? sender, RoutedEventArgs e)
+        private void OkButton_Click(object sender, RoutedEventArgs e)
         {
             result = MessageBoxResult.Ok;
             Close();
         }
 
-        private void CloseButton_Click(object? sender, RoutedEventArgs e) => Close();
+        private void CloseButton_Click(object sender, RoutedEventArgs e)
+        {
+            Close();
+        }
     }
 }

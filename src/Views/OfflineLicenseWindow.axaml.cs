@@ -19,7 +19,7 @@ namespace GarbeRen.Views
             InitializeComponent();
         }
 
-        private async void BrowseButton_Click(object? sender, RoutedEventArgs e)
+        private async void BrowseButton_Click(object sender, RoutedEventArgs e)
         {
             var files = await StorageProvider.OpenFilePickerAsync(new FilePickerOpenOptions
             {
@@ -27,24 +27,24 @@ namespace GarbeRen.Views
                 AllowMultiple = false,
                 FileTypeFilter = [new FilePickerFileType("License file") { Patterns = ["*.lic", "*.*"] }]
             });
+
             if (files.Count > 0)
                 FilePathText.Text = files[0].TryGetLocalPath();
         }
 
-        private async void ActivateButton_Click(object? sender, RoutedEventArgs e)
+        private async void ActivateButton_Click(object sender, RoutedEventArgs e)
         {
-            ActivateButton.IsEnabled = false;
-            var (ok, message) = await license.ActivateOfflineAsync(FilePathText.Text ?? "");
-            ActivateButton.IsEnabled = true;
-            Result = ok ? DialogResult.Ok : DialogResult.Error;
-            StatusText.Text = message;
-            if (ok)
+            Result = await ActivateWindow.RunActivationAsync(ActivateButton, StatusText, () => license.ActivateOfflineAsync(FilePathText.Text ?? ""));
+            if (Result == DialogResult.Ok)
                 Close();
         }
 
-        private void Border_PointerPressed(object? sender, PointerPressedEventArgs e) => BeginMoveDrag(e);
+        private void Border_PointerPressed(object? sender, PointerPressedEventArgs e)
+        {
+            BeginMoveDrag(e);
+        }
 
-        private void CloseButton_Click(object? sender, RoutedEventArgs e)
+        private void CloseButton_Click(object sender, RoutedEventArgs e)
         {
             Result = DialogResult.Cancel;
             Close();

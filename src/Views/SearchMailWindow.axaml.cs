@@ -4,6 +4,9 @@ namespace GarbeRen.Views
 {
     public partial class SearchMailWindow : Window
     {
-        public SearchMailWindow() => InitializeComponent();
+        public SearchMailWindow()
+        {
+            InitializeComponent();
+        }
     }
 }
