@@ -13,9 +13,7 @@ namespace GarbeRen.Views
             App.IsDemo = IsDemo;
             InitializeComponent();
             if (IsDemo)
-            {
                 Title += " - Demo Mode";
-            }
         }
 
         /// <summary>No licence: the demo limits apply.</summary>

@@ -1,21 +1,13 @@
-using Avalonia.Controls;
-using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Platform.Storage;
-using GarbeRen.Helpers.Enums;
 using TreeksLicensingLibrary2;
 
 namespace GarbeRen.Views
 {
-    public partial class OfflineLicenseWindow : Window
+    public partial class OfflineLicenseWindow : LicenseWindowBase
     {
-        private readonly TreeksLicense license;
-
-        public DialogResult Result { get; private set; } = DialogResult.None;
-
-        public OfflineLicenseWindow(TreeksLicense license)
+        public OfflineLicenseWindow(TreeksLicense license) : base(license)
         {
-            this.license = license;
             InitializeComponent();
         }
 
@@ -34,20 +26,7 @@ namespace GarbeRen.Views
 
         private async void ActivateButton_Click(object sender, RoutedEventArgs e)
         {
-            Result = await ActivateWindow.RunActivationAsync(ActivateButton, StatusText, () => license.ActivateOfflineAsync(FilePathText.Text ?? ""));
-            if (Result == DialogResult.Ok)
-                Close();
-        }
-
-        private void Border_PointerPressed(object? sender, PointerPressedEventArgs e)
-        {
-            BeginMoveDrag(e);
-        }
-
-        private void CloseButton_Click(object sender, RoutedEventArgs e)
-        {
-            Result = DialogResult.Cancel;
-            Close();
+            await ActivateAsync(ActivateButton, StatusText, () => license.ActivateOfflineAsync(FilePathText.Text ?? ""));
         }
     }
 }
