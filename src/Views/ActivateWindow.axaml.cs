@@ -1,46 +1,36 @@
 using Avalonia;
-using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
-using Avalonia.Input;
 using Avalonia.Interactivity;
-using GarbeRen.Helpers.Enums;
 using TreeksLicensingLibrary2;
 
 namespace GarbeRen.Views
 {
-    public partial class ActivateWindow : Window
+    public partial class ActivateWindow : LicenseWindowBase
     {
-        private readonly TreeksLicense license;
-
-        public DialogResult Result { get; private set; } = DialogResult.None;
-
         // Without a licence object (bulk window's demo notice): the main window's one.
-        public ActivateWindow() : this(((Application.Current?.ApplicationLifetime as IClassicDesktopStyleApplicationLifetime)?.MainWindow as MainWindow)?.tlli
-                                       ?? new TreeksLicense("NordeLix PST to Office 365 Migration Tool")) { }
-
-        public ActivateWindow(TreeksLicense license)
+        public ActivateWindow() : this(GetMainWindowLicense())
         {
-            this.license = license;
+        }
+
+        public ActivateWindow(TreeksLicense license) : base(license)
+        {
             InitializeComponent();
         }
 
-        private async void ActivateButton_Click(object? sender, RoutedEventArgs e)
+        private static TreeksLicense GetMainWindowLicense()
         {
-            ActivateButton.IsEnabled = false;
-            var (ok, message) = await license.ActivateOnlineAsync(KeyText.Text?.Trim() ?? "");
-            ActivateButton.IsEnabled = true;
-            Result = ok ? DialogResult.Ok : DialogResult.Error;
-            StatusText.Text = message;
-            if (ok)
-                Close();
+            var desktop = Application.Current?.ApplicationLifetime as IClassicDesktopStyleApplicationLifetime;
+            if (desktop?.MainWindow is MainWindow mainWindow && mainWindow.tlli != null)
+            {
+                return mainWindow.tlli;
+            }
+
+            return new TreeksLicense("NordeLix PST to Office 365 Migration Tool");
         }
 
-        private void Border_PointerPressed(object? sender, PointerPressedEventArgs e) => BeginMoveDrag(e);
-
-        private void CloseButton_Click(object? sender, RoutedEventArgs e)
+        private async void ActivateButton_Click(object sender, RoutedEventArgs e)
         {
-            Result = DialogResult.Cancel;
-            Close();
+            await ActivateAsync(ActivateButton, StatusText, () => license.ActivateOnlineAsync(KeyText.Text?.Trim() ?? ""));
         }
     }
 }
