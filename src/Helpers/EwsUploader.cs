@@ -175,7 +175,7 @@ namespace GarbeRen.Helpers
             switch (message.ToMapiMessageItem())
             {
                 case MapiCalendar calendar:
-                    var appointment = new Appointment(service)
+                    item = new Appointment(service)
                     {
                         Subject = calendar.Subject,
                         Body = body,
@@ -183,8 +183,7 @@ namespace GarbeRen.Helpers
                         Start = calendar.StartDate,
                         End = calendar.EndDate
                     };
-                    appointment.Save(folderId, SendInvitationsMode.SendToNone);
-                    return;
+                    break;
                 case MapiContact contact:
                     item = BuildContact(service, contact);
                     break;
@@ -212,7 +211,10 @@ namespace GarbeRen.Helpers
                 if (attachment.BinaryData != null)
                     item.Attachments.AddFileAttachment(attachment.FileName ?? "attachment", attachment.BinaryData).ContentType = attachment.MimeTag;
             }
-            item.Save(folderId);
+            if (item is Appointment appointment)
+                appointment.Save(folderId, SendInvitationsMode.SendToNone);
+            else
+                item.Save(folderId);
         }
 
         private static Contact BuildContact(ExchangeService service, MapiContact contact)
@@ -282,9 +284,9 @@ namespace GarbeRen.Helpers
             }
 
             if (message.DeliveryTime != DateTime.MinValue)
-                mail.DateTimeReceived = message.DeliveryTime;
+                mail.SetExtendedProperty(new ExtendedPropertyDefinition(0x0E06, MapiPropertyType.SystemTime), message.DeliveryTime);
             if (message.ClientSubmitTime != DateTime.MinValue)
-                mail.DateTimeSent = message.ClientSubmitTime;
+                mail.SetExtendedProperty(new ExtendedPropertyDefinition(0x0039, MapiPropertyType.SystemTime), message.ClientSubmitTime);
             mail.SetExtendedProperty(new ExtendedPropertyDefinition(0x0E07, MapiPropertyType.Integer), mail.IsRead ? 1 : 0);
 
             var importance = message.GetPropertyInt32(MapiPropertyTag.PR_IMPORTANCE);

@@ -125,7 +125,21 @@ namespace GarbeRen.Helpers
                         continue;
                     }
 
-                    BatchResponseContentCollection batchResponse = await _graphClient.Batch.PostAsync(batchRequestContentCollection, token);
+                    BatchResponseContentCollection batchResponse;
+                    try
+                    {
+                        batchResponse = await _graphClient.Batch.PostAsync(batchRequestContentCollection, token);
+                    }
+                    catch (Exception ex) when (ex is not OperationCanceledException)
+                    {
+                        foreach (var requestId in requestIdToEntryId.Keys)
+                        {
+                            failed++;
+                            tracker.MarkAsProcessed(requestIdToEntryId[requestId], "F", null);
+                        }
+                        Log($"[ERROR] Contact batch post failed for {requestIdToEntryId.Count} contacts in folder '{folderDisplayName}': {ex.Message}");
+                        continue;
+                    }
                     token.ThrowIfCancellationRequested();
 
                     foreach (var requestId in requestIdToEntryId.Keys.ToList())
@@ -168,6 +182,10 @@ namespace GarbeRen.Helpers
                     requestIdToEntryId.Clear();
                     requestIdToMapi.Clear();
                 }
+            }
+            catch (OperationCanceledException)
+            {
+                throw;
             }
             catch (Exception ex)
             {

@@ -323,6 +323,8 @@ public partial class BulkProgressWindow : Window
 
         if (rootFolderId == null)
         {
+            item.PstFileInfo.Status = Status.Failed;
+            item.PstFileInfo.Error = "Unable to retrieve In-Place Archive folder.";
             using (StreamWriter fileLogWriter = new StreamWriter(item.PstFileInfo.LogPath, true))
             {
                 fileLogWriter.WriteLine($"{DateTime.Now} Unable to retrieve In-Place Archive folder.");
@@ -391,10 +393,10 @@ public partial class BulkProgressWindow : Window
                     }
                 }, Avalonia.Threading.DispatcherPriority.Background);
 
-                var nextItem = viewModel.MigrationJobs
+                var nextItem = await Dispatcher.UIThread.InvokeAsync(() => viewModel.MigrationJobs
                 .FirstOrDefault(x =>
                 !viewModel.ProcessingFiles.Any(p => p.FilePath == x.PstFilePath) &&
-                !viewModel.ProcessedFiles.Any(p => p.FilePath == x.PstFilePath));
+                !viewModel.ProcessedFiles.Any(p => p.FilePath == x.PstFilePath)));
                 if (nextItem != null)
                 {
                     await viewModel.AddFileToDataGrid(nextItem);
@@ -402,7 +404,7 @@ public partial class BulkProgressWindow : Window
 
                 if (viewModel.ConcurrentQueue.Count > 0)
                 {
-                    _ = ProcessFilesAsync(viewModel, viewModel.globalCancellationToken);
+                    await ProcessFilesAsync(viewModel, viewModel.globalCancellationToken);
                 }
             }
         }

@@ -303,16 +303,12 @@ public class Item
 
 public class EmailMessage : Item
 {
-    DateTime _received, _sent;
     public EmailMessage(ExchangeService service) : base(service) { }
     public EmailAddress From { get; set; }
     public EmailAddressCollection ToRecipients { get; } = new();
     public EmailAddressCollection CcRecipients { get; } = new();
     public EmailAddressCollection BccRecipients { get; } = new();
     public bool IsRead { get; set; }
-    // Sent as PR_MESSAGE_DELIVERY_TIME (0x0E06) and PR_CLIENT_SUBMIT_TIME (0x0039).
-    public DateTime DateTimeReceived { get => _received; set { _received = value; SetExtendedProperty(new(0x0E06, MapiPropertyType.SystemTime), value); } }
-    public DateTime DateTimeSent { get => _sent; set { _sent = value; SetExtendedProperty(new(0x0039, MapiPropertyType.SystemTime), value); } }
     internal override string Tag => "Message";
     internal override IEnumerable<XElement> Fields() => new[]
     {

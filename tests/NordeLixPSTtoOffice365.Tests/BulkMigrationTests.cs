@@ -52,7 +52,7 @@ public class BulkMigrationTests : IDisposable
         var window = await Owned<BulkProgressWindow>(w);
         await Click(window, "OK"); // "Ready to start Bulk Migration!"
         var vm = (BulkProgressViewModel)window.DataContext!;
-        Assert.Equal(rows.Length, vm.ProcessingFiles.Count);
+        Assert.Equal(Math.Min(rows.Length, window.MaxConcurrency), vm.ProcessingFiles.Count);
         await Click(window, "Start");
         await Click(window, "Continue in Demo");
         return (w, vm);
@@ -100,6 +100,19 @@ public class BulkMigrationTests : IDisposable
         await Until(() => vm.ProcessedFiles.Count == 1);
         w.Close();
         Assert.Equal(20, Child(_m365.Store.FindMailbox("alice@contoso.example").Root, _folder, "Inbox").Items.Count);
+    }
+
+    [AvaloniaFact]
+    public async Task ARunOfMoreRowsThanRunAtOnceEndsAfterItsLastRow()
+    {
+        // The row after the first twenty starts when one of them ends, and outlasts them.
+        var rows = Enumerable.Range(0, 21).Select(i => (PstWriter.Write(_dir, p => { for (var f = 0; f < (i == 20 ? 10 : 1); f++) p.AddFolder("Mail " + f).AddMails(i == 20 ? 20 : 1); }),
+            "alice@contoso.example", MailboxType.Primary)).ToArray();
+        var (w, vm) = await Start(rows);
+        await Until(() => vm.ProcessedFiles.Count > 0 && !vm.IsProcessing);
+        w.Close();
+        Assert.Equal(21, vm.ProcessedFiles.Count);
+        Assert.Empty(vm.ProcessingFiles);
     }
 
     [AvaloniaFact]

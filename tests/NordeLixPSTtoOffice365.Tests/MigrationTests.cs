@@ -73,7 +73,7 @@ public class MigrationTests : IDisposable
     }
 
     [AvaloniaFact]
-    public async Task ArchiveAndGroupTargetsGetTheMailWithItsImportance()
+    public async Task ArchiveAndGroupTargetsGetTheMailWithItsImportanceAndDates_AndAppointmentsTheirCategories()
     {
         var (w, _, _) = await Start(PstWriter.Write(_dir));
         await Export(w, "alice@contoso.example", "rbtnArchive");
@@ -82,7 +82,12 @@ public class MigrationTests : IDisposable
         Assert.Equal(Done, await Answer(w));
         IEnumerable<Item> Items(Folder f) => f.Items.Concat(f.Children.SelectMany(Items));
         foreach (var box in new[] { _m365.Store.FindMailbox("alice@contoso.example", archive: true), _m365.Store.FindMailbox("sales@contoso.example") })
-            Assert.Equal("High", Items(box.Root).Single(i => i.Subject == "Quarterly report").Importance);
+        {
+            var report = Items(box.Root).Single(i => i.Subject == "Quarterly report");
+            Assert.Equal("High", report.Importance);
+            Assert.Equal(new DateTime(2024, 3, 4, 8, 30, 0), report.Received?.ToUniversalTime());
+            Assert.Equal(new[] { "Work" }, Items(box.Root).Single(i => i.Subject == "Team meeting").Categories);
+        }
         w.Close();
     }
 

@@ -573,6 +573,14 @@ public class BulkGraphOfficeHelper : IDisposable
         var producerTask = Task.Run(ProduceMessagesAsync, token);
 
         await Task.WhenAll(producerTask, consumerTask);
+
+        // A retry queued after the producer closed the channel is posted no more: count it as failed.
+        while (_retryQueue.TryDequeue(out var retryItem))
+        {
+            failed++;
+            tracker.MarkAsProcessed(retryItem.entryId, "F", retryItem.folderId);
+            Log(file.PstFileInfo.LogPath, $"[RETRY-LIMIT] Dropping message after {retryItem.attempt} attempts: Entry Id: {retryItem.entryId}, Folder Id: {retryItem.folderId}, Index: {retryItem.position} in folder '{retryItem.folderDisplayName}'");
+        }
         Log(file.PstFileInfo.LogPath, $"Folder '{folder.DisplayName}' completed: success: {success}, failed: {failed} , skipped: {skipped} , already migrated: {alreadyMigrated}");
 
 		return targetFolderId;
@@ -1440,10 +1448,24 @@ public class BulkGraphOfficeHelper : IDisposable
                     continue;
                 }
 
-                var batchResponse = await ExecuteWithRetryAsync(
-                    () => _graphClient.Batch.PostAsync(batchRequestContentCollection, token),
-                    "PostContactsBatch",
-                    token).ConfigureAwait(false);
+                BatchResponseContentCollection batchResponse;
+                try
+                {
+                    batchResponse = await ExecuteWithRetryAsync(
+                        () => _graphClient.Batch.PostAsync(batchRequestContentCollection, token),
+                        "PostContactsBatch",
+                        token).ConfigureAwait(false);
+                }
+                catch (Exception ex) when (ex is not OperationCanceledException)
+                {
+                    foreach (var requestId in requestIdToEntryId.Keys)
+                    {
+                        failed++;
+                        tracker.MarkAsProcessed(requestIdToEntryId[requestId], "F");
+                    }
+                    Log(file.PstFileInfo.LogPath, $"[ERROR] Contact batch post failed for {requestIdToEntryId.Count} contacts in folder '{folderDisplayName}': {ex.Message}");
+                    continue;
+                }
 
                 token.ThrowIfCancellationRequested();
                 foreach (var requestId in requestIdToEntryId.Keys.ToList())
@@ -1492,6 +1514,10 @@ public class BulkGraphOfficeHelper : IDisposable
                 requestIdToEntryId.Clear();
                 requestIdToMapi.Clear();
             }
+        }
+        catch (OperationCanceledException)
+        {
+            throw;
         }
         catch (Exception ex)
         {
@@ -1693,7 +1719,21 @@ public class BulkGraphOfficeHelper : IDisposable
                 }
 
                 // ✅ Execute the batch
-                var batchResponse = await _graphClient.Batch.PostAsync(batchRequestContentCollection, token);
+                BatchResponseContentCollection batchResponse;
+                try
+                {
+                    batchResponse = await _graphClient.Batch.PostAsync(batchRequestContentCollection, token);
+                }
+                catch (Exception ex) when (ex is not OperationCanceledException)
+                {
+                    foreach (var requestId in requestIdToEntryId.Keys)
+                    {
+                        failed++;
+                        tracker.MarkAsProcessed(requestIdToEntryId[requestId], "F", requestIdToFolderId[requestId]);
+                    }
+                    Log(file.PstFileInfo.LogPath, $"[ERROR] Batch post failed for {requestIdToEntryId.Count} messages in folder '{folderDisplayName}': {ex.Message}");
+                    continue;
+                }
 
                 token.ThrowIfCancellationRequested();
 

@@ -255,13 +255,13 @@ namespace GarbeRen.Helpers
                 });
             }
             catch (OperationCanceledException) { throw; }
-            catch (Exception)
+            catch (Exception ex)
             {
                 using (var writer = new StreamWriter(viewModel.LogFilePath, true))
                 {
-                    writer.WriteLine($"{DateTime.Now} [Error in generating tracker': unexpected error]");
-                    return;
+                    writer.WriteLine($"{DateTime.Now} [Error in migrating PST file: {ex.Message}]");
                 }
+                throw;
             }
 
         }

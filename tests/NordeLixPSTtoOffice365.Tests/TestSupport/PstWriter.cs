@@ -60,9 +60,10 @@ public class PstFolder
                 Delivered = new DateTime(2024, 2, 1, 8, 0, 0, DateTimeKind.Utc).AddHours(i), To = { ("Receiver", "receiver@example.com") } });
     }
 
-    public void AddAppointment(string subject, DateTime start, DateTime end, string location = null, string body = null) =>
+    public void AddAppointment(string subject, DateTime start, DateTime end, string location = null, string body = null, params string[] categories) =>
         Add("IPM.Appointment", subject, body, start, (W.N(PstWriter.Appt, 0x820D), start), (W.N(PstWriter.Appt, 0x820E), end),
-            (W.N(PstWriter.Appt, 0x8208), location), (W.N(PstWriter.Appt, 0x8205), 2), (0x0060, start), (0x0061, end));
+            (W.N(PstWriter.Appt, 0x8208), location), (W.N(PstWriter.Appt, 0x8205), 2), (0x0060, start), (0x0061, end),
+            (W.N(PstWriter.PsPublic, "Keywords"), categories));
 
     public void AddContact(string displayName, string givenName, string surname, string email, string company = null,
         string mobilePhone = null, string businessPhone = null, string jobTitle = null) =>
@@ -390,7 +391,7 @@ public class PstWriter
         pst.AddFolder("Sent Items").AddMail(new PstMail { Subject = "Re: Lunch on Friday", From = me, To = { bob }, Body = "Friday at noon works for me.",
             Read = true, Delivered = new(2024, 3, 5, 12, 0, 0, DateTimeKind.Utc) });
         var cal = pst.AddFolder("Calendar", "IPF.Appointment");
-        cal.AddAppointment("Team meeting", new(2024, 3, 11, 9, 0, 0, DateTimeKind.Utc), new(2024, 3, 11, 10, 0, 0, DateTimeKind.Utc), "Room 1", "Weekly team meeting.");
+        cal.AddAppointment("Team meeting", new(2024, 3, 11, 9, 0, 0, DateTimeKind.Utc), new(2024, 3, 11, 10, 0, 0, DateTimeKind.Utc), "Room 1", "Weekly team meeting.", "Work");
         cal.AddAppointment("Dentist", new(2024, 3, 12, 14, 0, 0, DateTimeKind.Utc), new(2024, 3, 12, 15, 30, 0, DateTimeKind.Utc), "Main Street 5", "Check-up.");
         cal.AddAppointment("Review", new(2024, 3, 14, 11, 0, 0, DateTimeKind.Utc), new(2024, 3, 14, 12, 0, 0, DateTimeKind.Utc), "Room 2", "Code review.");
         var con = pst.AddFolder("Contacts", "IPF.Contact");
