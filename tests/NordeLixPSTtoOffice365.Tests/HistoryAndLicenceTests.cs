@@ -59,6 +59,9 @@ public class HistoryAndLicenceTests
         Assert.Null(Entry(first));
         Assert.False(Directory.Exists(a.DbFolderPath));
         Assert.True(Directory.Exists(b.DbFolderPath));
+        // Loaded again, the list starts over from the newest entry.
+        await vm.LoadHistoryData();
+        Assert.NotNull(Entry(second));
         w.Close();
     }
 

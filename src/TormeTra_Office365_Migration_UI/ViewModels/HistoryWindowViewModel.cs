@@ -129,6 +129,7 @@ namespace GarbeRen.ViewModels
         {
             IsLoading = true;
             HistoryCollection.Clear();
+            _loadedCount = 0;
 
             string rootPath = Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
