@@ -89,7 +89,8 @@ public class MigrationTests : IDisposable
     [AvaloniaFact]
     public async Task WrongSecretUnknownMailboxAndMissingArchiveEndWithTheReason()
     {
-        var (w, _, _) = await Start(PstWriter.Write(_dir, p => p.AddFolder("Inbox").AddMails(2)));
+        var pst = PstWriter.Write(_dir, p => p.AddFolder("Inbox").AddMails(2));
+        var (w, _, _) = await Start(pst);
         foreach (var (mailbox, secret, reason) in new[] { ("alice@contoso.example", "wrong", "Invalid client secret"), ("nobody@contoso.example", null, "'nobody@contoso.example' was not found") })
         {
             await Export(w, mailbox, secret: secret);
@@ -100,6 +101,10 @@ public class MigrationTests : IDisposable
         await Export(w, "bob@contoso.example", "rbtnArchive");
         Assert.Contains("archive mailbox of 'bob@contoso.example' could not be opened", await Answer(w));
         Assert.Contains("archive mailbox of 'bob@contoso.example' could not be opened", Log());
+        // The PST no longer readable when the export window opens.
+        File.WriteAllText(pst, "not a pst");
+        await Click(w, "Export");
+        Assert.StartsWith("Failed to load PST file: ", await Answer(w));
         w.Close();
     }
 

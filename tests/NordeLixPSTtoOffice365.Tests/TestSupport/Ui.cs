@@ -34,6 +34,7 @@ internal static class Ui
         await settings.SaveLastOpenedFilePathAsync(pst);
         var vm = new MainWindowViewModel(new MailViewModel(data, settings), new CalendarViewModel(data), new ContactViewModel(data));
         var w = new MainWindow { DataContext = vm };
+        typeof(GarbeRen.App).GetProperty(nameof(GarbeRen.App.TopLevel))!.SetValue(null, w);
         w.Show();
         if (pst != null) await Until(() => vm.ContactView.Nodes.Count > 0 && (vm.ContactView.Contacts.Count > 0 || vm.ContactView.Nodes[0].Nodes.Count == 0));
         return (w, vm, w.GetVisualDescendants().OfType<MailView>().First());

@@ -78,7 +78,8 @@ namespace GarbeRen.ViewModels
             foreach (var pstfile in PstFiles)
             {
 
-                _ = CreateTreeAsync(pstfile);
+                _ = CreateTreeAsync(pstfile).ContinueWith(t => Dispatcher.UIThread.Post(() => _ = Views.MessageBox.ShowAsync(App.TopLevel as Avalonia.Controls.Window,
+                    "Failed to load PST file: " + t.Exception.InnerException.Message, "Error", false, "OK")), TaskContinuationOptions.OnlyOnFaulted);
             }
         }
 
