@@ -57,10 +57,16 @@ public class ViewerTests
         Assert.Equal(new[] { "report.txt", "chart.png" }, mail.Attachments.Select(a => a.FileName));
         Assert.Contains("Please find the quarterly report attached.", mail.MailViewer.HtmlContent);
 
-        view.FindControl<ListBox>("ListView")!.SelectedItem = mail.FilteredMessages[2];
+        var list = view.FindControl<ListBox>("ListView")!;
+        list.SelectedItem = mail.FilteredMessages[2];
         Assert.Equal("Test User; Ann Archer", mail.SelectedMessage.To);
         Assert.Equal("<html><body><p>Shall we meet for <b>lunch</b> on Friday at noon?</p></body></html>", mail.MailViewer.HtmlContent);
         Assert.Empty(mail.Attachments);
+        // The month's header selected: the message under it, its attachments listed once.
+        list.SelectedItem = mail.FilteredMessages[0];
+        await Until(() => mail.Attachments.Count >= 2);
+        await Task.Delay(500);
+        Assert.Equal(("Quarterly report", 2), (mail.SelectedMessage.Subject, mail.Attachments.Count));
         w.Close();
     }
 

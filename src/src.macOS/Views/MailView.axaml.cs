@@ -230,6 +230,7 @@ public partial class MailView : UserControl
             if (ListView.SelectedItem is GroupHeaderItem)
             {
                 ListView.SelectedIndex += 1;
+                return;
             }
             var viewModel = this.DataContext as MailViewModel;
             if (viewModel != null)
