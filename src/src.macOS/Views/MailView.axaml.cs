@@ -93,8 +93,8 @@ public partial class MailView : UserControl
                             }
                         }
                     }
-                    return;
                 }
+                return;
             }
             catch (Exception ex) when (ex is COMException)
             {
@@ -271,7 +271,10 @@ public partial class MailView : UserControl
                 await FileHelper.SaveAndOpenAttachment(attachment);
             }
         }
-        catch (Exception ex){}
+        catch (Exception ex)
+        {
+            await MessageBox.ShowAsync(this.GetVisualRoot() as Window, "Failed to open attachment: " + ex.Message, "Error", false, "OK");
+        }
     }
     private async void SaveAttachment_Click(object? sender, RoutedEventArgs e)
     {
@@ -311,7 +314,10 @@ public partial class MailView : UserControl
                 }
             }
         }
-        catch (Exception ex) { }
+        catch (Exception ex)
+        {
+            await MessageBox.ShowAsync(this.GetVisualRoot() as Window, "Failed to save attachment: " + ex.Message, "Error", false, "OK");
+        }
     }
     private async void SaveMessage_Click(object? sender, RoutedEventArgs e)
     {
@@ -411,7 +417,10 @@ public partial class MailView : UserControl
                 }
             }
         }
-        catch (Exception ex) { }
+        catch (Exception ex)
+        {
+            await MessageBox.ShowAsync(this.GetVisualRoot() as Window, "Failed to save message: " + ex.Message, "Error", false, "OK");
+        }
     }
     private async void PrintMessage_Click(object? sender, RoutedEventArgs e)
     {
