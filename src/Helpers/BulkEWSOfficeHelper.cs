@@ -64,7 +64,7 @@ namespace GarbeRen.Helpers
             return (await Task.Run(() => Folder.Bind(service, WellKnownFolderName.ArchiveMsgFolderRoot))).Id;
         }
 
-        public async Task<FolderId> GetInGroupMailboxRootFolderId(ExchangeService service, QueueItem item, string username)
+        public async Task<FolderId> GetGroupMailboxRootFolderId(ExchangeService service, QueueItem item, string username)
         {
             await ConfigureAsync(service, username);
 

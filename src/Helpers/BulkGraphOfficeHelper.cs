@@ -67,7 +67,7 @@ public class BulkGraphOfficeHelper : IDisposable
     }
 
     // --- Retry utility (handles 429/503; respects Retry-After) ---
-    private static async Task<T> ExecuteWithRetryAsync<T>(Func<Task<T>> action, string operation, CancellationToken token, int maxRetries = 6)
+    private static async Task<T> ExecuteWithRetryAsync<T>(Func<Task<T>> action, string operation, CancellationToken token, int maxRetries = DefaultMaxRetries)
     {
         int attempt = 0;
         while (true)
@@ -346,7 +346,7 @@ public class BulkGraphOfficeHelper : IDisposable
         var requestBody = new MailFolder { DisplayName = folderName };
         var response = await ExecuteWithRetryAsync(
             () => _graphClient.Users[userName].MailFolders.PostAsync(requestBody),
-            "CreateSubFolder",
+            "CreateCustomFolder",
             CancellationToken.None).ConfigureAwait(false);
 
         return response.Id;
@@ -428,12 +428,12 @@ public class BulkGraphOfficeHelper : IDisposable
             viewModel.Credentials.ClientSecret);
 
         _ewsHelper = new BulkEWSOfficeHelper(tokenManager, viewModel);
-        var token2 = await _ewsHelper.GetTokenAsync(file.PstFileInfo.LogPath);
+        var accessToken = await _ewsHelper.GetTokenAsync(file.PstFileInfo.LogPath);
 
         _ewsService = new ExchangeService(ExchangeVersion.Exchange2013_SP1)
         {
             Url = new Uri("https://outlook.office365.com/EWS/Exchange.asmx"),
-            Credentials = new OAuthCredentials(token2),
+            Credentials = new OAuthCredentials(accessToken),
             ImpersonatedUserId = new ImpersonatedUserId(ConnectingIdType.SmtpAddress, file.MigrationInfo.UserName)
         };
     }
@@ -545,7 +545,7 @@ public class BulkGraphOfficeHelper : IDisposable
         int alreadyMigrated = 0;
         int skipped = 0;
 
-        // ✅ 1. Configuration
+        // ✅ Configuration
         int maxRequests = GraphBatchMaxRequests; // Maximum allowed by Microsoft Graph
         int batchDelay = 200;
 
@@ -555,12 +555,12 @@ public class BulkGraphOfficeHelper : IDisposable
 
 
 
-        // ✅ 2. Channel Setup — Base capacity off total batch limit, not per-request count
+        // ✅ Channel Setup — Base capacity off total batch limit, not per-request count
         // Bounded wait mode: when ProcessGraphAsync stops draining (token cancelled / connection
         // lost / sustained throttling), PST enumeration parks instead of accumulating millions
         // of messages in memory before the eventual failed first batch post.
         int channelCapacity = Math.Clamp(maxRequests * 2, 20, 50);
-        ChannelGlobal = Channel.CreateBounded<(MapiMessage message, int estimatedBytes, string entryId, string folderId, string folderDisplayName, int msgCount, int attempt)>(
+        ChannelGlobal = Channel.CreateBounded<(MapiMessage message, int estimatedBytes, string entryId, string folderId, string folderDisplayName, int position, int attempt)>(
             new BoundedChannelOptions(channelCapacity)
             {
                 SingleReader = true,
@@ -568,7 +568,7 @@ public class BulkGraphOfficeHelper : IDisposable
                 FullMode = BoundedChannelFullMode.Wait
             });
 
-        // ✅ 4. Start background tasks
+        // ✅ Start background tasks
         var consumerTask = Task.Run(ProcessGraphAsync, token);
         var producerTask = Task.Run(ProduceMessagesAsync, token);
 
@@ -587,7 +587,7 @@ public class BulkGraphOfficeHelper : IDisposable
 
         async Task ProcessGraphAsync()
         {
-            var batchList = new List<(MapiMessage message, int estimatedBytes, string entryId, string folderId, string folderDisplayName, int msgCount, int attempt)>();
+            var batchList = new List<(MapiMessage message, int estimatedBytes, string entryId, string folderId, string folderDisplayName, int position, int attempt)>();
             int currentRequests = 0;
             int currentBytes = 0;
 
@@ -611,7 +611,7 @@ public class BulkGraphOfficeHelper : IDisposable
                     // mid-batch leaves the whole list rooted and the process balloons into GBs.
                     batchList.Clear();
                     batchList.TrimExcess();
-                    batchList = new List<(MapiMessage message, int estimatedBytes, string entryId, string folderId, string folderDisplayName, int msgCount, int attempt)>();
+                    batchList = new List<(MapiMessage message, int estimatedBytes, string entryId, string folderId, string folderDisplayName, int position, int attempt)>();
                     currentRequests = 0;
                     currentBytes = 0;
                 }
@@ -621,7 +621,7 @@ public class BulkGraphOfficeHelper : IDisposable
                     await Task.Delay(batchDelay, token);
             }
 
-            // ✅ 6. Producer/Consumer Loop
+            // ✅ Producer/Consumer Loop
             while (await ChannelGlobal.Reader.WaitToReadAsync(token))
             {
                 while (ChannelGlobal.Reader.TryRead(out var item))
@@ -714,7 +714,7 @@ public class BulkGraphOfficeHelper : IDisposable
 
                     while (_retryQueue.TryDequeue(out var retryItem))
                     {
-                        if (retryItem.attempt >= 6)
+                        if (retryItem.attempt >= DefaultMaxRetries)
                         {
                             Interlocked.Increment(ref failed);
                             tracker.MarkAsProcessed(retryItem.entryId, "F",retryItem.folderId);
@@ -771,13 +771,13 @@ public class BulkGraphOfficeHelper : IDisposable
                     await ChannelGlobal.Writer.WriteAsync((msg, estimatedBytes, entryId, targetFolderId, folder.DisplayName, ++position, 0), token);
                 }
 
-                int incrementalEmptyPolls = 0;
-                while (incrementalEmptyPolls < 2)
+                int consecutiveEmptyPolls = 0;
+                while (consecutiveEmptyPolls < 2)
                 {
                     int drained = 0;
                     while (_retryQueue.TryDequeue(out var retryItem))
                     {
-                        if (retryItem.attempt >= 6)
+                        if (retryItem.attempt >= DefaultMaxRetries)
                         {
                             Interlocked.Increment(ref failed);
                             tracker.MarkAsProcessed(retryItem.entryId, "F", retryItem.folderId);
@@ -791,11 +791,11 @@ public class BulkGraphOfficeHelper : IDisposable
 
                     if (drained == 0)
                     {
-                        incrementalEmptyPolls++;
+                        consecutiveEmptyPolls++;
                     }
                     else
                     {
-                        incrementalEmptyPolls = 0;
+                        consecutiveEmptyPolls = 0;
                     }
 
                     await Task.Delay(150, token);
@@ -1366,7 +1366,7 @@ public class BulkGraphOfficeHelper : IDisposable
 
             while (queue.Count > 0)
             {
-                var batchRequestContentCollection = new BatchRequestContentCollection(_graphClient.RequestAdapter, 20);
+                var batchRequestContentCollection = new BatchRequestContentCollection(_graphClient.RequestAdapter, GraphBatchMaxRequests);
                 var requestIdToEntryId = new Dictionary<string, string>();
                 var requestIdToMapi = new Dictionary<string, MapiContact>();
                 int currentRequests = 0;
@@ -1627,7 +1627,7 @@ public class BulkGraphOfficeHelper : IDisposable
             // 👇 Keep processing until queue empty
             while (queue.Count > 0)
             {
-                var batchRequestContentCollection = new BatchRequestContentCollection(_graphClient.RequestAdapter, 20);
+                var batchRequestContentCollection = new BatchRequestContentCollection(_graphClient.RequestAdapter, GraphBatchMaxRequests);
                 var requestIdToEntryId = new Dictionary<string, string>();
                 var requestIdToMapi = new Dictionary<string, MapiMessage>();
                 var requestIdToFolderId = new Dictionary<string, string>();
@@ -1696,8 +1696,8 @@ public class BulkGraphOfficeHelper : IDisposable
                         break;
 
                     // ✅ Add to batch
-                    var graphMessage2 = BuildGraphMessage(mapiMessage, item.folderDisplayName, file.MigrationInfo.UserName);
-                    var requestInfo = _graphClient.Users[file.MigrationInfo.UserName].MailFolders[item.folderId].Messages.ToPostRequestInformation(graphMessage2, cfg =>
+                    var batchGraphMessage = BuildGraphMessage(mapiMessage, item.folderDisplayName, file.MigrationInfo.UserName);
+                    var requestInfo = _graphClient.Users[file.MigrationInfo.UserName].MailFolders[item.folderId].Messages.ToPostRequestInformation(batchGraphMessage, cfg =>
                     {
                         cfg.Headers.Add("Idempotency-Key", item.entryId);
                     });
@@ -1756,7 +1756,6 @@ public class BulkGraphOfficeHelper : IDisposable
                         success++;
 
                         var mapiMessage = requestIdToMapi[requestId];
-                        var folderId = requestIdToFolderId[requestId];
 
                         // Attachments
                         if (mapiMessage.Attachments.Count > 0 && messageResponse != null)
@@ -1830,7 +1829,7 @@ public class BulkGraphOfficeHelper : IDisposable
     private async Task<bool> UploadSmallAsync(
     MapiAttachment att,
     string messageId,
-    string mentryId,
+    string messageEntryId,
     IncrementalHelper tracker,
     QueueItem file,
     CancellationToken token)
@@ -1911,19 +1910,19 @@ public class BulkGraphOfficeHelper : IDisposable
         {
             var attNumFail = att.Properties[MapiPropertyTag.PR_ATTACH_NUM].ToString();
             Log(file.PstFileInfo.LogPath, $"[FAIL][Small] '{name}' upload failed for messageId:{messageId} after {maxRetries} attempts: {lastSvc.ResponseStatusCode} {lastSvc.Message}. Raw:{lastSvc.RawResponseBody}");
-            tracker.MarkAttachmentAsFailed(mentryId, messageId, attNumFail);
+            tracker.MarkAttachmentAsFailed(messageEntryId, messageId, attNumFail);
         }
         else if (lastEx != null)
         {
             var attNumFail = att.Properties[MapiPropertyTag.PR_ATTACH_NUM].ToString();
             Log(file.PstFileInfo.LogPath, $"[FAIL][Small] '{name}' upload failed for messageId:{messageId} after {maxRetries} attempts: {lastEx.Message}");
-            tracker.MarkAttachmentAsFailed(mentryId, messageId, attNumFail);
+            tracker.MarkAttachmentAsFailed(messageEntryId, messageId, attNumFail);
         }
 
         return false;
     }
 
-    private async Task<bool> UploadLargeAttachmentAsync(string userEmail, string messageId, string mentryId, Aspose.Email.Mapi.MapiAttachment attachment, IncrementalHelper tracker, QueueItem file, CancellationToken token)
+    private async Task<bool> UploadLargeAttachmentAsync(string userEmail, string messageId, string messageEntryId, Aspose.Email.Mapi.MapiAttachment attachment, IncrementalHelper tracker, QueueItem file, CancellationToken token)
     {
         try
         {
@@ -2045,19 +2044,19 @@ public class BulkGraphOfficeHelper : IDisposable
             if (lastServiceEx != null)
             {
                 var attNumFail = attachment.Properties[MapiPropertyTag.PR_ATTACH_NUM].ToString();
-                tracker.MarkAttachmentAsFailed(mentryId, messageId, attNumFail);
+                tracker.MarkAttachmentAsFailed(messageEntryId, messageId, attNumFail);
                 Log(file.PstFileInfo.LogPath, $"[FAIL] Large attachment upload failed after {DefaultMaxRetries} attempts for messageId:{messageId}, attachment:'{name}', size:{sizeMb}MB. Last error: {lastServiceEx.ResponseStatusCode} {lastServiceEx.Message}. Raw:{lastServiceEx.RawResponseBody}");
             }
             else if (lastEx != null)
             {
                 var attNumFail = attachment.Properties[MapiPropertyTag.PR_ATTACH_NUM].ToString();
-                tracker.MarkAttachmentAsFailed(mentryId, messageId, attNumFail);
+                tracker.MarkAttachmentAsFailed(messageEntryId, messageId, attNumFail);
                 Log(file.PstFileInfo.LogPath, $"[FAIL] Large attachment upload failed after {DefaultMaxRetries} attempts for messageId:{messageId}, attachment:'{name}', size:{sizeMb}MB. Last error: {lastEx.Message}");
             }
             else
             {
                 var attNumFail = attachment.Properties[MapiPropertyTag.PR_ATTACH_NUM].ToString();
-                tracker.MarkAttachmentAsFailed(mentryId, messageId, attNumFail);
+                tracker.MarkAttachmentAsFailed(messageEntryId, messageId, attNumFail);
                 Log(file.PstFileInfo.LogPath, $"[FAIL] Large attachment upload failed after {DefaultMaxRetries} attempts for messageId:{messageId}, attachment:'{name}', size:{sizeMb}MB.");
             }
 
@@ -2333,13 +2332,13 @@ public class BulkGraphOfficeHelper : IDisposable
                     Value = "4"
                 });
         }
-        var impotanceRaw = message.GetPropertyInt32(MapiPropertyTag.PR_IMPORTANCE);
+        var importanceRaw = message.GetPropertyInt32(MapiPropertyTag.PR_IMPORTANCE);
 
-        if (impotanceRaw == 2)
+        if (importanceRaw == 2)
         {
             msg.Importance = Microsoft.Graph.Models.Importance.High;
         }
-        else if (impotanceRaw == 0)
+        else if (importanceRaw == 0)
         {
             msg.Importance = Microsoft.Graph.Models.Importance.Low;
         }
@@ -2353,10 +2352,10 @@ public class BulkGraphOfficeHelper : IDisposable
         {
             if (prop.Key == MapiPropertyTag.PR_TRANSPORT_MESSAGE_HEADERS)
             {
-                var prop1 = prop.Value;
-                if (prop1 != null)
+                var propValue = prop.Value;
+                if (propValue != null)
                 {
-                    var rawHeaders = prop1.GetString();
+                    var rawHeaders = propValue.GetString();
                     if (!string.IsNullOrEmpty(rawHeaders))
                     {
                         using var reader = new StringReader(rawHeaders);

@@ -132,8 +132,7 @@ namespace GarbeRen.Helpers
 
         private async Task EnsureValidOAuthAsync(ExchangeService service)
         {
-            var accessToken = await GetTokenAsync();
-            service.Credentials = new OAuthCredentials(accessToken);
+            service.Credentials = new OAuthCredentials(await GetTokenAsync());
         }
 
         public async Task RefreshOAuthCredentialsAsync(ExchangeService service, bool force = false)
@@ -164,7 +163,7 @@ namespace GarbeRen.Helpers
 
             return (await Task.Run(() => Folder.Bind(service, WellKnownFolderName.ArchiveMsgFolderRoot))).Id;
         }
-        public async Task<FolderId> GetInGroupMailboxRootFolderId(ExchangeService service, ExportProgressViewModel viewModel)
+        public async Task<FolderId> GetGroupMailboxRootFolderId(ExchangeService service, ExportProgressViewModel viewModel)
         {
             ConfigureExchangeService(service, viewModel.UserEmail);
             await EnsureValidOAuthAsync(service);
@@ -226,7 +225,7 @@ namespace GarbeRen.Helpers
             return newFolder.Id;
         }
 
-        public async Task MigratePstFile(TreeNode node, PersonalStorage pst, ExchangeService service, EWSOfficeHelper ewshelper, ExportProgressViewModel viewModel, IncrementalHelper tracker, CancellationToken token, FolderId rootFolderId)
+        public async Task MigratePstFile(TreeNode node, PersonalStorage pst, ExchangeService service, EWSOfficeHelper ewsHelper, ExportProgressViewModel viewModel, IncrementalHelper tracker, CancellationToken token, FolderId rootFolderId)
         {
             try
             {
@@ -247,7 +246,7 @@ namespace GarbeRen.Helpers
                             if (folder != null)
                             {
                                 FolderId id = await CreateSubFolder(service, rootFolderId, folder.DisplayName, folder.ContainerClass);
-                                await MigrateFolderAsync(subNode, folder, pst, service, ewshelper, id, viewModel, tracker, token);
+                                await MigrateFolderAsync(subNode, folder, pst, service, ewsHelper, id, viewModel, tracker, token);
                             }
                         }
                     }

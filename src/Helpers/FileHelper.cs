@@ -26,8 +26,7 @@ namespace GarbeRen.Helpers
         {
             var tempFolder = Path.Combine(Path.GetTempPath(), "NordeLix PST to Office 365 Migration Tool", Guid.NewGuid().ToString("N"));
             var folder = Directory.CreateDirectory(tempFolder).FullName;
-            var nameParts = (attachment.FileName ?? "attachment").Split(Path.GetInvalidFileNameChars());
-            var name = string.Join("_", nameParts);
+            var name = string.Join("_", (attachment.FileName ?? "attachment").Split(Path.GetInvalidFileNameChars()));
             var path = Path.Combine(folder, name);
 
             await using (var stream = File.Create(path))

@@ -85,16 +85,16 @@ namespace GarbeRen.Helpers
                     try
                     {
                         var message = pst.ExtractMessage(messageInfo);
-                        var epid = messageInfo.EntryIdString;
-                        if (viewModel.IsIncrementalChecked && tracker.HasMigrated(epid))
+                        var entryId = messageInfo.EntryIdString;
+                        if (viewModel.IsIncrementalChecked && tracker.HasMigrated(entryId))
                         {
-                            tracker.MarkAsProcessed(epid, "K", null);
+                            tracker.MarkAsProcessed(entryId, "K", null);
                             alreadyMigrated++;
                             continue;
                         }
                         if (message.MessageClass == "IPM.Appointment" && viewModel.IsCalendar)
                         {
-                            calendarList.Add((message, epid));
+                            calendarList.Add((message, entryId));
 
                         }
 
@@ -185,8 +185,8 @@ namespace GarbeRen.Helpers
                     try
                     {
                         var message = pst.ExtractMessage(messageInfo);
-                        var epid = messageInfo.EntryIdString;
-                        if (viewModel.IsIncrementalChecked && tracker.HasMigrated(epid))
+                        var entryId = messageInfo.EntryIdString;
+                        if (viewModel.IsIncrementalChecked && tracker.HasMigrated(entryId))
                         {
                             continue;
                         }
@@ -285,16 +285,16 @@ namespace GarbeRen.Helpers
                     try
                     {
                         var message = pst.ExtractMessage(messageInfo);
-                        var epid = messageInfo.EntryIdString;
-                        if (viewModel.IsIncrementalChecked && tracker.HasMigrated(epid))
+                        var entryId = messageInfo.EntryIdString;
+                        if (viewModel.IsIncrementalChecked && tracker.HasMigrated(entryId))
                         {
-                            tracker.MarkAsProcessed(epid, "T", null);
+                            tracker.MarkAsProcessed(entryId, "T", null);
                             alreadyMigrated++;
                             continue;
                         }
                         if (message.MessageClass == "IPM.Task" && viewModel.IsTask)
                         {
-                            taskList.Add((message, epid));
+                            taskList.Add((message, entryId));
 
                         }
 

@@ -31,17 +31,17 @@ public partial class GraphOfficeHelper : IDisposable
                     break;
 
                 MapiMessage message = pst.ExtractMessage(messageInfo);
-                string messageId = messageInfo.EntryIdString;
+                string entryId = messageInfo.EntryIdString;
 
-                if (viewModel.IsIncrementalChecked && tracker.HasMigrated(messageId))
+                if (viewModel.IsIncrementalChecked && tracker.HasMigrated(entryId))
                 {
-                    tracker.MarkAsProcessed(messageId, "K", null);
+                    tracker.MarkAsProcessed(entryId, "K", null);
                     alreadyMigrated++;
                     continue;
                 }
 
                 if (message.MessageClass == "IPM.Task")
-                    taskList.Add((message, messageId));
+                    taskList.Add((message, entryId));
 
                 if (taskList.Count == GraphBatchMaxRequests)
                 {
@@ -107,17 +107,17 @@ public partial class GraphOfficeHelper : IDisposable
                     break;
 
                 MapiMessage message = pst.ExtractMessage(messageInfo);
-                string messageId = messageInfo.EntryIdString;
+                string entryId = messageInfo.EntryIdString;
 
-                if (viewModel.IsIncrementalChecked && tracker.HasMigrated(messageId))
+                if (viewModel.IsIncrementalChecked && tracker.HasMigrated(entryId))
                 {
-                    tracker.MarkAsProcessed(messageId, "K", null);
+                    tracker.MarkAsProcessed(entryId, "K", null);
                     alreadyMigrated++;
                     continue;
                 }
 
                 if (message.MessageClass == "IPM.StickyNote")
-                    noteList.Add((message, messageId));
+                    noteList.Add((message, entryId));
 
                 if (noteList.Count == GraphBatchMaxRequests)
                 {

@@ -44,7 +44,7 @@ namespace GarbeRen.Helpers
         #region mail threads
         // Channel items: (message, index, folder display name, target folder id, entry id, messages in folder, attempt)
 
-        private async Task MessageLoadThreadV2(TreeNode node, FolderInfo folderInfo, PersonalStorage pst, CancellationToken token, IncrementalHelper tracker, string folderDisplayName)
+        private async Task MessageLoadThread(TreeNode node, FolderInfo folderInfo, PersonalStorage pst, CancellationToken token, IncrementalHelper tracker, string folderDisplayName)
         {
             try
             {
@@ -103,12 +103,12 @@ namespace GarbeRen.Helpers
             }
         }
 
-        private Task MessageUploadThreadV2(string folderDisplayName, CancellationToken token)
+        private Task MessageUploadThread(string folderDisplayName, CancellationToken token)
         {
             return UploadChannelAsync(folderDisplayName, null, token);
         }
 
-        private async Task SelectedMessageLoadThreadV2(string folderName, List<MapiMessage> messages, CancellationToken token)
+        private async Task SelectedMessageLoadThread(string folderName, List<MapiMessage> messages, CancellationToken token)
         {
             try
             {
@@ -125,7 +125,7 @@ namespace GarbeRen.Helpers
             }
         }
 
-        private Task SelectedMessageUploadThreasV2(string targetFolderId, string folderName, CancellationToken token)
+        private Task SelectedMessageUploadThread(string targetFolderId, string folderName, CancellationToken token)
         {
             return UploadChannelAsync(folderName, targetFolderId, token);
         }

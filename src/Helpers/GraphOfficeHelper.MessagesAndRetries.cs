@@ -31,7 +31,7 @@ namespace GarbeRen.Helpers
         private async Task<bool> UploadLargeAttachmentAsync(
             string userEmail,
             string messageId,
-            string mentryId,
+            string entryId,
             MapiAttachment attachment,
             IncrementalHelper tracker,
             CancellationToken token)
@@ -176,7 +176,7 @@ namespace GarbeRen.Helpers
                 if (lastServiceEx != null)
                 {
                     var mapiId = attachment.Properties[MapiPropertyTag.PR_ATTACH_NUM].ToString();
-                    tracker?.MarkAttachmentAsFailed(mentryId, messageId, mapiId);
+                    tracker?.MarkAttachmentAsFailed(entryId, messageId, mapiId);
 
                     Log($"[FAIL] Large attachment upload failed after {maxAttempts} attempts for messageId:{messageId}, attachment:'{name}', size:{sizeMb}MB. " +
                         $"Last error: {lastServiceEx.ResponseStatusCode} {lastServiceEx.Message}. Raw:{lastServiceEx.RawResponseBody}");
@@ -184,14 +184,14 @@ namespace GarbeRen.Helpers
                 else if (lastEx != null)
                 {
                     var mapiId = attachment.Properties[MapiPropertyTag.PR_ATTACH_NUM].ToString();
-                    tracker?.MarkAttachmentAsFailed(mentryId, messageId, mapiId);
+                    tracker?.MarkAttachmentAsFailed(entryId, messageId, mapiId);
 
                     Log($"[FAIL] Large attachment upload failed after {maxAttempts} attempts for messageId:{messageId}, attachment:'{name}', size:{sizeMb}MB. Last error: {lastEx.Message}");
                 }
                 else
                 {
                     var mapiId = attachment.Properties[MapiPropertyTag.PR_ATTACH_NUM].ToString();
-                    tracker?.MarkAttachmentAsFailed(mentryId, messageId, mapiId);
+                    tracker?.MarkAttachmentAsFailed(entryId, messageId, mapiId);
 
                     Log($"[FAIL] Large attachment upload failed after {maxAttempts} attempts for messageId:{messageId}, attachment:'{name}', size:{sizeMb}MB.");
                 }
@@ -205,7 +205,7 @@ namespace GarbeRen.Helpers
             }
         }
 
-        private async Task<bool> UploadFailedLargeAttachmentAsync(string userEmail, string messageId, string mentryId, 
+        private async Task<bool> UploadFailedLargeAttachmentAsync(string userEmail, string messageId, string entryId, 
             MapiAttachment attachment, HistoryInfo history, IncrementalHelper tracker, CancellationToken token)
         {
             try
@@ -328,7 +328,7 @@ namespace GarbeRen.Helpers
                         Log($"[ATTEMPT {attempt}/{maxAttempts}] ServiceException during large upload for messageId:{messageId}: {ex.ResponseStatusCode} {ex.Message}. Raw:{ex.RawResponseBody}");
 
                         // Backoff (honor Retry-After if present)
-                        var delay = GetGraphRetryAfter1(ex, attempt);
+                        var delay = GetGraphRetryAfter(ex, attempt);
                         try { await Task.Delay(delay, token).ConfigureAwait(false); } catch { }
                     }
                     catch (TaskCanceledException ex) when (!token.IsCancellationRequested)
@@ -347,7 +347,7 @@ namespace GarbeRen.Helpers
                 if (lastServiceEx != null)
                 {
                     var mapiId = attachment.Properties[MapiPropertyTag.PR_ATTACH_NUM].ToString();
-                    tracker.MarkAttachmentAsFailed(mentryId, messageId, mapiId);
+                    tracker.MarkAttachmentAsFailed(entryId, messageId, mapiId);
 
                     Log($"[FAIL] Large attachment upload failed after {maxAttempts} attempts for messageId:{messageId}, attachment:'{name}', size:{sizeMb}MB. " +
                         $"Last error: {lastServiceEx.ResponseStatusCode} {lastServiceEx.Message}. Raw:{lastServiceEx.RawResponseBody}");
@@ -355,14 +355,14 @@ namespace GarbeRen.Helpers
                 else if (lastEx != null)
                 {
                     var mapiId = attachment.Properties[MapiPropertyTag.PR_ATTACH_NUM].ToString();
-                    tracker.MarkAttachmentAsFailed(mentryId, messageId, mapiId);
+                    tracker.MarkAttachmentAsFailed(entryId, messageId, mapiId);
 
                     Log($"[FAIL] Large attachment upload failed after {maxAttempts} attempts for messageId:{messageId}, attachment:'{name}', size:{sizeMb}MB. Last error: {lastEx.Message}");
                 }
                 else
                 {
                     var mapiId = attachment.Properties[MapiPropertyTag.PR_ATTACH_NUM].ToString();
-                    tracker.MarkAttachmentAsFailed(mentryId, messageId, mapiId);
+                    tracker.MarkAttachmentAsFailed(entryId, messageId, mapiId);
 
                     Log($"[FAIL] Large attachment upload failed after {maxAttempts} attempts for messageId:{messageId}, attachment:'{name}', size:{sizeMb}MB.");
                 }
@@ -524,38 +524,6 @@ namespace GarbeRen.Helpers
         }
 
         internal static TimeSpan GetGraphRetryAfter(ServiceException ex, int attempt)
-        {
-            try
-            {
-                if (ex.ResponseHeaders != null &&
-                    ex.ResponseHeaders.TryGetValues("Retry-After", out var values))
-                {
-                    var raw = values.FirstOrDefault();
-                    if (!string.IsNullOrWhiteSpace(raw))
-                    {
-                        // delta seconds
-                        if (int.TryParse(raw, out var sec) && sec >= 0)
-                            return TimeSpan.FromSeconds(Math.Min(120, sec));
-
-                        // absolute datetime
-                        if (DateTimeOffset.TryParse(raw, out var when))
-                        {
-                            var delta = when - DateTimeOffset.UtcNow;
-                            if (delta > TimeSpan.Zero)
-                                return delta;
-                        }
-                    }
-                }
-            }
-            catch { }
-
-            // Exponential backoff fallback (+jitter)
-            var rnd = new Random();
-            int jitterMs = rnd.Next(100, 400);
-            return TimeSpan.FromMilliseconds(Math.Min(30000, Math.Pow(2, Math.Min(10, attempt)) * 250) + jitterMs);
-        }
-
-        internal static TimeSpan GetGraphRetryAfter1(ServiceException ex, int attempt)
         {
             try
             {

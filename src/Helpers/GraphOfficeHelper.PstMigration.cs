@@ -22,7 +22,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Threading.Channels;
 using DateTimeKind = System.DateTimeKind;
-using Message = Aspose.Email.Mapi.MapiMessage;
 using Task = System.Threading.Tasks.Task;
 
 namespace GarbeRen.Helpers
@@ -37,8 +36,8 @@ namespace GarbeRen.Helpers
 
         private Microsoft.Graph.GraphServiceClient _graphClient;
         private static Azure.Core.TokenCredential _credentials;
-        private readonly ConcurrentQueue<(Message msg, int index, string pstPath, string folderPath, string migratedFolderId, int success, int failed)> _retryQueue = new();
-        private System.Threading.Channels.Channel<(Message msg, int index, string pstPath, string folderPath, string migratedFolderId, int success, int failed)> ChannelGlobal;
+        private readonly ConcurrentQueue<(MapiMessage message, int index, string folderDisplayName, string folderId, string entryId, int totalMessagesInFolder, int attempt)> _retryQueue = new();
+        private System.Threading.Channels.Channel<(MapiMessage message, int index, string folderDisplayName, string folderId, string entryId, int totalMessagesInFolder, int attempt)> ChannelGlobal;
 
         // Limits
         private const int SimpleAttachmentMaxBytes = 3 * 1024 * 1024;   // 3 MB
@@ -233,12 +232,12 @@ namespace GarbeRen.Helpers
             });
             return result?.Value?.Count > 0;
         }
-        public static async Task<bool> ValidateBulkCredentialsAsync(GraphServiceClient graphClient, string password)
+        public static async Task<bool> ValidateBulkCredentialsAsync(GraphServiceClient graphClient, string userEmail)
         {
             try
             {
                 var user = await ExecuteWithRetryAsync(async () =>
-                    await graphClient.Users[password].GetAsync(), "ValidateCredentials", CancellationToken.None)
+                    await graphClient.Users[userEmail].GetAsync(), "ValidateCredentials", CancellationToken.None)
                     .ConfigureAwait(false);
                 return user != null;
             }
@@ -247,7 +246,7 @@ namespace GarbeRen.Helpers
                 return false;
             }
         }
-        public async Task MigarateGraphPSTFile(
+        public async Task MigrateGraphPSTFile(
             GarbeRen.Models.TreeNode node,
             PersonalStorage pst,
             ExportProgressViewModel vm,
@@ -485,7 +484,7 @@ namespace GarbeRen.Helpers
             try
             {
                 token.ThrowIfCancellationRequested();
-                List<(Message, string, string)> validContacts = new();
+                List<(MapiMessage, string, string)> validContacts = new();
 
                 var (success, failed) = (0, 0);
                 var alreadyMigrated = 0;
@@ -531,7 +530,7 @@ namespace GarbeRen.Helpers
                             validContacts.Clear();
                             validContacts.TrimExcess();
                             validContacts = null;
-                            validContacts = new List<(Message, string, string)>();
+                            validContacts = new List<(MapiMessage, string, string)>();
                         }
                     }
                     catch (OperationCanceledException)

@@ -38,7 +38,7 @@ namespace GarbeRen.Helpers
             {
                 int maxRequests = Math.Min(_config?.GraphBatchSize ?? GraphBatchMaxRequests, GraphBatchMaxRequests);
                 int batchDelay = _config?.BatchDelayMs ?? 200;
-                int maxBatchBytes = 4 * 1024 * 1024 - 128 * 1024;
+                int maxBatchBytes = GraphBatchMaxBytes - BatchSafetyHeadroomBytes;
                 int maxSingleBytes = maxBatchBytes / 2;
 
                 var workQueue = new Queue<(MapiMessage contact, string entryId)>();
@@ -144,21 +144,20 @@ namespace GarbeRen.Helpers
 
                     foreach (var requestId in requestIdToEntryId.Keys.ToList())
                     {
-                        string entryId = requestId;
                         try
                         {
-                            var createdContact = await batchResponse.GetResponseByIdAsync<Microsoft.Graph.Models.Contact>(entryId);
+                            var createdContact = await batchResponse.GetResponseByIdAsync<Microsoft.Graph.Models.Contact>(requestId);
                             if (createdContact == null)
                             {
                                 failed++;
-                                tracker.MarkAsProcessed(requestIdToEntryId[entryId], "F", null);
-                                Log($"[ERROR] Failed to migrate contact '{requestIdToMapi[entryId].Subject ?? "No Subject"}' in folder '{folderDisplayName}' with requestId: {entryId}");
+                                tracker.MarkAsProcessed(requestIdToEntryId[requestId], "F", null);
+                                Log($"[ERROR] Failed to migrate contact '{requestIdToMapi[requestId].Subject ?? "No Subject"}' in folder '{folderDisplayName}' with requestId: {requestId}");
                                 continue;
                             }
 
-                            tracker.MarkAsProcessed(requestIdToEntryId[entryId], "S", null);
+                            tracker.MarkAsProcessed(requestIdToEntryId[requestId], "S", null);
                             success++;
-                            var mapi = requestIdToMapi[entryId];
+                            var mapi = requestIdToMapi[requestId];
                             if (mapi.Attachments != null && mapi.Attachments.Count > 0)
                                 await UploadContactAttachmentsAsync(createdContact.Id, mapi, folderDisplayName, token);
 
@@ -175,8 +174,8 @@ namespace GarbeRen.Helpers
                         catch (Exception ex)
                         {
                             failed++;
-                            tracker.MarkAsProcessed(requestIdToEntryId[entryId], "F", null);
-                            Log($"Failed to process message '{requestIdToMapi[entryId].Subject ?? "No Subject"}' in folder '{folderDisplayName}': {ex.Message}");
+                            tracker.MarkAsProcessed(requestIdToEntryId[requestId], "F", null);
+                            Log($"Failed to process message '{requestIdToMapi[requestId].Subject ?? "No Subject"}' in folder '{folderDisplayName}': {ex.Message}");
                         }
                     }
                     requestIdToEntryId.Clear();
@@ -295,19 +294,19 @@ namespace GarbeRen.Helpers
                     await Dispatcher.UIThread.InvokeAsync(() => viewModel.TotalMessagesInCurrentFolder = "0", DispatcherPriority.Background);
                     int maxRequests = Math.Min(_config?.GraphBatchSize ?? GraphBatchMaxRequests, GraphBatchMaxRequests);
                     int batchDelay = _config?.BatchDelayMs ?? 200;
-                    int maxBatchBytes = 4 * 1024 * 1024 - 128 * 1024;
+                    int maxBatchBytes = GraphBatchMaxBytes - BatchSafetyHeadroomBytes;
                     int maxSingleBytes = maxBatchBytes / 2;
                     int channelCapacity = Math.Clamp(maxRequests * 2, GraphBatchMaxRequests, 50);
-                    ChannelGlobal = Channel.CreateBounded<(MapiMessage message, int index, string folderDisplayName, string folderName, string entryId,
-                    int totalMessagesInFolder, int foldersRemainingIncludingCurrent)>(
+                    ChannelGlobal = Channel.CreateBounded<(MapiMessage message, int index, string folderDisplayName, string folderId, string entryId,
+                    int totalMessagesInFolder, int attempt)>(
                         new BoundedChannelOptions(channelCapacity)
                         {
                             SingleReader = true,
                             SingleWriter = true,
                             FullMode = BoundedChannelFullMode.Wait
                         });
-                    var loaderTask = Task.Run(async () => await MessageLoadThreadV2(node, folderInfo, pst, token, tracker, folderInfo.DisplayName), token);
-                    var uploadTask = Task.Run(async () => await MessageUploadThreadV2(folderInfo.DisplayName, token), token);
+                    var loaderTask = Task.Run(async () => await MessageLoadThread(node, folderInfo, pst, token, tracker, folderInfo.DisplayName), token);
+                    var uploadTask = Task.Run(async () => await MessageUploadThread(folderInfo.DisplayName, token), token);
                     await Task.WhenAll(uploadTask, loaderTask);
                     Log($"Folder '{folderInfo.DisplayName}' completed: success: {success}, failed: {failed} , skipped: {skipped} , already migrated: {alreadyMigrated}");
                 }
@@ -333,14 +332,14 @@ namespace GarbeRen.Helpers
                 await Dispatcher.UIThread.InvokeAsync(() => viewModel.TotalMessagesInCurrentFolder = messages.Count.ToString(), DispatcherPriority.Background);
                 int maxRequests = Math.Min(_config?.GraphBatchSize ?? GraphBatchMaxRequests, GraphBatchMaxRequests);
                 int batchDelay = _config?.BatchDelayMs ?? 200;
-                int maxBatchBytes = 4 * 1024 * 1024 - 128 * 1024;
+                int maxBatchBytes = GraphBatchMaxBytes - BatchSafetyHeadroomBytes;
                 int maxSingleBytes = maxBatchBytes / 2;
                 int channelCapacity = Math.Clamp(maxRequests * 2, GraphBatchMaxRequests, 50);
-                ChannelGlobal = Channel.CreateBounded<(MapiMessage message, int index, string folderDisplayName, string folderName, string entryId, int totalMessagesInFolder, int foldersRemainingIncludingCurrent)>(
+                ChannelGlobal = Channel.CreateBounded<(MapiMessage message, int index, string folderDisplayName, string folderId, string entryId, int totalMessagesInFolder, int attempt)>(
                     new BoundedChannelOptions(channelCapacity) { SingleReader = true, SingleWriter = true, FullMode = BoundedChannelFullMode.Wait }
                 );
-                var loaderTask = Task.Run(async () => await SelectedMessageLoadThreadV2(folderName, messages, token),token);
-                var uploadTask = Task.Run(async () => await SelectedMessageUploadThreasV2(targetFolderId, folderName, token), token);
+                var loaderTask = Task.Run(async () => await SelectedMessageLoadThread(folderName, messages, token),token);
+                var uploadTask = Task.Run(async () => await SelectedMessageUploadThread(targetFolderId, folderName, token), token);
                 await Task.WhenAll(uploadTask, loaderTask);
                 Log($"Folder '{folderName}' completed: success: {success}, failed: {failed} , skipped: {skipped} , already migrated: {alreadyMigrated}");
             }
@@ -362,10 +361,10 @@ namespace GarbeRen.Helpers
                 string folderName = "";
                 int maxRequests = Math.Min(_config?.GraphBatchSize ?? GraphBatchMaxRequests, GraphBatchMaxRequests);
                 int batchDelay = _config?.BatchDelayMs ?? 200;
-                int maxBatchBytes = 4 * 1024 * 1024 - 128 * 1024;
+                int maxBatchBytes = GraphBatchMaxBytes - BatchSafetyHeadroomBytes;
                 int maxSingleBytes = maxBatchBytes / 2;
                 int channelCapacity = Math.Clamp(maxRequests * 2, GraphBatchMaxRequests, 50);
-                ChannelGlobal = Channel.CreateBounded<(MapiMessage message, int index, string folderDisplayName, string folderName, string entryId, int totalMessagesInFolder, int foldersRemainingIncludingCurrent)>(
+                ChannelGlobal = Channel.CreateBounded<(MapiMessage message, int index, string folderDisplayName, string folderId, string entryId, int totalMessagesInFolder, int attempt)>(
                     new BoundedChannelOptions(channelCapacity) { SingleReader = true, SingleWriter = true, FullMode = BoundedChannelFullMode.Wait }
                 );
                 var loaderTask = Task.Run(async () =>

@@ -63,8 +63,7 @@ namespace GarbeRen.Services
 
         public Task<string?> GetLastOpenedFilePathAsync()
         {
-            var path = Run("SELECT Value FROM Settings WHERE Key = 'LastOpenedFile'", command => command.ExecuteScalar() as string);
-            return Task.FromResult(path);
+            return Task.FromResult(Run("SELECT Value FROM Settings WHERE Key = 'LastOpenedFile'", command => command.ExecuteScalar() as string));
         }
 
         public Task SaveLastOpenedFilePathAsync(string filePath)

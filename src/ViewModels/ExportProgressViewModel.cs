@@ -126,7 +126,7 @@ namespace GarbeRen.ViewModels
                     {
                         using var graphHelper = new GraphOfficeHelper(GraphOfficeHelper.CreateGraphClient(ClientId, TenantId, ClientSecret), config, this);
                         string parentFolderId = string.IsNullOrWhiteSpace(ArchiveName) ? null : await graphHelper.GetOrCreateO365Folder(ArchiveName);
-                        await graphHelper.MigarateGraphPSTFile(root, pst, this, tracker, token, parentFolderId);
+                        await graphHelper.MigrateGraphPSTFile(root, pst, this, tracker, token, parentFolderId);
                     }
                     else
                     {
@@ -140,7 +140,7 @@ namespace GarbeRen.ViewModels
                         {
                             rootFolderId = SelectedMailboxOption == MailboxType.Archive
                                 ? await ewsHelper.GetInPlaceArchiveRootFolderId(service, this)
-                                : await ewsHelper.GetInGroupMailboxRootFolderId(service, this);
+                                : await ewsHelper.GetGroupMailboxRootFolderId(service, this);
                         }
                         catch (Exception ex) when (ex is not OperationCanceledException)
                         {
