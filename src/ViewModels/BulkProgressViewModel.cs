@@ -19,7 +19,7 @@ namespace GarbeRen.ViewModels
         public ObservableCollection<BulkMigrationInfo> MigrationJobs { get; }
         public ObservableCollection<PstFileInfo> ProcessingFiles { get; } = new();
         public ObservableCollection<PstFileInfo> ProcessedFiles { get; } = new();
-        public ConcurrentQueue<QueueItem> ConcurrentQueue { get; } = new();
+        public ConcurrentQueue<QueueItem> FileQueue { get; } = new();
 
         public CancellationTokenSource globalCancellationTokenSource = new();
         public CancellationToken globalCancellationToken;
@@ -62,7 +62,7 @@ namespace GarbeRen.ViewModels
             int totalItems = await Task.Run(() => CountItems(job));
             var file = new PstFileInfo(job.PstFilePath, totalItems);
             await Dispatcher.UIThread.InvokeAsync(() => ProcessingFiles.Add(file));
-            ConcurrentQueue.Enqueue(new QueueItem(file, job));
+            FileQueue.Enqueue(new QueueItem(file, job));
         }
 
         // Items the job will move: the checked types, at most 20 a folder in demo mode.
@@ -96,7 +96,7 @@ namespace GarbeRen.ViewModels
         public async Task StopProcessing()
         {
             globalCancellationTokenSource?.Cancel();
-            ConcurrentQueue.Clear();
+            FileQueue.Clear();
             foreach (var file in ProcessingFiles.ToList())
             {
                 CancelSource(file);
@@ -111,11 +111,11 @@ namespace GarbeRen.ViewModels
             if (file.Status != Status.Pending)
                 return;
 
-            var rest = ConcurrentQueue.Where(q => q.PstFileInfo != file).ToList();
-            ConcurrentQueue.Clear();
+            var rest = FileQueue.Where(q => q.PstFileInfo != file).ToList();
+            FileQueue.Clear();
             foreach (var item in rest)
             {
-                ConcurrentQueue.Enqueue(item);
+                FileQueue.Enqueue(item);
             }
             file.Status = Status.Canceled;
             file.Error = "Cancelled by user.";

@@ -72,13 +72,13 @@ namespace GarbeRen.ViewModels
 
         #region Constructor
 
-        public ExportWindowViewModel(ObservableCollection<string>  pstFile)
+        public ExportWindowViewModel(ObservableCollection<string>  pstFiles)
         {
-            PstFiles = pstFile;
-            foreach (var pstfile in PstFiles)
+            PstFiles = pstFiles;
+            foreach (var pstFile in PstFiles)
             {
 
-                _ = CreateTreeAsync(pstfile).ContinueWith(t => Dispatcher.UIThread.Post(() => _ = Views.MessageBox.ShowAsync(App.TopLevel as Avalonia.Controls.Window,
+                _ = CreateTreeAsync(pstFile).ContinueWith(t => Dispatcher.UIThread.Post(() => _ = Views.MessageBox.ShowAsync(App.TopLevel as Avalonia.Controls.Window,
                     "Failed to load PST file: " + t.Exception.InnerException.Message, "Error", false, "OK")), TaskContinuationOptions.OnlyOnFaulted);
             }
         }
@@ -115,10 +115,10 @@ namespace GarbeRen.ViewModels
             TreeNode RootNode = new TreeNode(Path.GetFileNameWithoutExtension(PSTFilePath),PSTFilePath, "", 0, "PersonMailRegular", true, false, "");
             RootNode.File = PSTFilePath;
             using (FileStream stream = new FileStream(PSTFilePath, FileMode.Open, FileAccess.Read, FileShare.Read))
-            using (var PST = await Task.Run(() => PersonalStorage.FromStream(stream)))
+            using (var pst = await Task.Run(() => PersonalStorage.FromStream(stream)))
             {
                 // Create nodes for root folders
-                foreach (FolderInfo rootFolder in PST.RootFolder.EnumerateFolders())
+                foreach (FolderInfo rootFolder in pst.RootFolder.EnumerateFolders())
                 {
                     if (!IsSystemFolder(rootFolder.DisplayName)) // Exclude system folder
                     {
@@ -147,7 +147,7 @@ namespace GarbeRen.ViewModels
 
         public static string GetFolderIcon(string folderName)
         {
-            string iconName = folderName switch
+            return folderName switch
             {
                 "Inbox" => "MailInboxRegular",
                 "Sent" => "SendRegular",
@@ -163,7 +163,6 @@ namespace GarbeRen.ViewModels
                 "Journals" => "NotebookRegular",
                 _ => "FolderRegular"
             };
-            return iconName;
         }
 
         public string GetFolderType(string containerClass)

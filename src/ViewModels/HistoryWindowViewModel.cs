@@ -28,7 +28,7 @@ namespace GarbeRen.ViewModels
         }
 
         public ObservableCollection<HistoryInfo> HistoryCollection { get; set; } = new ObservableCollection<HistoryInfo>();
-        private ImmutableHashSet<string> TFolders =
+        private ImmutableHashSet<string> ExcludedFolders =
         [
             "Open Later",
             "JunkMail", "Conversation Action Settings","Deletions",
@@ -216,7 +216,7 @@ namespace GarbeRen.ViewModels
 
         private async Task<HistoryInfo> LoadHistoryFromIncremental(string dbFolderPath)
         {
-            string oldFilePath = "Unknown";
+            string pstFilePath = "Unknown";
             string email = "Unknown";
             string logFile = "Unknown";
             MigrationInfo migrationInfo;
@@ -225,7 +225,7 @@ namespace GarbeRen.ViewModels
 
             using (var reader = new IncrementalHelper(dbFolderPath, isHistoryOnly: true))
             {
-                oldFilePath = reader.MigrationInfo.PstFilePath ?? "Unknown";
+                pstFilePath = reader.MigrationInfo.PstFilePath ?? "Unknown";
                 email = reader.MigrationInfo.UserEmail ?? "Unknown";
                 logFile = reader.MigrationInfo.LogFilePath ?? "Unknown";
                 successCount = reader.GetSuccessEntryCount();
@@ -246,8 +246,8 @@ namespace GarbeRen.ViewModels
 
             var history = new HistoryInfo
             {
-                PstFileName = Path.GetFileName(oldFilePath),
-                PstFilePath = oldFilePath,
+                PstFileName = Path.GetFileName(pstFilePath),
+                PstFilePath = pstFilePath,
                 UserEmail = email,
                 LogFilePath = logFile,
                 DbFolderPath = dbFolderPath,
@@ -261,9 +261,9 @@ namespace GarbeRen.ViewModels
             try
             {
                 using (var stream = new FileStream(history.PstFilePath, FileMode.Open, FileAccess.Read, FileShare.Read))
-                using (var PST = PersonalStorage.FromStream(stream))
+                using (var pst = PersonalStorage.FromStream(stream))
                 {
-                    history.TotalItems = await GetTotalCount(PST.RootFolder, migrationInfo);
+                    history.TotalItems = await GetTotalCount(pst.RootFolder, migrationInfo);
                 }
             }
             catch { }
@@ -274,7 +274,7 @@ namespace GarbeRen.ViewModels
         {
             string folderName = folder.DisplayName.Replace(" (This computer only)", "");
 
-            if (TFolders.Any(f => folderName.Contains(f, StringComparison.OrdinalIgnoreCase)))
+            if (ExcludedFolders.Any(f => folderName.Contains(f, StringComparison.OrdinalIgnoreCase)))
             {
                 return 0;
             }
@@ -296,8 +296,7 @@ namespace GarbeRen.ViewModels
             if (!folderName.Contains("Contacts", StringComparison.OrdinalIgnoreCase) &&
                 !folderName.Contains("Calendar", StringComparison.OrdinalIgnoreCase))
             {
-                var subfolders = folder.EnumerateFolders();
-                foreach (var subFolder in subfolders)
+                foreach (var subFolder in folder.EnumerateFolders())
                 {
                     count += await GetTotalCount(subFolder, migrationInfo);
                 }

@@ -143,7 +143,7 @@ namespace GarbeRen.ViewModels
         }
 
         /// <summary>Loads the next page of the selected folder's messages that pass the quick filters; LoadIndex = rows listed so far.</summary>
-        public async Task LoadMoreCommand()
+        public async Task LoadMoreAsync()
         {
             var node = SelectedNode;
             if (node == null || !node.IsFolder)
@@ -233,7 +233,7 @@ namespace GarbeRen.ViewModels
             LoadIndex = 0;
             Messages.Clear();
             FilteredMessages.Clear();
-            await LoadMoreCommand();
+            await LoadMoreAsync();
             if (call != _refilter)
                 return;
 

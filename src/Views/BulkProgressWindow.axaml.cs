@@ -44,7 +44,7 @@ public partial class BulkProgressWindow : Window
         if (DataContext is BulkProgressViewModel viewModel)
         {
             viewModel.ProcessingFiles.Clear();
-            viewModel.ConcurrentQueue.Clear();
+            viewModel.FileQueue.Clear();
 
             await Dispatcher.UIThread.InvokeAsync(() =>
             {
@@ -118,7 +118,7 @@ public partial class BulkProgressWindow : Window
         using var semaphore = new SemaphoreSlim(MaxConcurrency);
         var tasks = new List<Task>();
 
-        while (viewModel.ConcurrentQueue.TryDequeue(out var item))
+        while (viewModel.FileQueue.TryDequeue(out var item))
         {
             item.PstFileInfo.ProcessingCancellationTokenSource = new CancellationTokenSource();
             var linkedTokenSource = CancellationTokenSource.CreateLinkedTokenSource(globalCancellationToken, item.PstFileInfo.ProcessingCancellationToken);
@@ -303,18 +303,18 @@ public partial class BulkProgressWindow : Window
 
         var bulkEWSHelper = new BulkEWSOfficeHelper(tokenManager, viewModel);
 
-        var token2 = await bulkEWSHelper.GetTokenAsync(item.PstFileInfo.LogPath);
+        var accessToken = await bulkEWSHelper.GetTokenAsync(item.PstFileInfo.LogPath);
 
         var ewsService = new Microsoft.Exchange.WebServices.Data.ExchangeService()
         {
             Url = new Uri("https://" + item.MigrationInfo.Server + "/EWS/Exchange.asmx"),
-            Credentials = new Microsoft.Exchange.WebServices.Data.OAuthCredentials(token2)
+            Credentials = new Microsoft.Exchange.WebServices.Data.OAuthCredentials(accessToken)
         };
 
         Microsoft.Exchange.WebServices.Data.FolderId? rootFolderId = null;
         if (item.MigrationInfo.SelectedMailboxType == MailboxType.Group)
         {
-            rootFolderId = await bulkEWSHelper.GetInGroupMailboxRootFolderId(ewsService, item, viewModel.Credentials.Username);
+            rootFolderId = await bulkEWSHelper.GetGroupMailboxRootFolderId(ewsService, item, viewModel.Credentials.Username);
         }
         else
         {
@@ -402,7 +402,7 @@ public partial class BulkProgressWindow : Window
                     await viewModel.AddFileToDataGrid(nextItem);
                 }
 
-                if (viewModel.ConcurrentQueue.Count > 0)
+                if (viewModel.FileQueue.Count > 0)
                 {
                     await ProcessFilesAsync(viewModel, viewModel.globalCancellationToken);
                 }

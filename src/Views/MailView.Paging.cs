@@ -35,7 +35,7 @@ public partial class MailView
         if (atEnd && !vm.IsLoading && !_paging && vm.SelectedNode != null)
         {
             _paging = true;
-            await vm.LoadMoreCommand();
+            await vm.LoadMoreAsync();
             vm.HasMessages = vm.FilteredMessages.Count > 0;
             _paging = false;
         }

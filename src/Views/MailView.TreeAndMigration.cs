@@ -106,9 +106,9 @@ namespace GarbeRen.Views
             {
                 if (mainWindow?.DataContext is MainWindowViewModel mainViewModel)
                 {
-                    var BulkMigrationWindow = new BulkMigrationWindow(mainWindow);
+                    var bulkMigrationWindow = new BulkMigrationWindow(mainWindow);
 
-                    await BulkMigrationWindow.ShowDialog(mainWindow);
+                    await bulkMigrationWindow.ShowDialog(mainWindow);
                 }
             }
             catch (Exception ex)

@@ -28,7 +28,7 @@ public partial class MailView : UserControl
     public MailView()
     {
         InitializeComponent();
-        Loaded += async (sender, RoutedEventArgseventArgs) =>
+        Loaded += async (sender, e) =>
         {
             var mainWindow = this.VisualRoot as MainWindow;
             if (mainWindow != null && !_started)
@@ -131,7 +131,7 @@ public partial class MailView : UserControl
     {
         var mainWindow = this.VisualRoot as MainWindow;
         try{
-            if(((MainWindow)mainWindow).DataContext is MainWindowViewModel viewModel)
+            if(mainWindow.DataContext is MainWindowViewModel viewModel)
             {
                 if (viewModel.PstFilePaths.Count <= 0)
                 {
@@ -171,7 +171,7 @@ public partial class MailView : UserControl
         if (mainWindow != null)
         {
             var activate = new ActivateWindow(mainWindow.tlli);
-            await activate.ShowDialog((Window)mainWindow);
+            await activate.ShowDialog(mainWindow);
             if (activate.Result == Helpers.Enums.DialogResult.Ok)
             {
                 mainWindow.Exit = true;
@@ -185,7 +185,7 @@ public partial class MailView : UserControl
         if (mainWindow != null)
         {
             var activate = new OfflineLicenseWindow(mainWindow.tlli);
-            await activate.ShowDialog((Window)mainWindow);
+            await activate.ShowDialog(mainWindow);
             if (activate.Result == Helpers.Enums.DialogResult.Ok)
             {
                 mainWindow.Exit = true;
@@ -198,7 +198,7 @@ public partial class MailView : UserControl
         if (mainWindow != null)
         {
             var about = new AboutWindow();
-            await about.ShowDialog((Window)mainWindow);
+            await about.ShowDialog(mainWindow);
         }
     }
     private async void TreeView_SelectionChanged(object? sender, SelectionChangedEventArgs e)
@@ -214,8 +214,8 @@ public partial class MailView : UserControl
             viewModel.IsUnreadChecked = false;
             viewModel.IsHasAttachmentsChecked = false;
             viewModel.FilterText = "";
-            await viewModel.LoadMoreCommand();
-            if(viewModel.LoadIndex<=20)
+            await viewModel.LoadMoreAsync();
+            if(viewModel.LoadIndex<=MailViewModel.PageSize)
             {
                 viewModel.SelectedMessage = viewModel.FilteredMessages.OfType<MessageInfo>().FirstOrDefault();
                 viewModel.HasMessages= viewModel.FilteredMessages.Count > 0;
@@ -456,7 +456,7 @@ public partial class MailView : UserControl
             mailViewModel.IsUnreadChecked = false;
             mailViewModel.IsHasAttachmentsChecked = false;
             mailViewModel.FilterText = "";
-            await mailViewModel.LoadMoreCommand();
+            await mailViewModel.LoadMoreAsync();
             mailViewModel.IsLoading = false;
         }
     }
@@ -464,9 +464,9 @@ public partial class MailView : UserControl
     {
         var mainWindow = this.VisualRoot as MainWindow;
         try{
-            if (((MainWindow)mainWindow).DataContext is MainWindowViewModel mainViewModel)
+            if (mainWindow.DataContext is MainWindowViewModel mainViewModel)
             {
-                if (this.DataContext is MailViewModel mailView)
+                if (this.DataContext is MailViewModel mailViewModel)
                 {
                     if (!string.IsNullOrEmpty(pstFilePath) && File.Exists(pstFilePath))
                     {
@@ -488,7 +488,7 @@ public partial class MailView : UserControl
                     }
                     else
                     {
-                        await mailView._settingsService.SaveLastOpenedFilePathAsync(null);
+                        await mailViewModel._settingsService.SaveLastOpenedFilePathAsync(null);
                     }
                 }
             }
@@ -563,15 +563,15 @@ public partial class MailView : UserControl
     }
     private async void SearchButton_Click(object? sender, RoutedEventArgs e)
     {
-        if (this.DataContext is MailViewModel mainWindow)
+        if (this.DataContext is MailViewModel mailViewModel)
         {
-            if (mainWindow.Nodes.Count <= 0)
+            if (mailViewModel.Nodes.Count <= 0)
             {
                 await MessageBox.ShowAsync((Window)VisualRoot, "Please click on open button to select the folder!", "Message", false, "OK");
                 return;
             }
             SearchMailWindow search = new SearchMailWindow();
-            SearchMailViewModel viewModel = new SearchMailViewModel(mainWindow.Nodes);
+            SearchMailViewModel viewModel = new SearchMailViewModel(mailViewModel.Nodes);
             search.DataContext = viewModel;
             await search.ShowDialog((Window)VisualRoot);
         }

@@ -152,7 +152,7 @@ public class ViewerTests
         Assert.Equal("Mail 1", mail.SelectedMessage.Subject);
         view.FindControl<ListBox>("ListView")!.ScrollIntoView(mail.FilteredMessages.Count - 1);
         await Until(() => mail.LoadIndex == 40);
-        await mail.LoadMoreCommand();
+        await mail.LoadMoreAsync();
         Assert.Equal(Enumerable.Range(1, 45).Select(i => $"Mail {i}"), Subjects(mail));
         Assert.Equal(45, mail.LoadIndex);
         Assert.Single(mail.FilteredMessages.OfType<GroupHeaderItem>());
