@@ -193,24 +193,23 @@ public sealed class MapiContact : MapiMessageItemBase
 {
     internal MapiContact(MapiPropertyCollection p, MapiAttachmentCollection a) : base(p, a)
     {
-        var P = p;
-        NameInfo = new() { DisplayName = P.Str(0x3001), GivenName = P.Str(0x3A06), Surname = P.Str(0x3A11) };
-        ProfessionalInfo = new() { CompanyName = P.Str(0x3A16), Title = P.Str(0x3A17), DepartmentName = P.Str(0x3A18), OfficeLocation = P.Str(0x3A19) };
-        Telephones = new() { MobileTelephoneNumber = P.Str(0x3A1C), BusinessTelephoneNumber = P.Str(0x3A08), HomeTelephoneNumber = P.Str(0x3A09) };
+        NameInfo = new() { DisplayName = p.Str(0x3001), GivenName = p.Str(0x3A06), Surname = p.Str(0x3A11) };
+        ProfessionalInfo = new() { CompanyName = p.Str(0x3A16), Title = p.Str(0x3A17), DepartmentName = p.Str(0x3A18), OfficeLocation = p.Str(0x3A19) };
+        Telephones = new() { MobileTelephoneNumber = p.Str(0x3A1C), BusinessTelephoneNumber = p.Str(0x3A08), HomeTelephoneNumber = p.Str(0x3A09) };
         PhysicalAddresses = new()
         {
-            HomeAddress = MapiContactPhysicalAddress.Of(P.Str(0x3A5D), P.Str(0x3A59), P.Str(0x3A5C), P.Str(0x3A5A), P.Str(0x3A5B)),
-            WorkAddress = MapiContactPhysicalAddress.Of(P.NamedStr(PsetAddress, 0x8045) ?? P.Str(0x3A29), P.NamedStr(PsetAddress, 0x8046) ?? P.Str(0x3A27),
-                P.NamedStr(PsetAddress, 0x8047) ?? P.Str(0x3A28), P.NamedStr(PsetAddress, 0x8049) ?? P.Str(0x3A26), P.NamedStr(PsetAddress, 0x8048) ?? P.Str(0x3A2A)),
-            OtherAddress = MapiContactPhysicalAddress.Of(P.Str(0x3A63), P.Str(0x3A5F), P.Str(0x3A62), P.Str(0x3A60), P.Str(0x3A61)),
+            HomeAddress = MapiContactPhysicalAddress.Of(p.Str(0x3A5D), p.Str(0x3A59), p.Str(0x3A5C), p.Str(0x3A5A), p.Str(0x3A5B)),
+            WorkAddress = MapiContactPhysicalAddress.Of(p.NamedStr(PsetAddress, 0x8045) ?? p.Str(0x3A29), p.NamedStr(PsetAddress, 0x8046) ?? p.Str(0x3A27),
+                p.NamedStr(PsetAddress, 0x8047) ?? p.Str(0x3A28), p.NamedStr(PsetAddress, 0x8049) ?? p.Str(0x3A26), p.NamedStr(PsetAddress, 0x8048) ?? p.Str(0x3A2A)),
+            OtherAddress = MapiContactPhysicalAddress.Of(p.Str(0x3A63), p.Str(0x3A5F), p.Str(0x3A62), p.Str(0x3A60), p.Str(0x3A61)),
         };
         MapiContactElectronicAddress Mail(int id) =>
-            P.NamedStr(PsetAddress, id) is { Length: > 0 } m ? new() { EmailAddress = m, DisplayName = P.NamedStr(PsetAddress, id - 3) } : null;
+            p.NamedStr(PsetAddress, id) is { Length: > 0 } m ? new() { EmailAddress = m, DisplayName = p.NamedStr(PsetAddress, id - 3) } : null;
         ElectronicAddresses = new() { Email1 = Mail(0x8083), Email2 = Mail(0x8093), Email3 = Mail(0x80A3) };
         PersonalInfo = new()
         {
-            Children = P.Val(0x3A58, 0x101F) as string[], Notes = Body,
-            BusinessHomePage = P.Str(0x3A51), SpouseName = P.Str(0x3A48)
+            Children = p.Val(0x3A58, 0x101F) as string[], Notes = Body,
+            BusinessHomePage = p.Str(0x3A51), SpouseName = p.Str(0x3A48)
         };
     }
 

@@ -200,7 +200,7 @@ internal sealed class PstFile
                 name = MapiProperty.NameKey(new Guid(g), Pff.Utf8(b));
             }
         }
-        object v; byte[] raw = null;
+        object v;
         if (vt is 0x1E or 0x1F)
         {
             v = "";
@@ -222,8 +222,7 @@ internal sealed class PstFile
         }
         else
         {
-            raw = RawData(re);
-            v = MapiProperty.Decode(vt, raw);
+            v = MapiProperty.Decode(vt, RawData(re));
         }
         return new MapiProperty(((long)et << 16) | vt, v) { Name = name };
     }

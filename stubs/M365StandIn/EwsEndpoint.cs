@@ -109,8 +109,7 @@ public static class EwsEndpoint
     static XElement FindFolder(Store store, Folder parent, XElement op)
     {
         IEnumerable<Folder> Walk(Folder p, bool deep) => store.Children(p).SelectMany(c => deep ? Walk(c, true).Prepend(c) : new[] { c });
-        var all = Walk(parent, (string)op.Attribute("Traversal") == "Deep");
-        var list = all.ToList();
+        var list = Walk(parent, (string)op.Attribute("Traversal") == "Deep").ToList();
         var view = op.Element(M + "IndexedPageFolderView");
         int offset = (int?)view?.Attribute("Offset") ?? 0, max = (int?)view?.Attribute("MaxEntriesReturned") ?? int.MaxValue;
         var page = list.Skip(offset).Take(max).ToList();

@@ -1,6 +1,6 @@
 // A stand-in for the EWS Managed API (Microsoft.Exchange.WebServices.Data), used because that library is not served here.
 // Only the members the program calls. Each operation is a SOAP POST (EWS's own XML, kept small) to ExchangeService.Url with
-// "Authorization: Bearer <token>", the ExchangeImpersonation header and X-AnchorMailbox. No type named Task (see issue 3).
+// "Authorization: Bearer <token>", the ExchangeImpersonation header and X-AnchorMailbox. No type named Task (it would clash with System.Threading.Tasks.Task).
 using System;
 using System.Collections;
 using System.Collections.Generic;
