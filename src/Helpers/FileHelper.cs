@@ -33,7 +33,7 @@ namespace GarbeRen.Helpers
             {
                 attachment.Save(stream);
             }
-            await OpenUrl(path);
+            Process.Start(new ProcessStartInfo(path) { UseShellExecute = true });
         }
     }
 }

@@ -119,7 +119,8 @@ namespace GarbeRen.ViewModels
             }
             finally
             {
-                if (HistoryCollection.Contains(info))
+                // an entry whose folder could not be deleted stays listed
+                if (HistoryCollection.Contains(info) && !Directory.Exists(info.DbFolderPath))
                     HistoryCollection.Remove(info);
             }
         }

@@ -248,7 +248,10 @@ public partial class MailView : UserControl
                 }
             }
         }
-        catch (Exception ex) { }
+        catch (Exception ex)
+        {
+            await MessageBox.ShowAsync(this.GetVisualRoot() as Window, "Failed to read the attachments: " + ex.Message, "Error", false, "OK");
+        }
     }
     private void SearchBorder_PointerPressed(object? sender, PointerPressedEventArgs e)
     {
@@ -439,7 +442,10 @@ public partial class MailView : UserControl
                 });
             }
         }
-        catch(Exception ex){ }
+        catch (Exception ex)
+        {
+            await MessageBox.ShowAsync(this.GetVisualRoot() as Window, "Failed to print the message: " + ex.Message, "Error", false, "OK");
+        }
     }
     private async void ClearQuickFiltersButton_Click(object? sender, RoutedEventArgs e)
     {
