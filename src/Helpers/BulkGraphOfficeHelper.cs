@@ -863,18 +863,26 @@ public class BulkGraphOfficeHelper : IDisposable
 
                                 if (calendarList.Count == 20)
                                 {
-                                    var (ewsSuccess, ewsFail) = await BulkEWSUploader.UploadCalendarEventAsync(
-                                                                calendarList,
-                                                                _ewsService,
-                                                                _ewsHelper,
-                                                                file,
-                                                                calendarFolder.DisplayName,
-                                                                tracker,
-                                                                token
-                                                                );
+                                    try
+                                    {
+                                        var (ewsSuccess, ewsFail) = await BulkEWSUploader.UploadCalendarEventAsync(
+                                                                    calendarList,
+                                                                    _ewsService,
+                                                                    _ewsHelper,
+                                                                    file,
+                                                                    calendarFolder.DisplayName,
+                                                                    tracker,
+                                                                    token
+                                                                    );
 
-                                    success += ewsSuccess;
-                                    failed += ewsFail;
+                                        success += ewsSuccess;
+                                        failed += ewsFail;
+                                    }
+                                    catch (Exception ex) when (ex is not OperationCanceledException)
+                                    {
+                                        failed += calendarList.Count;
+                                        Log(file.PstFileInfo.LogPath, $"[EWS ERROR] Failed to upload calendar items: {ex.Message}");
+                                    }
                                     processedCount += calendarList.Count;
 
                                     calendarList.Clear();
@@ -967,18 +975,26 @@ public class BulkGraphOfficeHelper : IDisposable
 
                         if (contactList.Count == 20)
                         {
-                            var (ewsSuccess, ewsFail) = await BulkEWSUploader.UploadContactAsync(
-                                                               contactList,
-                                                               _ewsService,
-                                                               _ewsHelper,
-                                                               file,
-                                                               contactsFolder.DisplayName,
-                                                               tracker,
-                                                               token
-                                                               );
+                            try
+                            {
+                                var (ewsSuccess, ewsFail) = await BulkEWSUploader.UploadContactAsync(
+                                                                   contactList,
+                                                                   _ewsService,
+                                                                   _ewsHelper,
+                                                                   file,
+                                                                   contactsFolder.DisplayName,
+                                                                   tracker,
+                                                                   token
+                                                                   );
 
-                            success += ewsSuccess;
-                            failed += ewsFail;
+                                success += ewsSuccess;
+                                failed += ewsFail;
+                            }
+                            catch (Exception ex) when (ex is not OperationCanceledException)
+                            {
+                                failed += contactList.Count;
+                                Log(file.PstFileInfo.LogPath, $"[EWS ERROR] Failed to upload contacts: {ex.Message}");
+                            }
                             processedCount += contactList.Count;
 
                             contactList.Clear();
@@ -1075,18 +1091,26 @@ public class BulkGraphOfficeHelper : IDisposable
 
                         if (taskList.Count == 20)
                         {
-                            var (ewsSuccess, ewsFail) = await BulkEWSUploader.UploadTaskAsync(
-                                                                 taskList,
-                                                                 _ewsService,
-                                                                 _ewsHelper,
-                                                                 file,
-                                                                 tasksFolder.DisplayName,
-                                                                 tracker,
-                                                                 token
-                                                                 );
+                            try
+                            {
+                                var (ewsSuccess, ewsFail) = await BulkEWSUploader.UploadTaskAsync(
+                                                                     taskList,
+                                                                     _ewsService,
+                                                                     _ewsHelper,
+                                                                     file,
+                                                                     tasksFolder.DisplayName,
+                                                                     tracker,
+                                                                     token
+                                                                     );
 
-                            success += ewsSuccess;
-                            failed += ewsFail;
+                                success += ewsSuccess;
+                                failed += ewsFail;
+                            }
+                            catch (Exception ex) when (ex is not OperationCanceledException)
+                            {
+                                failed += taskList.Count;
+                                Log(file.PstFileInfo.LogPath, $"[EWS ERROR] Failed to upload tasks: {ex.Message}");
+                            }
                             processedCount += taskList.Count;
 
                             taskList.Clear();
@@ -1182,18 +1206,26 @@ public class BulkGraphOfficeHelper : IDisposable
 
                         if (noteList.Count == 20)
                         {
-                            var (ewsSuccess, ewsFail) = await BulkEWSUploader.UploadNoteAsync(
-                                                                noteList,
-                                                                _ewsService,
-                                                                _ewsHelper,
-                                                                file,
-                                                                notesFolder.DisplayName,
-                                                                tracker,
-                                                                token
-                                                                );
+                            try
+                            {
+                                var (ewsSuccess, ewsFail) = await BulkEWSUploader.UploadNoteAsync(
+                                                                    noteList,
+                                                                    _ewsService,
+                                                                    _ewsHelper,
+                                                                    file,
+                                                                    notesFolder.DisplayName,
+                                                                    tracker,
+                                                                    token
+                                                                    );
 
-                            success += ewsSuccess;
-                            failed += ewsFail;
+                                success += ewsSuccess;
+                                failed += ewsFail;
+                            }
+                            catch (Exception ex) when (ex is not OperationCanceledException)
+                            {
+                                failed += noteList.Count;
+                                Log(file.PstFileInfo.LogPath, $"[EWS ERROR] Failed to upload notes: {ex.Message}");
+                            }
                             processedCount += noteList.Count;
 
                             noteList.Clear();
@@ -1349,6 +1381,8 @@ public class BulkGraphOfficeHelper : IDisposable
             return (success, failed);
         }
         var folderDisplayName = contactBatch[0].folderDisplayName;
+        var queue = new Queue<(MapiMessage message, string entryId)>();
+        var requestIdToEntryId = new Dictionary<string, string>();
 
         try
         {
@@ -1357,7 +1391,6 @@ public class BulkGraphOfficeHelper : IDisposable
             int maxBatchBytes = GraphBatchMaxBytes - BatchSafetyHeadroomBytes;
             int maxSingleBytes = GraphSingleMaxBytesInBatch - BatchSafetyHeadroomBytes / 2;
 
-            var queue = new Queue<(MapiMessage message, string entryId)>();
             foreach (var (message, entryId, _) in contactBatch)
                 queue.Enqueue((message, entryId));
             contactBatch.Clear();
@@ -1367,7 +1400,7 @@ public class BulkGraphOfficeHelper : IDisposable
             while (queue.Count > 0)
             {
                 var batchRequestContentCollection = new BatchRequestContentCollection(_graphClient.RequestAdapter, GraphBatchMaxRequests);
-                var requestIdToEntryId = new Dictionary<string, string>();
+                requestIdToEntryId = new Dictionary<string, string>();
                 var requestIdToMapi = new Dictionary<string, MapiContact>();
                 int currentRequests = 0;
                 int currentBytes = 0;
@@ -1521,6 +1554,12 @@ public class BulkGraphOfficeHelper : IDisposable
         }
         catch (Exception ex)
         {
+            // The contacts not yet posted fail with the batch.
+            foreach (var entryId in requestIdToEntryId.Values.Concat(queue.Select(item => item.entryId)))
+            {
+                failed++;
+                tracker.MarkAsProcessed(entryId, "F");
+            }
             Log(file.PstFileInfo.LogPath, $"Contact batch: {ex.Message}");
         }
 
@@ -2096,8 +2135,11 @@ public class BulkGraphOfficeHelper : IDisposable
         if (string.IsNullOrEmpty(rtf)) return string.Empty;
         try
         {
+            // Font and colour tables, the style sheet and {\*...} groups hold no text; \'hh is a character in hex.
+            rtf = Regex.Replace(rtf, @"\{\\(\*|fonttbl|colortbl|stylesheet|info)(?:[^{}]|\{[^{}]*\})*\}", string.Empty);
+            rtf = Regex.Replace(rtf, @"\\'([0-9a-fA-F]{2})", m => ((char)Convert.ToInt32(m.Groups[1].Value, 16)).ToString());
             // Remove all RTF control codes
-            return Regex.Replace(rtf, @"\\[a-zA-Z0-9]+|[{}]", string.Empty).Trim();
+            return Regex.Replace(rtf, @"\\[a-zA-Z]+-?[0-9]* ?|[{}]", string.Empty).Trim();
         }
         catch
         {
@@ -2362,6 +2404,12 @@ public class BulkGraphOfficeHelper : IDisposable
                         string line;
                         while ((line = reader.ReadLine()) != null)
                         {
+                            // a line that starts with white space continues the header above it
+                            if (line.Length > 0 && char.IsWhiteSpace(line[0]) && graphHeaders.Count > 0)
+                            {
+                                graphHeaders[^1].Value += " " + line.Trim();
+                                continue;
+                            }
                             var colonIndex = line.IndexOf(':');
                             if (colonIndex > 0)
                             {

@@ -191,29 +191,33 @@ namespace GarbeRen.Helpers
             FolderView folderView = new FolderView(100) { Traversal = FolderTraversal.Shallow };
             FindFoldersResults existingFolders = null;
 
-            int attempt = 0;
-            while (true)
+            do
             {
-                try
+                int attempt = 0;
+                while (true)
                 {
-                    existingFolders = service.FindFolders(parentFolderId, folderView);
-                    break;
+                    try
+                    {
+                        existingFolders = service.FindFolders(parentFolderId, folderView);
+                        break;
+                    }
+                    catch (ServiceResponseException ex) when (ex.ErrorCode == ServiceError.ErrorInternalServerTransientError)
+                    {
+                        attempt++;
+                        if (attempt > 3) throw;
+                        await Task.Delay(1000 * attempt);
+                    }
                 }
-                catch (ServiceResponseException ex) when (ex.ErrorCode == ServiceError.ErrorInternalServerTransientError)
-                {
-                    attempt++;
-                    if (attempt > 3) throw;
-                    await Task.Delay(1000 * attempt);
-                }
-            }
 
-            foreach (Folder folder in existingFolders)
-            {
-                if (folder.DisplayName.Equals(displayName, StringComparison.OrdinalIgnoreCase))
+                foreach (Folder folder in existingFolders)
                 {
-                    return folder.Id;
+                    if (folder.DisplayName.Equals(displayName, StringComparison.OrdinalIgnoreCase))
+                    {
+                        return folder.Id;
+                    }
                 }
-            }
+                folderView.Offset = existingFolders.NextPageOffset ?? 0;
+            } while (existingFolders.MoreAvailable);
 
             Folder newFolder = new Folder(service)
             {
@@ -386,6 +390,7 @@ namespace GarbeRen.Helpers
             if (failedEntries.Count == 0)
             {
                 Log("No failed messages found for retry.",history);
+                history.IsFailedProcessing = false;
                 return;
             }
 
@@ -468,8 +473,7 @@ namespace GarbeRen.Helpers
                 });
             }
             catch (OperationCanceledException) { throw; }
-
-            history.IsFailedProcessing = false;
+            finally { history.IsFailedProcessing = false; }
         }
 
         private bool IsSpecialFolderAllowed(string folderName, ExportProgressViewModel viewModel)

@@ -39,11 +39,19 @@ namespace GarbeRen.Helpers
             }
         }
 
-        public Task<string> ForceRefreshAsync()
+        public async Task<string> ForceRefreshAsync()
         {
-            _credential = new ClientSecretCredential(_tenantId, _clientId, _clientSecret);
-            _token = default;
-            return GetValidTokenAsync();
+            await _lock.WaitAsync();
+            try
+            {
+                _credential = new ClientSecretCredential(_tenantId, _clientId, _clientSecret);
+                _token = default;
+            }
+            finally
+            {
+                _lock.Release();
+            }
+            return await GetValidTokenAsync();
         }
 
         public void Dispose()

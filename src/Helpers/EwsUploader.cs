@@ -83,11 +83,18 @@ namespace GarbeRen.Helpers
 
         internal static FolderId FindOrCreateFolder(ExchangeService service, FolderId parent, string name, string folderClass)
         {
-            foreach (Folder existing in service.FindFolders(parent, new FolderView(100)))
+            var view = new FolderView(100);
+            FindFoldersResults page;
+            do
             {
-                if (string.Equals(existing.DisplayName, name, StringComparison.OrdinalIgnoreCase))
-                    return existing.Id;
-            }
+                page = service.FindFolders(parent, view);
+                foreach (Folder existing in page)
+                {
+                    if (string.Equals(existing.DisplayName, name, StringComparison.OrdinalIgnoreCase))
+                        return existing.Id;
+                }
+                view.Offset = page.NextPageOffset ?? 0;
+            } while (page.MoreAvailable);
 
             var folder = new Folder(service)
             {

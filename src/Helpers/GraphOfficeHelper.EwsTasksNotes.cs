@@ -45,9 +45,17 @@ public partial class GraphOfficeHelper : IDisposable
 
                 if (taskList.Count == GraphBatchMaxRequests)
                 {
-                    var (uploaded, notUploaded) = await EwsUploader.UploadTaskAsync(taskList, ewsService, viewModel, tasksFolder.DisplayName, ewsHelper, tracker, token);
-                    success += uploaded;
-                    failed += notUploaded;
+                    try
+                    {
+                        var (uploaded, notUploaded) = await EwsUploader.UploadTaskAsync(taskList, ewsService, viewModel, tasksFolder.DisplayName, ewsHelper, tracker, token);
+                        success += uploaded;
+                        failed += notUploaded;
+                    }
+                    catch (Exception ex) when (ex is not OperationCanceledException)
+                    {
+                        failed += taskList.Count;
+                        Console.WriteLine("[EWS ERROR] Failed to upload tasks: " + ex.Message);
+                    }
                     processedCount += taskList.Count;
                     await Dispatcher.UIThread.InvokeAsync(() =>
                     {
@@ -121,9 +129,17 @@ public partial class GraphOfficeHelper : IDisposable
 
                 if (noteList.Count == GraphBatchMaxRequests)
                 {
-                    var (uploaded, notUploaded) = await EwsUploader.UploadNoteAsync(noteList, ewsService, viewModel, notesFolder.DisplayName, ewsHelper, tracker, token);
-                    success += uploaded;
-                    failed += notUploaded;
+                    try
+                    {
+                        var (uploaded, notUploaded) = await EwsUploader.UploadNoteAsync(noteList, ewsService, viewModel, notesFolder.DisplayName, ewsHelper, tracker, token);
+                        success += uploaded;
+                        failed += notUploaded;
+                    }
+                    catch (Exception ex) when (ex is not OperationCanceledException)
+                    {
+                        failed += noteList.Count;
+                        Console.WriteLine("[EWS ERROR] Failed to upload notes: " + ex.Message);
+                    }
                     processedCount += noteList.Count;
                     await Dispatcher.UIThread.InvokeAsync(() =>
                     {

@@ -14,6 +14,8 @@ namespace GarbeRen.Helpers
         // The folder MigrateFolder resolved last (its loader takes it) and the tracker of the running folder (its uploader uses it).
         private (string name, string id) _lastFolder;
         private IncrementalHelper _tracker;
+        // What the mail threads did: the loader starts them at zero before it hands on a message; the migrate methods read them when both threads are done.
+        private int _success, _failed, _alreadyMigrated, _skipped;
 
         public async Task<string> GetOrCreateO365Folder(string folderName, string parentFolderId)
         {
@@ -49,6 +51,7 @@ namespace GarbeRen.Helpers
             try
             {
                 _tracker = tracker;
+                _success = _failed = _alreadyMigrated = _skipped = 0;
                 var (name, folderId) = _lastFolder;
                 _lastFolder = default;
                 if (name != folderDisplayName)
@@ -62,17 +65,17 @@ namespace GarbeRen.Helpers
                     viewModel.TotalMessagesInCurrentFolder = total.ToString();
                 }, DispatcherPriority.Background, token);
 
-                int index = 0, alreadyMigrated = 0;
+                int index = 0;
                 foreach (var info in folderInfo.EnumerateMessages())
                 {
                     token.ThrowIfCancellationRequested();
-                    if (App.IsDemo && (index >= GraphBatchMaxRequests || alreadyMigrated >= GraphBatchMaxRequests))
+                    if (App.IsDemo && (index >= GraphBatchMaxRequests || _alreadyMigrated >= GraphBatchMaxRequests))
                         break;
 
                     var entryId = info.EntryIdString;
                     if (tracker.SkipIfMigrated(viewModel.IsIncrementalChecked, entryId, Log, $"Skipped (already migrated) {entryId} in folder '{folderDisplayName}'"))
                     {
-                        alreadyMigrated++;
+                        _alreadyMigrated++;
                         continue;
                     }
 
@@ -84,6 +87,7 @@ namespace GarbeRen.Helpers
                     catch (Exception ex)
                     {
                         tracker.MarkAsProcessed(entryId, "F", folderId);
+                        Interlocked.Increment(ref _failed);
                         Log($"Failed to extract message {entryId} in folder '{folderDisplayName}': {ex.Message}");
                         continue;
                     }
@@ -91,6 +95,7 @@ namespace GarbeRen.Helpers
                     if (viewModel.IsDateFilterChecked && (message.DeliveryTime < viewModel.StartDate || message.DeliveryTime > viewModel.EndDate))
                     {
                         Log($"Skipped (date filter) '{message.Subject}' in folder '{folderDisplayName}'");
+                        _skipped++;
                         continue;
                     }
 
@@ -112,6 +117,7 @@ namespace GarbeRen.Helpers
         {
             try
             {
+                _success = _failed = _alreadyMigrated = _skipped = 0;
                 int limit = App.IsDemo ? GraphBatchMaxRequests : messages.Count;
                 int index = 0;
                 foreach (var message in messages.Take(limit))
@@ -134,6 +140,7 @@ namespace GarbeRen.Helpers
         {
             try
             {
+                _success = _failed = _alreadyMigrated = _skipped = 0;
                 int limit = App.IsDemo ? GraphBatchMaxRequests : failedEntries.Count;
                 int index = 0;
                 foreach (var (entryId, payload) in failedEntries.Take(limit))
@@ -143,6 +150,7 @@ namespace GarbeRen.Helpers
                     if (parts.Length < 2 || string.IsNullOrEmpty(parts[1]))
                     {
                         Log("[SKIP] Invalid failed entry format for EntryId=" + entryId);
+                        _skipped++;
                         continue;
                     }
 
@@ -154,6 +162,7 @@ namespace GarbeRen.Helpers
                     }
                     catch (Exception ex) when (ex is not OperationCanceledException)
                     {
+                        Interlocked.Increment(ref _failed);
                         Log($"Failed to extract message {entryId}: {ex.Message}");
                     }
                 }
@@ -259,6 +268,7 @@ namespace GarbeRen.Helpers
             {
                 if (item.entryId != null)
                     tracker?.MarkAsProcessed(item.entryId, "F", item.folderId);
+                Interlocked.Increment(ref _failed);
                 Log($"[ERROR] Failed to migrate message '{subject}' in folder '{item.folder}': {error ?? "no response"}");
                 return;
             }
@@ -297,6 +307,7 @@ namespace GarbeRen.Helpers
 
             if (item.entryId != null)
                 tracker?.MarkAsProcessed(item.entryId, "S");
+            _success++;
             Log($"Migrated message '{subject}' in folder '{item.folder}'");
             await Dispatcher.UIThread.InvokeAsync(() =>
             {
@@ -377,9 +388,17 @@ namespace GarbeRen.Helpers
 
                     if (items.Count == GraphBatchMaxRequests)
                     {
-                        var (uploaded, notUploaded) = await upload(items);
-                        success += uploaded;
-                        failed += notUploaded;
+                        try
+                        {
+                            var (uploaded, notUploaded) = await upload(items);
+                            success += uploaded;
+                            failed += notUploaded;
+                        }
+                        catch (Exception ex) when (ex is not OperationCanceledException)
+                        {
+                            failed += items.Count;
+                            Log("[EWS ERROR] Failed to upload items: " + ex.Message);
+                        }
                         processedCount += items.Count;
                         items.Clear();
                     }

@@ -439,6 +439,12 @@ namespace GarbeRen.Helpers
                     string line;
                     while ((line = sr.ReadLine()) != null)
                     {
+                        // a line that starts with white space continues the header above it
+                        if (line.Length > 0 && char.IsWhiteSpace(line[0]) && headers.Count > 0)
+                        {
+                            headers[^1].Value += " " + line.Trim();
+                            continue;
+                        }
                         int idx = line.IndexOf(':');
                         if (idx > 0)
                         {
@@ -459,7 +465,10 @@ namespace GarbeRen.Helpers
 
             try
             {
-                string plain = Regex.Replace(rtf, @"\\[a-zA-Z0-9]+|[{}]", string.Empty);
+                // Font and colour tables, the style sheet and {\*...} groups hold no text; \'hh is a character in hex.
+                rtf = Regex.Replace(rtf, @"\{\\(\*|fonttbl|colortbl|stylesheet|info)(?:[^{}]|\{[^{}]*\})*\}", string.Empty);
+                rtf = Regex.Replace(rtf, @"\\'([0-9a-fA-F]{2})", m => ((char)Convert.ToInt32(m.Groups[1].Value, 16)).ToString());
+                string plain = Regex.Replace(rtf, @"\\[a-zA-Z]+-?[0-9]* ?|[{}]", string.Empty);
 
                 return plain.Trim();
             }

@@ -308,6 +308,7 @@ namespace GarbeRen.Helpers
                     var loaderTask = Task.Run(async () => await MessageLoadThread(node, folderInfo, pst, token, tracker, folderInfo.DisplayName), token);
                     var uploadTask = Task.Run(async () => await MessageUploadThread(folderInfo.DisplayName, token), token);
                     await Task.WhenAll(uploadTask, loaderTask);
+                    (success, failed, alreadyMigrated, skipped) = (_success, _failed, _alreadyMigrated, _skipped);
                     Log($"Folder '{folderInfo.DisplayName}' completed: success: {success}, failed: {failed} , skipped: {skipped} , already migrated: {alreadyMigrated}");
                 }
             }
@@ -341,6 +342,7 @@ namespace GarbeRen.Helpers
                 var loaderTask = Task.Run(async () => await SelectedMessageLoadThread(folderName, messages, token),token);
                 var uploadTask = Task.Run(async () => await SelectedMessageUploadThread(targetFolderId, folderName, token), token);
                 await Task.WhenAll(uploadTask, loaderTask);
+                (success, failed, alreadyMigrated, skipped) = (_success, _failed, _alreadyMigrated, _skipped);
                 Log($"Folder '{folderName}' completed: success: {success}, failed: {failed} , skipped: {skipped} , already migrated: {alreadyMigrated}");
             }
             catch (OperationCanceledException) { throw; }
@@ -352,6 +354,7 @@ namespace GarbeRen.Helpers
             if (failedEntries.Count == 0)
             {
                 Log("No failed messages found for retry.");
+                history.IsFailedProcessing = false;
                 return;
             }
             try
@@ -372,6 +375,7 @@ namespace GarbeRen.Helpers
                 var uploadTask = Task.Run(async () =>
                     await MessageUploadToCloudRetryMail(folderName, token), token);
                 await Task.WhenAll(uploadTask, loaderTask);
+                (success, failed, alreadyMigrated, skipped) = (_success, _failed, _alreadyMigrated, _skipped);
                 Log($"Folder '{folderName}' completed: success: {success}, failed: {failed} , skipped: {skipped} , already migrated: {alreadyMigrated}");
             }
             catch (OperationCanceledException) { throw; }

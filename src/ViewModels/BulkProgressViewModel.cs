@@ -111,11 +111,11 @@ namespace GarbeRen.ViewModels
             if (file.Status != Status.Pending)
                 return;
 
-            var rest = FileQueue.Where(q => q.PstFileInfo != file).ToList();
-            FileQueue.Clear();
-            foreach (var item in rest)
+            // Turned once round in place: a job that a worker takes or a finishing row adds meanwhile is neither lost nor run twice.
+            for (int left = FileQueue.Count; left > 0 && FileQueue.TryDequeue(out var item); left--)
             {
-                FileQueue.Enqueue(item);
+                if (item.PstFileInfo != file)
+                    FileQueue.Enqueue(item);
             }
             file.Status = Status.Canceled;
             file.Error = "Cancelled by user.";

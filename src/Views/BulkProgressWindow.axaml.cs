@@ -147,6 +147,7 @@ public partial class BulkProgressWindow : Window
 
                     item.PstFileInfo.EndTime = DateTime.Now;
                     await MoveProcessedFileAsync(item, viewModel, token);
+                    linkedTokenSource.Dispose();
                     continue;
                 }
             }
@@ -246,6 +247,7 @@ public partial class BulkProgressWindow : Window
                     item.PstFileInfo.EndTime = DateTime.Now;
                     semaphore.Release();
                     await MoveProcessedFileAsync(item, viewModel, token);
+                    linkedTokenSource.Dispose();
                 }
             }, token));
         }
@@ -407,6 +409,10 @@ public partial class BulkProgressWindow : Window
                     await ProcessFilesAsync(viewModel, viewModel.globalCancellationToken);
                 }
             }
+        }
+        catch (Exception ex) when (ex is not OperationCanceledException)
+        {
+            LoggingHelper.Log(item.PstFileInfo.LogPath, $"{DateTime.Now}:: Failed to start the next file: {ex.Message}");
         }
         catch (Exception) { }
         finally

@@ -105,12 +105,15 @@ public class FolderView
 {
     public FolderView(int pageSize) => PageSize = pageSize;
     public int PageSize { get; set; }
+    public int Offset { get; set; }
     public FolderTraversal Traversal { get; set; }
 }
 
 public class FindFoldersResults : IEnumerable<Folder>
 {
     public List<Folder> Folders { get; } = new();
+    public bool MoreAvailable { get; set; }
+    public int? NextPageOffset { get; set; }
     public IEnumerator<Folder> GetEnumerator() => Folders.GetEnumerator();
     IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
 }
@@ -137,10 +140,11 @@ public class ExchangeService
     {
         var r = Call(Mx("FindFolder", new XAttribute("Traversal", view.Traversal),
             Mx("FolderShape", X("BaseShape", "AllProperties")),
-            Mx("IndexedPageFolderView", new XAttribute("MaxEntriesReturned", view.PageSize), new XAttribute("Offset", 0), new XAttribute("BasePoint", "Beginning")),
+            Mx("IndexedPageFolderView", new XAttribute("MaxEntriesReturned", view.PageSize), new XAttribute("Offset", view.Offset), new XAttribute("BasePoint", "Beginning")),
             Mx("ParentFolderIds", parentFolderId.Xml())));
         var root = r.Element(M + "RootFolder");
-        var res = new FindFoldersResults();
+        var res = new FindFoldersResults { MoreAvailable = (bool?)root?.Attribute("IncludesLastItemInRange") == false };
+        if (res.MoreAvailable) res.NextPageOffset = (int?)root.Attribute("IndexedPagingOffset");
         res.Folders.AddRange(root?.Element(T + "Folders")?.Elements().Select(e => Folder.Parse(this, e)) ?? Enumerable.Empty<Folder>());
         return res;
     }
