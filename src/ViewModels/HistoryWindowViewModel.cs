@@ -48,14 +48,21 @@ namespace GarbeRen.ViewModels
         {
             if (!string.IsNullOrEmpty(path) && Path.Exists(path))
             {
-                await Task.Run(() =>
+                try
                 {
-                    Process.Start(new ProcessStartInfo()
+                    await Task.Run(() =>
                     {
-                        FileName = path,
-                        UseShellExecute = true
+                        Process.Start(new ProcessStartInfo()
+                        {
+                            FileName = path,
+                            UseShellExecute = true
+                        });
                     });
-                });
+                }
+                catch (Exception ex)
+                {
+                    await Views.MessageBox.ShowAsync(App.TopLevel as Avalonia.Controls.Window, "Failed to open: " + ex.Message, "Error", false, "OK");
+                }
             }
         }
 

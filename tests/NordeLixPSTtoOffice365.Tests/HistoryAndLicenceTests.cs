@@ -55,6 +55,16 @@ public class HistoryAndLicenceTests
         Assert.Equal(dir, a.LogFilePath);
         Assert.NotNull(a.Date);
 
+        // A log the system cannot open (no xdg-open on PATH) ends in a message rather than ending the program.
+        var path = Environment.GetEnvironmentVariable("PATH");
+        Environment.SetEnvironmentVariable("PATH", Directory.CreateTempSubdirectory("no-open").FullName);
+        try
+        {
+            _ = vm.OpenInFileExplorerCommand.ExecuteAsync(a.LogFilePath);
+            Assert.StartsWith("Failed to open", await Answer(w));
+        }
+        finally { Environment.SetEnvironmentVariable("PATH", path); }
+
         await vm.DeleteHistoryCommand.ExecuteAsync(a);
         Assert.Null(Entry(first));
         Assert.False(Directory.Exists(a.DbFolderPath));
